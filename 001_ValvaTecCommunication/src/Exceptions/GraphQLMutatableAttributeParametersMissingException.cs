@@ -1,0 +1,17 @@
+using System;
+using JetBrains.Annotations;
+
+namespace ValvaTec.Communication.Exceptions
+{
+    /// <summary>
+    /// Raised when a mutatable type declares no parameters.
+    /// </summary>
+    [PublicAPI]
+    public sealed class GraphQlMutatableAttributeParametersMissingException : Exception
+    {
+        public GraphQlMutatableAttributeParametersMissingException([NotNull] Type T)
+            : base($"The type '{T.FullName}' was not decorated with any parameters.")
+        {
+        }
+    }
+}

@@ -1,0 +1,81 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using SOLBETEC.Service.Utilities;
+using ValvaTec.Communication;
+
+namespace SOLBETEC.Service.Commands
+{
+	internal static class EnsureSingleServiceInstance
+	{
+		/// <summary>
+		/// Returns a handle whose disposal releases and disposes the mutex; it is returned both
+		/// when this copy took the mutex and after other copies were killed.
+		/// </summary>
+		public static async Task<IDisposable> RunAsync()
+		{
+			Mutex singleInstanceMutex = new Mutex(false, System.Windows.Forms.Application.CompanyName);
+			IDisposable mutexDisposable = Disposable.Create(() =>
+			{
+				try
+				{
+					// ReleaseMutex throws if this thread does not own the mutex, which the catch
+					// absorbs so Dispose is never reached in that case.
+					singleInstanceMutex.ReleaseMutex();
+					singleInstanceMutex.Dispose();
+				}
+				catch { }
+			});
+
+			bool otherInstanceHasMutex = false;
+			try
+			{
+				// A zero timeout makes this a non-blocking probe; false means another process
+				// holds the mutex.
+				otherInstanceHasMutex = !singleInstanceMutex.WaitOne(0, false);
+			}
+			catch (AbandonedMutexException)
+			{
+				// Previous instance closed or crashed without releasing the mutex. Ignore this exception
+			}
+
+			if (!otherInstanceHasMutex)
+			{
+				return mutexDisposable;
+			}
+
+			using (Process currentProcess = Process.GetCurrentProcess())
+			{
+				// Kill all background and tray processes
+				Task[] killTasks = Process
+					.GetProcessesByName(currentProcess.ProcessName)
+					.Concat(Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Data.Paths.Files.ModernServiceExecutable)))
+					.Select(process =>
+					{
+						// GetProcessesByName also returns this process, so it is only disposed
+						// here and never killed.
+						if (process.Id == currentProcess.Id)
+						{
+							process.Dispose();
+							return null;
+						}
+
+						return process.SafeKillAndDisposeAsync();
+					})
+					.Where(task => task != null)
+					.ToArray();
+
+				// Waits until every other copy is gone before returning, so the caller starts with
+				// no competing instance.
+				await Task.WhenAll(killTasks).ConfigureAwait(false);
+			}
+
+			return mutexDisposable;
+		}
+	}
+}

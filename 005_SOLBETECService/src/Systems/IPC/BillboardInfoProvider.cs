@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using JetBrains.Annotations;
+using SOLBETEC.IPC;
+using SOLBETEC.Service.Data;
+using SOLBETEC.Service.Utilities;
+using Zyan.Communication.Protocols.Tcp.DuplexChannel;
+
+namespace SOLBETEC.Service.Systems.IPC
+{
+    internal sealed class BillboardInfoProvider : IpcInfoProviderBase, IBillboardInfoProvider
+    {
+        private readonly List<BillboardInfo> _billboards = new List<BillboardInfo>();
+        private Func<BillboardInfo[], bool> _billboardsChangeSubscription;
+
+        [UsedImplicitly]
+        public BillboardInfoProvider()
+        {
+            ServiceSystem.Communication.SubscribeAsync<ValvaTec.Communication.Data.Models.Experience>(true, async _ =>
+            {
+                await CacheBannersAsync().ConfigureAwait(false);
+                NotifyAboutBillboardsChanged();
+            });
+        }
+
+        public override void ResetAllSubscriptions()
+        {
+            _billboardsChangeSubscription = null;
+        }
+
+        public void SubscribeToBillboardChanges(Func<BillboardInfo[], bool> subscription)
+        {
+            _billboardsChangeSubscription = subscription;
+            NotifyAboutBillboardsChanged();
+        }
+
+        private async Task CacheBannersAsync()
+        {
+            _billboards.Clear();
+            ValvaTec.Communication.Data.Models.Experience experience = await ServiceSystem.Communication.GetAsync<ValvaTec.Communication.Data.Models.Experience>().ConfigureAwait(false);
+            if (experience?.Banners == null)
+            {
+                return;
+            }
+
+            string cacheDirectoryPath = Paths.Directories.Data.Caches.Banners;
+            if (!Directory.Exists(cacheDirectoryPath))
+            {
+                Directory.CreateDirectory(cacheDirectoryPath);
+            }
+
+            foreach (var banner in experience.Banners)
+            {
+                if (banner.Type == ValvaTec.Communication.Data.Models.BannerType.Billboard)
+                {
+                    string fileName = banner.Id + Path.GetExtension(banner.ImageUrl);
+                    string cacheFilePath = Path.Combine(cacheDirectoryPath, fileName);
+                    if (!File.Exists(cacheFilePath))
+                    {
+                        try
+                        {
+                            using (var client = new WebClient())
+                            {
+                                await client.DownloadFileTaskAsync(new Uri(banner.ImageUrl), cacheFilePath).ConfigureAwait(false);
+                            }
+                        }
+                        catch (Exception exception)
+                        {
+                            Logger.Error(exception, "Tried downloading banner image from '{url}'.", banner.ImageUrl);
+                            try
+                            {
+                                File.Delete(cacheFilePath);
+                            }
+                            catch
+                            {
+                                // ignored
+                            }
+
+                            continue;
+                        }
+                    }
+
+                    BannerType type = banner.Type == ValvaTec.Communication.Data.Models.BannerType.Provider ? BannerType.Provider : BannerType.Billboard;
+                    BillboardOrientation orientation;
+                    switch (banner.Size)
+                    {
+                        case ValvaTec.Communication.Data.Models.BannerSize.Small:
+                            orientation = BillboardOrientation.SmallVertical;
+                            break;
+                        case ValvaTec.Communication.Data.Models.BannerSize.Medium:
+                            orientation = BillboardOrientation.MediumVertical;
+                            break;
+                        case ValvaTec.Communication.Data.Models.BannerSize.Large:
+                            orientation = BillboardOrientation.LargeHorizontal;
+                            break;
+                        case ValvaTec.Communication.Data.Models.BannerSize.Full:
+                            orientation = BillboardOrientation.FullHorizontal;
+                            break;
+                        case ValvaTec.Communication.Data.Models.BannerSize.Extended:
+                            orientation = BillboardOrientation.ExtendedHorizontal;
+                            break;
+                        default:
+                            orientation = BillboardOrientation.MediumVertical;
+                            break;
+                    }
+
+                    BillboardInfo info = new BillboardInfo {Type = type, Orientation = orientation, Id = banner.Id, ImageUrl = cacheFilePath};
+                    _billboards.Add(info);
+                }
+            }
+        }
+
+        private void NotifyAboutBillboardsChanged()
+        {
+            Notify(_billboardsChangeSubscription, _billboards.ToArray());
+        }
+    }
+}

@@ -1,0 +1,174 @@
+using System;
+using System.IO;
+using System.Text;
+using CefSharp;
+using CefSharp.Handler;
+using NLog;
+using Newtonsoft.Json;
+using SOLBETEC.Service.Data;
+
+namespace SOLBETEC.Service.Systems.StationUI
+{
+    /// <summary>
+    /// Answers Basic auth for the site's hosts, grants every storage quota request, and captures
+    /// graphql responses to read the id of a newly created session.
+    /// </summary>
+    internal sealed class StationUiRequestHandler : DefaultRequestHandler 
+    {
+        private const string LoginCredentials = "valvatec";
+        /// <summary>
+        /// Written from browser callbacks and read elsewhere, with no locking.
+        /// </summary>
+        public static string CurrentSessionIdentifier = null;
+        /// <summary>
+        /// One buffer is shared by every graphql response. Responses that overlap in time would mix
+        /// their bytes.
+        /// </summary>
+        private readonly MemoryStream _memoryStream = new MemoryStream();
+        private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
+
+        public override bool GetAuthCredentials(IWebBrowser browserControl, IBrowser browser, IFrame frame, bool isProxy, string host, int port, string realm, string scheme,
+            IAuthCallback callback)
+        {
+            // Only the site domain or its subdomains, and only Basic auth. Everything else goes to
+            // the default handling.
+            if (IsLoginHost(host) && scheme == "basic")
+            {
+                using (callback)
+                {
+                    callback.Continue(LoginCredentials, LoginCredentials);
+                }
+
+                return true;
+            }
+
+            return base.GetAuthCredentials(browserControl, browser, frame, isProxy, host, port, realm, scheme, callback);
+        }
+
+        private static bool IsLoginHost(string host)
+        {
+            if (string.IsNullOrEmpty(host))
+                return false;
+
+            const string domain = "valvatec.com";
+            // The dot prefix stops a host such as "evilvalvatec.com" from matching.
+            return string.Equals(host, domain, StringComparison.OrdinalIgnoreCase)
+                   || host.EndsWith("." + domain, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Every quota request is granted.
+        /// </summary>
+        public override bool OnQuotaRequest(IWebBrowser browserControl, IBrowser browser, string originUrl, long newSize, IRequestCallback callback)
+        {
+            using (callback)
+            {
+                callback.Continue(true);
+            }
+
+            return true;
+        }
+
+        public override IResponseFilter GetResourceResponseFilter(IWebBrowser browserControl, IBrowser browser, IFrame frame, IRequest request, IResponse response)
+        {
+            if (!request.Url.Contains("graphql"))
+                return base.GetResourceResponseFilter(browserControl, browser, frame, request, response);
+
+            IResponseFilter result =
+                new StreamResponseFilter(_memoryStream);
+            return result;
+        }
+
+        public override void OnResourceLoadComplete(IWebBrowser browserControl, IBrowser browser, IFrame frame, IRequest request, IResponse response, UrlRequestStatus status, long receivedContentLength)
+        {
+            try
+            {
+                if (!request.Url.Contains("graphql"))
+                    return;
+
+                // Rewinds before reading, because the filter left the position at the end of what
+                // it wrote.
+                _memoryStream.Seek(0, SeekOrigin.Begin);
+
+                string rawGraphQlResponse;
+                using (var textWriter = new StringWriter())
+                {
+                    // The last argument leaves the shared stream open so that it can be reused.
+                    using (var reader = new StreamReader(_memoryStream, Encoding.UTF8, true, 4096, true))
+                    {
+                        var read = new char[4096];
+                        int n;
+                        do
+                        {
+                            n = reader.ReadBlock(read, 0, 4096);
+                            textWriter.Write(read, 0, n);
+                        } while (n > 0);
+
+                        rawGraphQlResponse = textWriter.ToString();
+                    }
+                }
+
+                // Cleared so that the next graphql response starts from an empty buffer.
+                _memoryStream.SetLength(0);
+
+                var graphQlResponse = JsonConvert.DeserializeAnonymousType(rawGraphQlResponse, new {data = new {newSession = new {id = string.Empty}}});
+                var newSessionId = graphQlResponse?.data?.newSession?.id;
+                // Responses with no newSession id keep the previous identifier.
+                if (newSessionId == null)
+                    return;
+
+                CurrentSessionIdentifier = newSessionId;
+            }
+            catch (Exception)
+            {
+
+            }
+        }
+
+        /// <summary>
+        /// Passes response bytes through unchanged while copying them into the shared stream.
+        /// </summary>
+        private sealed class StreamResponseFilter : IResponseFilter
+        {
+            private readonly Stream _responseStream;
+
+            public StreamResponseFilter(Stream responseStream)
+            {
+                _responseStream = responseStream;
+            }
+
+            public bool InitFilter()
+            {
+                return true;
+            }
+
+            FilterStatus IResponseFilter.Filter(Stream dataIn, out long dataInRead, Stream dataOut, out long dataOutWritten)
+            {
+                if (dataIn == null)
+                {
+                    dataInRead = 0;
+                    dataOutWritten = 0;
+                    return FilterStatus.Done;
+                }
+
+                // Copies at most as much as dataOut can hold. Any remainder is returned as
+                // NeedMoreData, so the browser calls again with the rest.
+                dataInRead = Math.Min(dataIn.Length, dataOut.Length);
+                dataOutWritten = dataInRead;
+                var buffer = new byte[dataInRead];
+                dataIn.Read(buffer, 0, buffer.Length);
+                dataOut.Write(buffer, 0, buffer.Length);
+                _responseStream.Write(buffer, 0, buffer.Length);
+
+                if (dataInRead < dataIn.Length)
+                    return FilterStatus.NeedMoreData;
+
+                return FilterStatus.Done;
+            }
+
+            public void Dispose()
+            {
+            }
+        }
+    }
+}
