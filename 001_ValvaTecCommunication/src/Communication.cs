@@ -117,6 +117,7 @@ namespace ValvaTec.Communication
                                                                                         _graphQlService.AuthenticationToken = token;
                                                                                         return Task.CompletedTask;
                                                                                     },
+                                                                          equalityComparer: null,
                                                                           cancellationToken: _authenticationTokenSubscriptionCancellationTokenSource.Token);
         }
 
@@ -285,26 +286,26 @@ namespace ValvaTec.Communication
         /// var communication = new Communication(...)
         ///
         /// // Log the user in!
-        /// var (isSuccessful, _, _, _) = await communication.LogInAsync(email, password);
-        /// if (isSuccessful != true)
+        /// var (_, _, _, loginSuccess) = await communication.LogInAsync(email, password);
+        /// if (!loginSuccess)
         /// {
         ///     Console.WriteLine("Incorrect email or password.");
         /// }
         /// </code>
-        public async Task<(bool? isSuccessful,
-                           OrganizationOverview organizationOverview,
-                           IReadOnlyList<AvailableLocation> availableLocations,
-                           bool unseenMultipleStations)>
+        public async Task<(bool? CanPairStations,
+                           OrganizationOverview Organization,
+                           IReadOnlyList<AvailableLocation> Locations,
+                           bool LoginSuccess)>
             LogInAsync(string email, string password, CancellationToken cancellationToken = default)
         {
-            var (isSuccessful, organizationOverview, availableLocations, unseenMultipleStations)
+            var (canPairStations, organizationOverview, availableLocations, loginSuccess)
                 = await _authenticationService.LogInAsync(email, password, cancellationToken).ConfigureAwait(false);
             
             // Replaced on every login, including a failed one, which narrows the stations
             // SelectStationAsync will accept.
             _availableLocations = availableLocations;
 
-            return (isSuccessful, organizationOverview, availableLocations, unseenMultipleStations);
+            return (canPairStations, organizationOverview, availableLocations, loginSuccess);
         }
 
         /// <summary>
@@ -521,9 +522,11 @@ namespace ValvaTec.Communication
             await Task.WhenAll(
                 _modelSubscriptionService.SubscribeAsync<AuthenticationToken>(notifyAboutCurrentState: false,
                                                                               onChange: OnRequiredWebSocketDataChangeAsync,
+                                                                              equalityComparer: null,
                                                                               cancellationToken: cancellationToken),
                 _modelSubscriptionService.SubscribeAsync<PusherConfiguration>(notifyAboutCurrentState: false,
                                                                               onChange: OnRequiredWebSocketDataChangeAsync,
+                                                                              equalityComparer: null,
                                                                               cancellationToken: cancellationToken)
             ).ConfigureAwait(false);
             // Runs after the token and Pusher subscriptions are in place; notifyAboutCurrentState
@@ -531,6 +534,7 @@ namespace ValvaTec.Communication
             await _modelSubscriptionService.SubscribeAsync<Station, string>(notifyAboutCurrentState: true,
                                                                             interestGetter: station => station?.Id,
                                                                             onChange: OnRequiredWebSocketDataChangeAsync,
+                                                                            equalityComparer: null,
                                                                             cancellationToken: cancellationToken).ConfigureAwait(false);
         }
 

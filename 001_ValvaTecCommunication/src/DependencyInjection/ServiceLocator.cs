@@ -19,6 +19,7 @@ using ValvaTec.Communication.GraphQl.Mutations;
 using ValvaTec.Communication.Utilities;
 using ValvaTec.Communication.WebSocket;
 using ValvaTec.Communication.WebSocket.Pusher;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace ValvaTec.Communication.DependencyInjection
 {

@@ -171,7 +171,7 @@ namespace ValvaTec.Communication.WebSocket
 				{
 					var previousModel = _dataRepository.GetAsync<T>(cancellationToken).GetAwaiter().GetResult();
 
-					var mergedModelJObject = JObject.FromObject(previousModel, _jsonSerializer);
+					var mergedModelJObject = previousModel == null ? new JObject() : JObject.FromObject(previousModel, _jsonSerializer);
 					JObject response = data[responseLookup];
 					// A payload without that key still rewrites the cached model and runs the
 					// callback.
@@ -218,6 +218,9 @@ namespace ValvaTec.Communication.WebSocket
 
 		public Task DisconnectAsync()
 		{
+			_presenceChannel?.UnbindAll();
+			_privateChannel?.UnbindAll();
+			_presenceChannel = _privateChannel = null;
 			return _pusherClient.DisconnectAsync();
 		}
 

@@ -37,7 +37,7 @@ namespace ValvaTec.Communication.WebSocket.Pusher
 			_authorizer.EndPoint = new Uri(configuration.AuthEndpoint);
 			_authorizer.Token = token.Value;
 			_authorizer.Broadcaster = configuration.Broadcaster;
-			return await _client.ConnectAsync(configuration.Broadcaster).ConfigureAwait(false);
+			return await _client.ConnectAsync().ConfigureAwait(false);
 		}
 
 		public async Task<ConnectionState> DisconnectAsync()
