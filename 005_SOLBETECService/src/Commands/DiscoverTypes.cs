@@ -6,9 +6,7 @@ using System.Reflection;
 using System.Text;
 using NLog;
 using SOLBETEC.Service.Data;
-using SOLBETEC.Service.Data.Events;
 using SOLBETEC.Service.Systems;
-using SOLBETEC.Service.Systems.Core;
 using SOLBETEC.Service.Utilities;
 
 namespace SOLBETEC.Service.Commands
@@ -31,7 +29,7 @@ namespace SOLBETEC.Service.Commands
 					.Where(type => !type.IsAbstract && !type.IsInterface)
 					.Select(type => FindGenericBaseType(type, typeof(Singleton<>)))
 					.Where(singletonType => singletonType != null)
-					.Select(singletonType => singletonType.GetField(nameof(Singleton<object>.Instance), BindingFlags.Public | BindingFlags.Static))
+					.Select(singletonType => singletonType.GetField(nameof(Singleton<DataStore>.Instance), BindingFlags.Public | BindingFlags.Static))
 					.Where(instanceField => instanceField != null);
 
 				foreach (FieldInfo field in singletonInstanceFields)

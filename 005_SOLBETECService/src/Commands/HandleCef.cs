@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using CefSharp;
 using NLog;
 using SOLBETEC.Service.Data;
-using SOLBETEC.Service.Data.Paths;
+using static SOLBETEC.Service.Data.Paths;
 using SOLBETEC.Service.Utilities;
 
 namespace SOLBETEC.Service.Commands

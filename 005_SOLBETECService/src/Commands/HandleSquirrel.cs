@@ -4,7 +4,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using NLog;
 using Squirrel;
-using SOLBETEC.Service.Data.Paths;
+using static SOLBETEC.Service.Data.Paths;
 using SOLBETEC.Service.Systems;
 using SOLBETEC.Service.Utilities;
 

@@ -4,7 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
-using Paths;
+using static SOLBETEC.Service.Data.Paths;
 using ValvaTec.Communication.Data.Models;
 
 namespace SOLBETEC.Service.Data

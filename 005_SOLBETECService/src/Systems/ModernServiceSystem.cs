@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.VisualStudio.Threading;
 using Newtonsoft.Json;
-using SOLBETEC.Service.Data.Paths;
+using static SOLBETEC.Service.Data.Paths;
 using SOLBETEC.Service.Repositories;
 using SOLBETEC.Service.Systems;
 using SOLBETEC.Service.Systems.ContentDistribution;

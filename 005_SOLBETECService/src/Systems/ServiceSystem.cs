@@ -11,7 +11,7 @@ using Microsoft.Win32;
 using NLog.Extensions.Logging;
 using SOLBETEC.Service.Commands;
 using SOLBETEC.Service.Data;
-using SOLBETEC.Service.Data.Paths;
+using static SOLBETEC.Service.Data.Paths;
 using SOLBETEC.Service.Services;
 using SOLBETEC.Service.Utilities;
 using ValvaTec.Communication;

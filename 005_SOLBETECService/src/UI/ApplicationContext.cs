@@ -8,7 +8,7 @@ using NLog;
 using Newtonsoft.Json;
 using SOLBETEC.Service.Commands;
 using SOLBETEC.Service.Data;
-using SOLBETEC.Service.Data.Paths;
+using static SOLBETEC.Service.Data.Paths;
 using SOLBETEC.Service.Systems;
 using SOLBETEC.Service.Utilities;
 using ISystem = SOLBETEC.Service.Systems.ISystem;

@@ -127,7 +127,7 @@ namespace SOLBETEC.Service.Utilities
         /// Starts the process off the calling thread. Any start failure gives null instead of an
         /// exception.
         /// </summary>
-        public static async Task<Process> SafeStartAsync(ProcessStartInfo startInfo)
+        public static async Task<Process> SafeStartAsync(this ProcessStartInfo startInfo)
         {
             try
             {
@@ -143,7 +143,7 @@ namespace SOLBETEC.Service.Utilities
         /// Returns the id of the started process and releases its handle at once. 0 means the start
         /// failed or no new process was started.
         /// </summary>
-        public static async Task<int> SafeStartAndDisposeAsync(ProcessStartInfo startInfo)
+        public static async Task<int> SafeStartAndDisposeAsync(this ProcessStartInfo startInfo)
         {
             try
             {

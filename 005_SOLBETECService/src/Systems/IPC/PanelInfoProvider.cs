@@ -10,6 +10,7 @@ using SOLBETEC.IPC;
 using SOLBETEC.Service.Data;
 using SOLBETEC.Service.Properties;
 using SOLBETEC.Service.Systems.StationUI;
+using SOLBETEC.Service.Extensions;
 using SOLBETEC.Service.Utilities;
 using CefEventFlags = CefSharp.CefEventFlags;
 using MouseEvent = CefSharp.MouseEvent;

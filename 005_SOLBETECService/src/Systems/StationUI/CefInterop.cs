@@ -4,11 +4,9 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using CefSharp;
-using Gameloop.Vdf;
 using Newtonsoft.Json;
 using SOLBETEC.Service.Commands;
 using SOLBETEC.Service.Data;
-using SOLBETEC.Service.Steam;
 using SOLBETEC.Service.Utilities;
 
 namespace SOLBETEC.Service.Systems.StationUI

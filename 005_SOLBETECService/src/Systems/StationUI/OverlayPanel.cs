@@ -9,6 +9,7 @@ using SOLBETEC.FixedOpenVRInterop.Native;
 using SOLBETEC.FixedOpenVRInterop.OOP;
 using SOLBETEC.IPC;
 using SOLBETEC.Service.Data;
+using SOLBETEC.Service.Extensions;
 using SOLBETEC.Service.Utilities;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
