@@ -50,19 +50,17 @@ namespace SOLBETEC.Service.Systems
         private MixCastService _mixCastService;
     
         /// <summary>
-        /// The settings folder must exist before Data.db is opened inside it. Any non-blank review
-        /// argument selects the review backend environment.
+        /// The settings folder must exist before Data.db is opened inside it. The GraphQL endpoint
+        /// is the ApiUrlPrefix argument, which a review argument moves to staging.
         /// </summary>
         static ServiceSystem()
         {
             Directory.CreateDirectory(Paths.Directories.Data.Settings);
 
-            var reviewArgument = LaunchArguments.Strings[LaunchArguments.StringArgument.Review];
-
             Communication = new Communication(new NLogLoggerFactory(),
                                               new Microsoft.Extensions.FileProviders.Physical.PhysicalFileInfo(new FileInfo(Path.Combine(Paths.Directories.Data.Settings, "Data.db"))))
                             {
-                                ApiConfiguration = new ApiConfiguration(string.IsNullOrWhiteSpace(reviewArgument) ? ApiConfiguration.Environment.Default : ApiConfiguration.Environment.Review),
+                                ApiConfiguration = new ApiConfiguration(new Uri(LaunchArguments.Strings[LaunchArguments.StringArgument.ApiUrlPrefix] + "/")),
                             };
         }
 
