@@ -626,11 +626,11 @@ namespace SOLBETEC.Service.Systems
 
 			// With no applications interface, this is treated as SteamVR exiting, so the start
 			// fails.
-			ApplicationError applicationError = OpenVR.Applications?.LaunchApplication(openVrAppKey) ?? ApplicationError.SteamVRIsExiting;
+			ApplicationError applicationError = OpenVR.Applications?.LaunchApplication(openVrAppKey) ?? ApplicationError.EVRApplicationError_SteamVRIsExiting;
 
 			// An app that is already starting counts as a successful start.
-			if (applicationError == ApplicationError.None
-				|| applicationError == ApplicationError.ApplicationAlreadyStarting)
+			if (applicationError == ApplicationError.EVRApplicationError_None
+				|| applicationError == ApplicationError.EVRApplicationError_ApplicationAlreadyStarting)
 			{
 				return true;
 			}
