@@ -65,7 +65,7 @@ namespace ValvaTec.Communication.Data.Models
         /// Content must be non-null; OrderBy throws ArgumentNullException otherwise.
         /// </summary>
         [JsonConstructor]
-        internal Station([NotNull] string id, [NotNull] string title, [NotNull, ItemNotNull] IReadOnlyList<StationContent> content, bool shouldQuitContentOnTimeUp, bool areDefaultDashboardElementsEnabled, bool isLauncherEnabled, bool isTimerEnabled, bool isThemeParkModeEnabled, [CanBeNull] IdleMode? idleMode, float idleModeVolume, bool areOverlayRestrictionsEnabled, bool isLauncherContentPreviewEnabled, bool isSafetyModeEnabled, bool isMaintenanceModeEnabled, [NotNull] IdContainer organization, [NotNull] IdContainer experience, [NotNull] IdContainer location)
+        internal Station([NotNull] string id, [NotNull] string title, [NotNull, ItemNotNull, JsonProperty("stationGames")] IReadOnlyList<StationContent> content, bool shouldQuitContentOnTimeUp, bool areDefaultDashboardElementsEnabled, bool isLauncherEnabled, bool isTimerEnabled, bool isThemeParkModeEnabled, [CanBeNull] IdleMode? idleMode, float idleModeVolume, bool areOverlayRestrictionsEnabled, bool isLauncherContentPreviewEnabled, bool isSafetyModeEnabled, bool isMaintenanceModeEnabled, [NotNull] IdContainer organization, [NotNull] IdContainer experience, [NotNull] IdContainer location)
         {
             Id = id;
             Title = title;
