@@ -173,7 +173,7 @@ namespace Backend
 				["organization"] = organization,
 				["location"] = input["location"] ?? input["locationId"] ?? Items("locations").Where(location => (string)location["organization"] == organization).Select(location => location["id"]).FirstOrDefault(),
 				["experience"] = input["experience"] ?? Items("experiences").Select(experience => experience["id"]).FirstOrDefault(),
-				["content"] = new JArray()
+				["stationGames"] = new JArray()
 			};
 			((JArray)_data["stations"]).Add(station);
 			Save();
@@ -185,7 +185,7 @@ namespace Backend
 			var id = (string)arguments.GetValueOrDefault("id");
 			foreach (var station in Items("stations").Where(candidate => (string)candidate["organization"] == (string)user["organization"]))
 			{
-				var content = (station["content"] as JArray)?.OfType<JObject>().FirstOrDefault(item => (string)item["id"] == id);
+				var content = (station["stationGames"] as JArray)?.OfType<JObject>().FirstOrDefault(item => (string)item["id"] == id);
 				if (content == null)
 				{
 					continue;
@@ -323,7 +323,7 @@ namespace Backend
 			{
 				foreach (var station in Items("stations"))
 				{
-					var content = (station["content"] as JArray)?.OfType<JObject>().FirstOrDefault(item => (string)item["id"] == id);
+					var content = (station["stationGames"] as JArray)?.OfType<JObject>().FirstOrDefault(item => (string)item["id"] == id);
 					if (content != null)
 					{
 						content.Merge(patch, settings);
@@ -352,7 +352,7 @@ namespace Backend
 					events.Add((id, eventName, new JObject { ["station"] = ForEvent(record) }));
 					break;
 				case "game":
-					foreach (var station in Items("stations").Where(station => station["content"]?.Any(item => (string)item["game"] == id) == true))
+					foreach (var station in Items("stations").Where(station => station["stationGames"]?.Any(item => (string)item["game"] == id) == true))
 					{
 						events.Add(((string)station["id"], "ReloadStationGame", new JObject()));
 					}
