@@ -11,7 +11,7 @@ using SOLBETEC.Service.Utilities;
 
 namespace SOLBETEC.Service.Commands
 {
-	internal static class HandleSteamVR
+	internal static partial class HandleSteamVR
 	{
 		#region Public statics
 
