@@ -33,7 +33,7 @@ namespace VRTK
         /// <summary>The thumb's angle on the touchpad in degrees, 0 at the top, counted counter-clockwise.</summary>
         public float GetTouchpadAxisAngle()
         {
-            var angle = (float)Math.Atan2(-touchpadAxis.x, touchpadAxis.y) * Mathf.Rad2Deg;
+            var angle = (float)Math.Atan2(0 - touchpadAxis.x, touchpadAxis.y) * Mathf.Rad2Deg;
             return angle < 0 ? angle + 360 : angle;
         }
 

@@ -115,13 +115,15 @@ namespace VRTK
         }
     }
 
-    /// <summary>Sits on the play area; a teleport moves it to the destination.</summary>
+    /// <summary>Sits on the play area; while enabled, a teleport moves it to the destination.</summary>
     public class VRTK_HeightAdjustTeleport : MonoBehaviour
     {
         public event TeleportEventHandler Teleported;
 
         public void Teleport(DestinationMarkerEventArgs e)
         {
+            if (!isActiveAndEnabled)
+                return;
             transform.position = e.destinationPosition;
             Teleported?.Invoke(this, e);
         }
