@@ -128,10 +128,10 @@ namespace Backend
 						?? throw new GraphQlException("The email or password is incorrect.");
 					return (new JObject { ["canPairStations"] = found["canPairStations"] ?? false, ["token"] = found["token"], ["organization"] = found["organization"] }, null);
 				case "storeStation":
-					return (StoreStation(RequireUser(user), field.Arguments.GetValueOrDefault("station") as JObject, events), "stations");
+					return (StoreStation(RequireUser(user), CamelCased(field.Arguments.GetValueOrDefault("station")), events), "stations");
 				case "deleteStation":
 					RequireUser(user);
-					var deleteId = (string)field.Arguments.GetValueOrDefault("station")?["id"];
+					var deleteId = (string)CamelCased(field.Arguments.GetValueOrDefault("station"))?["id"];
 					var deleted = StationOfUser(user, deleteId) ?? throw new GraphQlException($"Station '{deleteId}' not found.");
 					deleted.Remove();
 					Save();
@@ -166,15 +166,17 @@ namespace Backend
 			}
 
 			var organization = (string)user["organization"];
-			var station = new JObject
+			// A new station starts from the data file's stationDefaults (its settings).
+			var station = (JObject)(_data["stationDefaults"]?.DeepClone() ?? new JObject());
+			station.Merge(new JObject
 			{
 				["id"] = NewId(),
-				["title"] = input["title"] ?? "Station",
+				["title"] = input["title"] ?? input["name"] ?? "Station",
 				["organization"] = organization,
 				["location"] = input["location"] ?? input["locationId"] ?? Items("locations").Where(location => (string)location["organization"] == organization).Select(location => location["id"]).FirstOrDefault(),
 				["experience"] = input["experience"] ?? Items("experiences").Select(experience => experience["id"]).FirstOrDefault(),
 				["stationGames"] = new JArray()
-			};
+			});
 			((JArray)_data["stations"]).Add(station);
 			Save();
 			return station;
@@ -208,6 +210,9 @@ namespace Backend
 
 			throw new GraphQlException($"Station game '{id}' not found.");
 		}
+
+		/// <summary>An input object's keys with a lower-case first letter, so "Name" and "name" both bind.</summary>
+		private static JObject CamelCased(JToken input) => input is JObject obj ? new JObject(obj.Properties().Select(property => new JProperty(char.ToLowerInvariant(property.Name[0]) + property.Name.Substring(1), property.Value))) : null;
 
 		private static JObject RequireUser(JObject user) => user ?? throw new GraphQlException("Unauthenticated.");
 
