@@ -140,9 +140,9 @@ namespace SOLBETEC.Service.Systems
 			ServiceSystem
 				.Communication
 				.SubscribeAsync(
-					resync: true,
-					dataConverter: (Station station) => station?.GetHomeApp(),
-					messageHandler: homeApp =>
+					notifyAboutCurrentState: true,
+					interestGetter: (Station station) => station?.GetHomeApp(),
+					onChange: homeApp =>
 					{
 						// Home-app changes are applied only while the scene app system is polling;
 						// otherwise the NoSceneApp timer handles it.
@@ -526,7 +526,7 @@ namespace SOLBETEC.Service.Systems
 
 		private async Task<bool> TryStartAppViaProcessAsync(Game game)
 		{
-			if (game.LaunchMethod != LaunchMethod.Process)
+			if (game.LaunchMethod != LaunchMethod.Path)
 			{
 				return false;
 			}

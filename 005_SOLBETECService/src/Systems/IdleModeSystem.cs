@@ -76,11 +76,11 @@ namespace SOLBETEC.Service.Systems
                     {
                         // Maintenance mode suppresses both idle actions, so the station can be
                         // worked on without the reel starting or the title closing.
-                        case IdleMode.AlwaysRunScreenSaver when !station.IsMaintenanceModeEnabled:
+                        case IdleMode.Videos when !station.IsMaintenanceModeEnabled:
                             Logger.Trace("Starting {0}.", Game.VideoReel);
                             Singleton<AppLifetimeHandler>.Instance.LaunchAsync(Game.VideoReel, false);
                             break;
-                        case IdleMode.QuitCurrentApp:
+                        case IdleMode.Desktop:
                         {
                             if (!station.IsMaintenanceModeEnabled)
                             {
@@ -102,7 +102,7 @@ namespace SOLBETEC.Service.Systems
                     {
                         if (VideoReelForm.Instance != null &&
                             // ReSharper disable once PossibleInvalidOperationException
-                            (station == null || station.IdleMode != IdleMode.AlwaysRunScreenSaver ||
+                            (station == null || station.IdleMode != IdleMode.Videos ||
                              station.IsMaintenanceModeEnabled))
                         {
                             await VideoReelForm.StopAsync().ConfigureAwait(false);

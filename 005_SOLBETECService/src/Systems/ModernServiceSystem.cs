@@ -161,7 +161,7 @@ namespace SOLBETEC.Service.Systems
 			// sends the current list right after connecting.
 			await ServiceSystem.Communication
 				.SubscribeAsync<Station, IReadOnlyCollection<StationContent>>(
-					replayLastEvent: true, station => station?.Content,
+					notifyAboutCurrentState: true, station => station?.Content,
 					async stationContents =>
 					{
 						IReadOnlyCollection<StationContentWithCdsInfo> contentInfos =
@@ -274,7 +274,7 @@ namespace SOLBETEC.Service.Systems
 
 				await ServiceSystem.Communication
 					.SubscribeAsync<TModel, Object?>(
-						replayLastEvent: true,
+						notifyAboutCurrentState: true,
 						model => model is null ? null : selector(model),
 						async tuple =>
 						{
@@ -328,7 +328,7 @@ namespace SOLBETEC.Service.Systems
 							game.FilePath,
 							game.Arguments,
 							game.Uri,
-							game.AppKey)), null));
+							game.AppKey), null, null, null, null, null, null, null, null), null));
 
 			if (stationContents is null)
 			{

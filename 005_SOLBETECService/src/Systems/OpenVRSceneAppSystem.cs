@@ -404,7 +404,7 @@ namespace SOLBETEC.Service.Systems
                 // executable. Only consumer-executable launches are compared.
                 var app = Game.AllIncludedGames
                               .Concat(appMatches)
-                              .Where(app => app.LaunchMethod == LaunchMethod.ConsumerExecutable)
+                              .Where(app => app.LaunchMethod == LaunchMethod.Path)
                               .FirstOrDefault(app =>
                                               {
                                                   var appFileName = System.IO.Path.GetFileName(app.FilePath);

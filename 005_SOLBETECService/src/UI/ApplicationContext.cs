@@ -101,7 +101,7 @@ namespace SOLBETEC.Service.UI
                             // The token must be stored before the station is created, since
                             // creation runs with the stored credentials.
                             await ServiceSystem.Communication.AddOrUpdateAsync(new ValvaTec.Communication.Data.Models.AuthenticationToken(encAuthToken)).ConfigureAwait(false);
-                            await ServiceSystem.Communication.CreateStationAsync();
+                            await ServiceSystem.Communication.CreateStationAsync(null);
                         }
                         catch (Exception exception)
                         {

@@ -7,7 +7,7 @@ namespace SOLBETEC.Service.Utilities
 	/// Compares two sequences element by element with the given element comparer. Two nulls are
 	/// equal, one null is not.
 	/// </summary>
-	internal sealed class SequenceEqualityComparer<T> : IEqualityComparer<IReadOnlyList<T>>
+	internal sealed class SequenceEqualityComparer<T> : IEqualityComparer<IEnumerable<T>>
 	{
 		private readonly IEqualityComparer<T> _elementComparer;
 
@@ -16,7 +16,7 @@ namespace SOLBETEC.Service.Utilities
 			_elementComparer = elementComparer ?? EqualityComparer<T>.Default;
 		}
 
-		public bool Equals(IReadOnlyList<T> x, IReadOnlyList<T> y)
+		public bool Equals(IEnumerable<T> x, IEnumerable<T> y)
 		{
 			if (ReferenceEquals(x, y))
 				return true;
@@ -26,7 +26,7 @@ namespace SOLBETEC.Service.Utilities
 			return x.SequenceEqual(y, _elementComparer);
 		}
 
-		public int GetHashCode(IReadOnlyList<T> obj)
+		public int GetHashCode(IEnumerable<T> obj)
 		{
 			unchecked
 			{

@@ -22,6 +22,8 @@ using SOLBETEC.Service.Utilities;
 using ValvaTec.Communication.Data.Models;
 using StreamJsonRpc;
 using Process = System.Diagnostics.Process;
+using Game = SOLBETEC.Service.Systems.ContentDistribution.CLIReferences.StructsGlober.Game;
+using Action = SOLBETEC.Service.Systems.ContentDistribution.CLIReferences.StructsGlober.Action;
 
 namespace SOLBETEC.Service.Systems.ContentDistribution
 {
@@ -683,7 +685,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             var socketUri = new Uri("http://" + listenNotification.Tcp.Address);
             var socket = new TcpClient(socketUri.Host, socketUri.Port);
             var socketStream = socket.GetStream();
-            var jsonRpcMessageHandler = new NewLineDelimitedMessageHandler(socketStream, socketStream, UTF8EncodingWithoutBOM, jsonMessageFormatter);
+            var jsonRpcMessageHandler = new NewLineDelimitedMessageHandler(socketStream, socketStream, jsonMessageFormatter);
             // Pending outgoing calls are cancelled when the socket closes. ConnectionLostException
             // is what the drive loop catches.
             _jsonRpc = new JsonRpc(jsonRpcMessageHandler) { CancelLocallyInvokedMethodsWhenConnectionIsClosed = true };
@@ -1086,10 +1088,10 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             {
                 switch (stationContent.TargetStatus.Value)
                 {
-                    case StationContentStatus.InstallQueued:
+                    case StationContentStatus.InstallPending:
                         await QueueContentInstallationAsync(stationContent).ConfigureAwait(false);
                         break;
-                    case StationContentStatus.UninstallQueued:
+                    case StationContentStatus.UninstallPending:
                         var ownershipId = stationContent.Content.Ownership.Id;
                         await QueueContentUninstallAsync(ownershipId).ConfigureAwait(false);
                         break;
@@ -1150,7 +1152,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             {
                 Logger.Error("Unable to queue install of '{contentTitle} ({ownershipId})': The title is unknown to the CLI.", stationContent.Content.Title, ownershipId);
                 // The error is reported to the backend so it does not ask again without feedback.
-                await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.Error, errorType: StationContentErrorType.Other, errorMessage: $"Unknown content '{ownershipId}'.").ConfigureAwait(false);
+                await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.InstallError, errorType: StationContentErrorType.Other, errorMessage: $"Unknown content '{ownershipId}'.", progress: null, eta: null, bps: null).ConfigureAwait(false);
                 return;
             }
 
@@ -1193,7 +1195,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             {
                 Logger.Info("Unable to queue install of '{contentTitle} ({ownershipId})': The title is already installed.", game.title, ownershipId);
                 // The backend's status is corrected to Installed instead of installing again.
-                await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.Installed).ConfigureAwait(false);
+                await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.Installed, progress: null, eta: null, bps: null, errorType: null, errorMessage: null).ConfigureAwait(false);
                 return;
             }
 
@@ -1211,7 +1213,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             if (matchingUpload == null)
             {
                 Logger.Error("Unable to queue install of '{contentTitle} ({ownershipId})': No matching upload found.", stationContent.Content.Title, ownershipId);
-                await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.Error, errorType: StationContentErrorType.Other, errorMessage: $"No matching upload found for '{ownershipId}'.").ConfigureAwait(false);
+                await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.InstallError, errorType: StationContentErrorType.Other, errorMessage: $"No matching upload found for '{ownershipId}'.", progress: null, eta: null, bps: null).ConfigureAwait(false);
                 return;
             }
 
@@ -1220,7 +1222,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             {
                 Logger.Error("Unable to queue install of '{contentTitle} ({ownershipId})': No install location available.", stationContent.Content.Title, ownershipId);
                 // Example: a 3 GB upload reports that no drive has at least 8 GB.
-                await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.Error, errorType: StationContentErrorType.NoSpace, errorMessage: $"No drive with at least {ByteSize.FromBytes(matchingUpload.size + InstallLocationCapacityThreshold).ToString("0.##", NumberFormatInfo.InvariantInfo, false)}.").ConfigureAwait(false);
+                await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.InstallError, errorType: StationContentErrorType.Disk, errorMessage: $"No drive with at least {ByteSize.FromBytes(matchingUpload.size + InstallLocationCapacityThreshold).ToString("0.##", NumberFormatInfo.InvariantInfo, false)}.", progress: null, eta: null, bps: null).ConfigureAwait(false);
                 return;
             }
             // FindOrCreateInstallLocationAsync never returns true, so this retry path is not
@@ -1252,7 +1254,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             catch (Exception e)
             {
                 Logger.Error(e, "Tried queueing install of '{contentTitle} ({ownershipId})'.", stationContent.Content.Title, ownershipId);
-                await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.Error, errorType: StationContentErrorType.Other, errorMessage: e.Message).ConfigureAwait(false);
+                await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.InstallError, errorType: StationContentErrorType.Other, errorMessage: e.Message, progress: null, eta: null, bps: null).ConfigureAwait(false);
             }
         }
 
@@ -1316,7 +1318,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
                 // is told it is uninstalled.
                 Logger.Error("Unable to queue uninstall of '{ownershipId}': The title is unknown to the CLI.", ownershipId);
                 if (stationContent != null)
-                    await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.Uninstalled).ConfigureAwait(false);
+                    await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.Uninstalled, progress: null, eta: null, bps: null, errorType: null, errorMessage: null).ConfigureAwait(false);
                 return;
             }
 
@@ -1358,7 +1360,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             {
                 Logger.Info("Unable to queue uninstall of '{contentTitle} ({ownershipId})': The title is already uninstalled.", game.title, ownershipId);
                 if (stationContent != null)
-                    await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.Uninstalled).ConfigureAwait(false);
+                    await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.Uninstalled, progress: null, eta: null, bps: null, errorType: null, errorMessage: null).ConfigureAwait(false);
                 return;
             }
 
@@ -1383,7 +1385,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             {
                 Logger.Error(e, "Tried queueing uninstall of '{contentTitle} ({ownershipId})'.", game.title, ownershipId);
                 if (stationContent != null)
-                    await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.UninstallError, errorType: StationContentErrorType.Other, errorMessage: e.Message).ConfigureAwait(false);
+                    await ServiceSystem.Communication.MutateAsync(stationContent, StationContentStatus.UninstallError, errorType: StationContentErrorType.Other, errorMessage: e.Message, progress: null, eta: null, bps: null).ConfigureAwait(false);
             }
         }
 
@@ -1732,7 +1734,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             }));
             // The status comes from the reason. Uninstall gives Uninstalling, Update gives
             // Updating, and anything else gives Installing.
-            await ServiceSystem.Communication.MutateAsync(stationContent, download.reason == DownloadReason.Uninstall ? StationContentStatus.Uninstalling : download.reason == DownloadReason.Update ? StationContentStatus.Updating : StationContentStatus.Installing, progress: (int) (progress.progress * 100), eta: (int) progress.eta, bps: (int) progress.bps, cancellationToken: cancellationToken).ConfigureAwait(false);
+            await ServiceSystem.Communication.MutateAsync(stationContent, download.reason == DownloadReason.Uninstall ? StationContentStatus.Uninstalling : download.reason == DownloadReason.Update ? StationContentStatus.Updating : StationContentStatus.Installing, progress: (int) (progress.progress * 100), eta: (int) progress.eta, bps: (int) progress.bps, cancellationToken: cancellationToken, errorType: null, errorMessage: null).ConfigureAwait(false);
         }
 
         private async Task OnOperationErroredAsync(Download download, CancellationToken cancellationToken)
@@ -1812,11 +1814,11 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             var errorCode = download.errorCode.HasValue && Enum.IsDefined(typeof(Code), (int) download.errorCode.Value) ? (Code) (int) download.errorCode.Value : (Code?) null;
             var errorType = errorCode switch
             {
-                Code.NoSpace => StationContentErrorType.NoSpace,
-                Code.ContentCorrupt => StationContentErrorType.Corrupt,
+                Code.NoSpace => StationContentErrorType.Disk,
+                Code.ContentCorrupt => StationContentErrorType.Corruption,
                 _ => StationContentErrorType.Other
             };
-            await ServiceSystem.Communication.MutateAsync(stationContent, download.reason == DownloadReason.Uninstall ? StationContentStatus.UninstallError : StationContentStatus.Error, errorType: errorType, errorMessage: download.errorMessage, cancellationToken: cancellationToken).ConfigureAwait(false);
+            await ServiceSystem.Communication.MutateAsync(stationContent, download.reason == DownloadReason.Uninstall ? StationContentStatus.UninstallError : StationContentStatus.InstallError, errorType: errorType, errorMessage: download.errorMessage, cancellationToken: cancellationToken, progress: null, eta: null, bps: null).ConfigureAwait(false);
         }
 
         private async Task OnOperationFinishedAsync(Download download, CancellationToken cancellationToken)
@@ -1863,7 +1865,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             {
                 Logger.Error(e, "Tried discarding the finished operation '{reason}' of '{contentTitle} ({ownershipId})'.", download.reason, stationContent.Content.Title, ownershipId);
             }
-            await ServiceSystem.Communication.MutateAsync(stationContent, download.reason == DownloadReason.Uninstall ? StationContentStatus.Uninstalled : StationContentStatus.Installed, cancellationToken: cancellationToken).ConfigureAwait(false);
+            await ServiceSystem.Communication.MutateAsync(stationContent, download.reason == DownloadReason.Uninstall ? StationContentStatus.Uninstalled : StationContentStatus.Installed, cancellationToken: cancellationToken, progress: null, eta: null, bps: null, errorType: null, errorMessage: null).ConfigureAwait(false);
         }
 
         private async Task OnOperationDiscardedAsync(Download download, CancellationToken cancellationToken)
@@ -1887,7 +1889,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             // After a discard, the backend is told whatever the disk holds now: Installed if a
             // cave exists, else Uninstalled.
             var (_, cave) = await TryFindCaveAsync(ownershipId).ConfigureAwait(false);
-            await ServiceSystem.Communication.MutateAsync(stationContent, cave == null ? StationContentStatus.Uninstalled : StationContentStatus.Installed, cancellationToken: cancellationToken).ConfigureAwait(false);
+            await ServiceSystem.Communication.MutateAsync(stationContent, cave == null ? StationContentStatus.Uninstalled : StationContentStatus.Installed, cancellationToken: cancellationToken, progress: null, eta: null, bps: null, errorType: null, errorMessage: null).ConfigureAwait(false);
         }
     }
 }

@@ -55,7 +55,7 @@ namespace SOLBETEC.Service.Systems.IPC
 
             foreach (var banner in experience.Banners)
             {
-                if (banner.Type == ValvaTec.Communication.Data.Models.BannerType.Billboard)
+                if (banner.Type == ValvaTec.Communication.Data.Models.BannerType.Launcher)
                 {
                     string fileName = banner.Id + Path.GetExtension(banner.ImageUrl);
                     string cacheFilePath = Path.Combine(cacheDirectoryPath, fileName);
@@ -84,27 +84,27 @@ namespace SOLBETEC.Service.Systems.IPC
                         }
                     }
 
-                    BannerType type = banner.Type == ValvaTec.Communication.Data.Models.BannerType.Provider ? BannerType.Provider : BannerType.Billboard;
+                    BannerType type = banner.Type == ValvaTec.Communication.Data.Models.BannerType.Station ? BannerType.Station : BannerType.Launcher;
                     BillboardOrientation orientation;
                     switch (banner.Size)
                     {
-                        case ValvaTec.Communication.Data.Models.BannerSize.Small:
-                            orientation = BillboardOrientation.SmallVertical;
+                        case ValvaTec.Communication.Data.Models.BannerSize.Square:
+                            orientation = BillboardOrientation.Square;
                             break;
-                        case ValvaTec.Communication.Data.Models.BannerSize.Medium:
-                            orientation = BillboardOrientation.MediumVertical;
+                        case ValvaTec.Communication.Data.Models.BannerSize.Portrait:
+                            orientation = BillboardOrientation.Portrait;
                             break;
-                        case ValvaTec.Communication.Data.Models.BannerSize.Large:
-                            orientation = BillboardOrientation.LargeHorizontal;
+                        case ValvaTec.Communication.Data.Models.BannerSize.Landscape:
+                            orientation = BillboardOrientation.Landscape;
                             break;
                         case ValvaTec.Communication.Data.Models.BannerSize.Full:
-                            orientation = BillboardOrientation.FullHorizontal;
+                            orientation = BillboardOrientation.Full;
                             break;
-                        case ValvaTec.Communication.Data.Models.BannerSize.Extended:
-                            orientation = BillboardOrientation.ExtendedHorizontal;
+                        case ValvaTec.Communication.Data.Models.BannerSize.Half:
+                            orientation = BillboardOrientation.Half;
                             break;
                         default:
-                            orientation = BillboardOrientation.MediumVertical;
+                            orientation = BillboardOrientation.Portrait;
                             break;
                     }
 

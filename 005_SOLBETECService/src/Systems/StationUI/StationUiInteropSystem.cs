@@ -230,8 +230,8 @@ namespace SOLBETEC.Service.Systems.StationUI
 
             // Both the token and the station id feed the same handler, which reads both values
             // afresh, so it does not matter which of the two changed.
-            ServiceSystem.Communication.SubscribeAsync<AuthenticationToken>(optional: false, next: _ => HandleStationIdentityTokenChange());
-            ServiceSystem.Communication.SubscribeAsync(optional: true, convert: station => station?.Id, next: _ => HandleStationIdentityTokenChange());
+            ServiceSystem.Communication.SubscribeAsync<AuthenticationToken>(notifyAboutCurrentState: false, onChange: _ => HandleStationIdentityTokenChange());
+            ServiceSystem.Communication.SubscribeAsync(notifyAboutCurrentState: true, interestGetter: (Station station) => station?.Id, onChange: _ => HandleStationIdentityTokenChange());
 
             OpenVRSystem.Instance.StateMachine.Configure(OpenVRSystem.State.Connected)
                 .OnEntryAsync(() => EvaluateScriptAsync(InteropMethodName.SteamVRChanged, new { isRunning = true }), "Tells the web page that SteamVR is running now.")
@@ -557,7 +557,7 @@ namespace SOLBETEC.Service.Systems.StationUI
             // The station identity holds the token, so it is never written to the log.
             string loggedArgument = methodName == InteropMethodName.StationIdentityChanged ? "(redacted)" : JsonConvert.SerializeObject(argument, Formatting.Indented);
 
-            foreach (IWebBrowserInternal browser in new[] { StationUiSystem.Instance.Browser, _videoReelForm?.Browser })
+            foreach (IWebBrowserInternal browser in new IWebBrowserInternal[] { StationUiSystem.Instance.Browser, _videoReelForm?.Browser })
             {
                 // A browser is skipped until it is initialized and has bound "interopToCEF". The
                 // video reel browser only gets StationIdentityChanged.
