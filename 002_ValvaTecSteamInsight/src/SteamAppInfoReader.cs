@@ -31,8 +31,8 @@ namespace ValvaTec.SteamInsight
 		}
 
 		/// <summary>
-		/// Only properties whose names match one of these byte sequences are materialized; all
-		/// others are skipped without building a string.
+		/// Only properties whose names match one of these byte sequences, or that are list indexes,
+		/// are materialized; all others are skipped without building a string.
 		/// </summary>
 		private static readonly IReadOnlyDictionary<string, byte[]> InterestingTableNamesBytes;
 
@@ -200,6 +200,24 @@ namespace ValvaTec.SteamInsight
 			return name;
 		}
 
+		/// <summary>
+		/// Entries of a list, such as the launch entries "0", "1", …, are named by their index and
+		/// are kept as well.
+		/// </summary>
+		private static string? ReadNameIfIndex(in ReadOnlySpan<byte> nameBytes)
+		{
+			if (nameBytes.IsEmpty)
+				return default;
+
+			foreach (byte nameByte in nameBytes)
+			{
+				if (nameByte < (byte)'0' || nameByte > (byte)'9')
+					return default;
+			}
+
+			return Encoding.ASCII.GetString(nameBytes);
+		}
+
 		private JObject? TryRead(string appInfoFilePath)
 		{
 			if (!File.Exists(appInfoFilePath))
@@ -278,7 +296,7 @@ namespace ValvaTec.SteamInsight
 					break;
 
 				ReadOnlySpan<byte> nameBytes = ReadStringBytes(reader);
-				string? name = ReadNameIfInteresting(in nameBytes);
+				string? name = ReadNameIfInteresting(in nameBytes) ?? ReadNameIfIndex(in nameBytes);
 				if (name == default)
 				{
 					JumpOverProperty(propertyType, reader);

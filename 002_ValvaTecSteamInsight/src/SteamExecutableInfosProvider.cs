@@ -36,6 +36,7 @@ namespace ValvaTec.SteamInsight
                         builder.WorkingDirectoryPath = workingDirectoryPath;
                         return builder.ToImmutable();
                     })
+                .ChangeKey(info => info.Id)
                 .Filter(info => File.Exists(info.ExecutablePath))
                 .RefCount();
         }

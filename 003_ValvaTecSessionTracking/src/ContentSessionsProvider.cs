@@ -81,7 +81,8 @@ public sealed class ContentSessionsProvider : IObservable<IChangeSet<ContentSess
                 .InnerJoin(
                     steamExecutableInfos,
                     executableInfo => executableInfo.Id.ToString(CultureInfo.InvariantCulture),
-                    (content, executableInfo) => (content, executableInfo));
+                    (content, executableInfo) => (content, executableInfo))
+                .ChangeKey(tuple => tuple.content.SteamAppId);
         var steamSessions = MatchOnProcessInfos(
             matchableProcessInfosByExecutablePath,
             steamSessionMatches,

@@ -144,17 +144,20 @@ namespace ValvaTec.SessionTracking
         private static IObservable<ApiContentSession> CreateApiSession(in ContentSession session, string sessionIdentifier, IObservable<RpcOrganization> organization, IObservable<RpcLocation> location, IObservable<RpcExperience> experience, IObservable<RpcStation> station)
         {
             var processInfo = session.ProcessInfo;
-            var apiContent = new ApiContent(content: session.BackendId, name: session.ContentTitle, type: ApiContentType.Content);
+            var apiContent = new ApiContent(id: null, uuid: session.BackendId, name: session.ContentTitle, type: ApiContentType.Content, preset: null, license: null, price: null, supportsMultiplayer: null);
             return organization.CombineLatest(location, experience, station, (org, location, experience, station) =>
                                 new ApiContentSession(
-                                    sessionIdentifier: sessionIdentifier ?? string.Empty,
-                                    startedAt: processInfo.CreationDate,
-                                    endedAt: processInfo.TerminationDate,
+                                    legacyId: sessionIdentifier ?? string.Empty,
+                                    startTime: processInfo.CreationDate,
+                                    endTime: processInfo.TerminationDate,
                                     duration: (long?)(processInfo.TerminationDate - processInfo.CreationDate)?.TotalSeconds,
-                                    sessionState: ApiContentSessionState.Running,
+                                    cost: null,
+                                    state: ApiContentSessionState.Running,
                                     content: apiContent,
                                     station: station is null ? null : new ApiStation(null, station.Id, station.Title),
-                                    locationSetting: experience is null ? null : new ApiExperience(null, experience.Id),
+                                    experience: experience is null ? null : new ApiExperience(null, experience.Id),
+                                    booking: null,
+                                    customer: null,
                                     organization: org is null ? null : new ApiOrganization(null, org.Id, org.Name),
                                     location: location is null ? null : new ApiLocation(null, location.Id, location.Title)))
             .FirstAsync();

@@ -41,7 +41,7 @@ namespace ValvaTec.SessionTracking
             // the body.
             return services.AddRefitClient<IBackendRestApi<ApiContentSession>>(new RefitSettings
             {
-                ContentSerializer = new JsonContentSerializer(
+                ContentSerializer = new NewtonsoftJsonContentSerializer(
                    new JsonSerializerSettings
                    {
                        ContractResolver = new DefaultContractResolver()

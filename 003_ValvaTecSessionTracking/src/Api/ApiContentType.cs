@@ -1,0 +1,7 @@
+namespace ValvaTec.SessionTracking.Api
+{
+    public enum ApiContentType
+    {
+        Content,
+    }
+}

@@ -1,0 +1,4 @@
+namespace ValvaTec.SessionTracking.Api
+{
+    public sealed record ApiExperience(int? Id, string Uuid);
+}

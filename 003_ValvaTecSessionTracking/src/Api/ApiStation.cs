@@ -1,0 +1,4 @@
+namespace ValvaTec.SessionTracking.Api
+{
+    public sealed record ApiStation(int? Id, string Uuid, string Title);
+}

@@ -1,0 +1,4 @@
+namespace ValvaTec.Communication.DesktopLegacy.Rpc.Models
+{
+	public sealed record RpcOrganization(string Id, string Name);
+}
