@@ -106,7 +106,8 @@ namespace SOLBETEC.FixedOpenVRInterop
 		private static readonly object _lock = new object();
 		private static readonly JsonSerializerSettings _settings = new JsonSerializerSettings
 		{
-			ContractResolver = new CamelCasePropertyNamesContractResolver(),
+			// Property names in camel case; the keys of the device properties stay as written.
+			ContractResolver = new DefaultContractResolver { NamingStrategy = new CamelCaseNamingStrategy() },
 			Converters = { new StringEnumConverter() },
 			NullValueHandling = NullValueHandling.Ignore
 		};
@@ -116,6 +117,7 @@ namespace SOLBETEC.FixedOpenVRInterop
 		private static DateTime _fileTime;
 		private static long _fileLength = -1;
 		private static TimeSpan _lastProcessCheck;
+		private static TimeSpan _lastFileCheck = TimeSpan.FromSeconds(-1);
 
 		/// <summary>
 		/// Raised with the overlay key and event for each pointer change.
@@ -145,7 +147,7 @@ namespace SOLBETEC.FixedOpenVRInterop
 		{
 			lock (_lock)
 			{
-				Reload();
+				Reload(true);
 				var next = Clone(_state);
 				change(next);
 				Apply(next);
@@ -158,13 +160,7 @@ namespace SOLBETEC.FixedOpenVRInterop
 
 				try
 				{
-					var temporaryPath = path + ".tmp";
-					File.WriteAllText(temporaryPath, JsonConvert.SerializeObject(_state, Formatting.Indented, _settings));
-					if (File.Exists(path))
-					{
-						File.Delete(path);
-					}
-					File.Move(temporaryPath, path);
+					File.WriteAllText(path, JsonConvert.SerializeObject(_state, Formatting.Indented, _settings));
 					var info = new FileInfo(path);
 					_fileTime = info.LastWriteTimeUtc;
 					_fileLength = info.Length;
@@ -237,8 +233,15 @@ namespace SOLBETEC.FixedOpenVRInterop
 			return new Matrix4x4(m.m0, m.m4, m.m8, 0, m.m1, m.m5, m.m9, 0, m.m2, m.m6, m.m10, 0, m.m3, m.m7, m.m11, 1);
 		}
 
-		private static void Reload()
+		private static void Reload(bool force = false)
 		{
+			// The file is looked at once every 20 ms at most, unless the runtime changes it.
+			if (!force && _clock.Elapsed - _lastFileCheck < TimeSpan.FromMilliseconds(20))
+			{
+				return;
+			}
+			_lastFileCheck = _clock.Elapsed;
+
 			var path = StateFilePath;
 			if (string.IsNullOrEmpty(path) || !File.Exists(path))
 			{
@@ -258,7 +261,14 @@ namespace SOLBETEC.FixedOpenVRInterop
 
 			try
 			{
-				var next = JsonConvert.DeserializeObject<StandInState>(File.ReadAllText(path), _settings) ?? new StandInState();
+				var text = File.ReadAllText(path);
+				if (string.IsNullOrWhiteSpace(text))
+				{
+					// A file being written is read again on the next call.
+					return;
+				}
+
+				var next = JsonConvert.DeserializeObject<StandInState>(text, _settings);
 				_fileTime = info.LastWriteTimeUtc;
 				_fileLength = info.Length;
 				Apply(next);
