@@ -1,7 +1,7 @@
 // Working replacement of Squirrel's UpdateManager, only the members part 005 calls.
 // Layout, as Squirrel's: the app runs from "<root>/app-<version>/", packages and the local RELEASES file
 // are kept in "<root>/packages/". The running app's folder is the process's base directory, or the folder
-// named by the environment variable SQUIRREL_APP_DIR. The feed (a folder or an http(s) URL) is described
+// named by the environment variable SQUIRREL_APP_DIR (not handed on to the processes started from here). The feed (a folder or an http(s) URL) is described
 // in ReleaseEntry.cs. Applying unpacks the new full package into "<root>/app-<new version>/", runs the new
 // exe with "--squirrel-updated <version>", runs "--squirrel-obsolete" on versions older than the running
 // one and removes them. Shortcuts are written as plain "key=value" files.
@@ -356,6 +356,7 @@ namespace Squirrel
 			}
 			startInfo.UseShellExecute = false;
 			startInfo.WorkingDirectory = newest;
+			startInfo.EnvironmentVariables.Remove(AppDirectoryVariable);
 			Process.Start(startInfo)?.Dispose();
 		});
 
@@ -430,6 +431,7 @@ namespace Squirrel
 				: new ProcessStartInfo(executable, arguments);
 			startInfo.UseShellExecute = false;
 			startInfo.WorkingDirectory = Path.GetDirectoryName(executable);
+			startInfo.EnvironmentVariables.Remove(AppDirectoryVariable);
 			using (var process = Process.Start(startInfo))
 				if (process != null && !process.WaitForExit((int)_hookTimeout.TotalMilliseconds))
 					process.Kill();
