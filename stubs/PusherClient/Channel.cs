@@ -35,14 +35,6 @@ namespace PusherClient
 			}
 		}
 
-		public void Unbind(string eventName)
-		{
-			lock (_listeners)
-			{
-				_listeners.Remove(eventName);
-			}
-		}
-
 		public void UnbindAll()
 		{
 			lock (_listeners)

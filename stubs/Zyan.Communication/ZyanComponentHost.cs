@@ -31,7 +31,6 @@ namespace Zyan.Communication
 
 		public string Name { get; }
 
-		public event EventHandler<LoginEventArgs> ClientLoggedOn;
 		public event EventHandler<LoginEventArgs> ClientLoggedOff;
 		public event EventHandler<LoginEventArgs> ClientSessionTerminated;
 
@@ -52,11 +51,6 @@ namespace Zyan.Communication
 			}
 
 			_components[typeof(TInterface).FullName] = (typeof(TInterface), instance);
-		}
-
-		public void UnregisterComponent<TInterface>()
-		{
-			_components.TryRemove(typeof(TInterface).FullName, out _);
 		}
 
 		public void Dispose()
@@ -130,8 +124,6 @@ namespace Zyan.Communication
 				{
 					throw new InvalidOperationException($"No component host named '{hostName}' here.");
 				}
-
-				_host.ClientLoggedOn?.Invoke(_host, new LoginEventArgs(_address, DateTime.Now));
 				return true;
 			}
 
