@@ -124,6 +124,7 @@ namespace Zyan.Communication
 				{
 					throw new InvalidOperationException($"No component host named '{hostName}' here.");
 				}
+
 				return true;
 			}
 
