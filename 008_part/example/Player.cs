@@ -67,7 +67,7 @@ public class Player
         return false;
     }
 
-    void Run(float seconds) => EngineLoop.RunUntil(Watch, seconds);
+    public void Run(float seconds) => EngineLoop.RunUntil(Watch, seconds);
 
     void RunUntil(Func<bool> done, string what)
     {

@@ -70,7 +70,8 @@ namespace DigitalRuby.Tween
                 return false;
             currentTime += elapsed;
             CurrentProgress = duration <= 0 ? 1 : Mathf.Clamp01(currentTime / duration);
-            CurrentValue = lerp(StartValue, EndValue, scaleFunc(CurrentProgress));
+            // The last step lands on the end value itself.
+            CurrentValue = CurrentProgress < 1 ? lerp(StartValue, EndValue, scaleFunc(CurrentProgress)) : EndValue;
             progress?.Invoke(this);
             if (CurrentProgress < 1)
                 return true;

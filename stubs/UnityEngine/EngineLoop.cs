@@ -51,7 +51,7 @@ namespace UnityEngine
         public static bool RunUntil(Func<bool> done, float maxSeconds)
         {
             var end = Time.time + maxSeconds;
-            while (!done() && !hasQuit && Time.time < end)
+            while (!done() && !hasQuit && Time.time < end - Epsilon)
                 Step();
             return done();
         }
