@@ -9,7 +9,7 @@ namespace PusherClient
 	{
 		private readonly Pusher _pusher;
 		private readonly Dictionary<string, List<Action<dynamic>>> _listeners = new Dictionary<string, List<Action<dynamic>>>();
-		internal readonly TaskCompletionSource<bool> Subscribed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+		internal TaskCompletionSource<bool> Subscribed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
 		public string Name { get; }
 
@@ -46,6 +46,11 @@ namespace PusherClient
 		public void Unsubscribe()
 		{
 			_pusher.Unsubscribe(this);
+		}
+
+		internal void ResetSubscription()
+		{
+			Subscribed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 		}
 
 		internal void Emit(string eventName, object data)

@@ -12,6 +12,7 @@ namespace PusherClient
 		ConnectionFailed,
 		Disconnecting,
 		Disconnected,
+		WaitingToReconnect,
 		NotConnected,
 		DisconnectionFailed
 	}

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -15,12 +16,14 @@ namespace PusherClient
 	/// One websocket connection to a Pusher server (protocol 7): the socket id comes with
 	/// pusher:connection_established, private channels are signed through the authorizer,
 	/// channel events go to the listeners bound on the channel, and an idle connection is pinged.
+	/// A connection lost without DisconnectAsync is reopened and its channels subscribed again.
 	/// </summary>
 	public class Pusher
 	{
 		private const int ProtocolVersion = 7;
 		private static readonly TimeSpan PongTimeout = TimeSpan.FromSeconds(30);
 		private static readonly TimeSpan ReplyTimeout = TimeSpan.FromSeconds(30);
+		private static readonly TimeSpan MaximumReconnectDelay = TimeSpan.FromSeconds(30);
 
 		private readonly string _applicationKey;
 		private readonly PusherOptions _options;
@@ -33,6 +36,8 @@ namespace PusherClient
 		private TimeSpan _activityTimeout;
 		private DateTime _lastActivity;
 		private DateTime? _pingSentAt;
+		private string _broadcaster;
+		private int _generation;
 
 		public event EventHandler<ConnectionState> ConnectionStateChanged;
 		public event EventHandler<PusherException> Error;
@@ -58,11 +63,18 @@ namespace PusherClient
 				return ConnectionState.AlreadyConnected;
 			}
 
+			_broadcaster = broadcaster;
+			var generation = Interlocked.Increment(ref _generation);
+			return await OpenAsync(generation).ConfigureAwait(false) ? ConnectionState.Connected : ConnectionState.ConnectionFailed;
+		}
+
+		private async Task<bool> OpenAsync(int generation)
+		{
 			SetState(ConnectionState.Connecting);
 			var socket = new ClientWebSocket();
-			if (!string.IsNullOrWhiteSpace(broadcaster))
+			if (!string.IsNullOrWhiteSpace(_broadcaster))
 			{
-				socket.Options.SetRequestHeader("xBroadcaster", broadcaster);
+				socket.Options.SetRequestHeader("xBroadcaster", _broadcaster);
 			}
 
 			_socket = socket;
@@ -73,7 +85,7 @@ namespace PusherClient
 			{
 				await socket.ConnectAsync(BuildUri(), _stop.Token).ConfigureAwait(false);
 				_lastActivity = DateTime.UtcNow;
-				_receiveLoop = Task.Run(() => ReceiveLoopAsync(socket, _stop.Token));
+				_receiveLoop = Task.Run(() => ReceiveLoopAsync(socket, generation, _stop.Token));
 				_ = Task.Run(() => ActivityLoopAsync(socket, _stop.Token));
 				var finished = await Task.WhenAny(_established.Task, Task.Delay(ReplyTimeout)).ConfigureAwait(false);
 				if (finished != _established.Task)
@@ -86,20 +98,22 @@ namespace PusherClient
 			catch (Exception exception)
 			{
 				RaiseError(exception);
-				Abort();
+				AbortSocket();
 				SetState(ConnectionState.ConnectionFailed);
-				return ConnectionState.ConnectionFailed;
+				return false;
 			}
 
 			SetState(ConnectionState.Connected);
-			return ConnectionState.Connected;
+			return true;
 		}
 
 		public async Task<ConnectionState> DisconnectAsync()
 		{
+			Interlocked.Increment(ref _generation);
 			var socket = _socket;
 			if (socket == null)
 			{
+				ClearChannels();
 				return ConnectionState.NotConnected;
 			}
 
@@ -121,7 +135,8 @@ namespace PusherClient
 			}
 			finally
 			{
-				Abort();
+				AbortSocket();
+				ClearChannels();
 			}
 
 			SetState(ConnectionState.Disconnected);
@@ -150,6 +165,26 @@ namespace PusherClient
 				_channels[channelName] = channel = new Channel(channelName, this);
 			}
 
+			try
+			{
+				await SubscribeChannelAsync(channel).ConfigureAwait(false);
+			}
+			catch
+			{
+				lock (_channels)
+				{
+					_channels.Remove(channelName);
+				}
+
+				throw;
+			}
+
+			return channel;
+		}
+
+		private async Task SubscribeChannelAsync(Channel channel)
+		{
+			var channelName = channel.Name;
 			var data = new JObject { ["channel"] = channelName };
 			if (channelName.StartsWith("private-", StringComparison.Ordinal) || channelName.StartsWith("presence-", StringComparison.Ordinal))
 			{
@@ -173,15 +208,52 @@ namespace PusherClient
 				}
 			}
 
+			var subscribed = channel.Subscribed.Task;
 			await SendAsync("pusher:subscribe", data).ConfigureAwait(false);
-			var finished = await Task.WhenAny(channel.Subscribed.Task, Task.Delay(ReplyTimeout)).ConfigureAwait(false);
-			if (finished != channel.Subscribed.Task)
+			var finished = await Task.WhenAny(subscribed, Task.Delay(ReplyTimeout)).ConfigureAwait(false);
+			if (finished != subscribed)
 			{
 				throw Refuse(channelName, "No reply to the subscription.");
 			}
 
-			await channel.Subscribed.Task.ConfigureAwait(false);
-			return channel;
+			await subscribed.ConfigureAwait(false);
+		}
+
+		/// <summary>Opens the connection again with growing pauses, then subscribes the channels it had.</summary>
+		private async Task ReconnectAsync(int generation)
+		{
+			var delay = TimeSpan.FromSeconds(1);
+			while (generation == _generation)
+			{
+				SetState(ConnectionState.WaitingToReconnect);
+				await Task.Delay(delay).ConfigureAwait(false);
+				delay = TimeSpan.FromTicks(Math.Min(delay.Ticks * 2, MaximumReconnectDelay.Ticks));
+				if (generation != _generation || !await OpenAsync(generation).ConfigureAwait(false))
+				{
+					continue;
+				}
+
+				Channel[] channels;
+				lock (_channels)
+				{
+					channels = _channels.Values.ToArray();
+				}
+
+				foreach (var channel in channels)
+				{
+					try
+					{
+						channel.ResetSubscription();
+						await SubscribeChannelAsync(channel).ConfigureAwait(false);
+					}
+					catch (Exception exception)
+					{
+						RaiseError(exception);
+					}
+				}
+
+				return;
+			}
 		}
 
 		internal void Unsubscribe(Channel channel)
@@ -204,11 +276,6 @@ namespace PusherClient
 
 		private PusherException Refuse(string channelName, string message)
 		{
-			lock (_channels)
-			{
-				_channels.Remove(channelName);
-			}
-
 			var exception = new PusherException($"{channelName}: {message}", 4009);
 			RaiseError(exception);
 			return exception;
@@ -246,7 +313,7 @@ namespace PusherClient
 			}
 		}
 
-		private async Task ReceiveLoopAsync(ClientWebSocket socket, CancellationToken cancellationToken)
+		private async Task ReceiveLoopAsync(ClientWebSocket socket, int generation, CancellationToken cancellationToken)
 		{
 			var buffer = new byte[8192];
 			try
@@ -285,8 +352,12 @@ namespace PusherClient
 			_established?.TrySetException(new PusherException("The connection closed.", 4000));
 			if (_socket == socket && State != ConnectionState.Disconnecting)
 			{
-				Abort();
+				AbortSocket();
 				SetState(ConnectionState.Disconnected);
+				if (generation == _generation)
+				{
+					_ = Task.Run(() => ReconnectAsync(generation));
+				}
 			}
 		}
 
@@ -425,7 +496,7 @@ namespace PusherClient
 			}
 		}
 
-		private void Abort()
+		private void AbortSocket()
 		{
 			var socket = _socket;
 			_socket = null;
@@ -440,6 +511,10 @@ namespace PusherClient
 
 			socket?.Abort();
 			socket?.Dispose();
+		}
+
+		private void ClearChannels()
+		{
 			lock (_channels)
 			{
 				_channels.Clear();
