@@ -86,8 +86,6 @@ public class Player
 
     void Do(string action) => Say($"> player {action}");
 
-    static ControllerInteractionEventArgs Press => new ControllerInteractionEventArgs { buttonPressure = 1 };
-
     public void PlayThrough()
     {
         Valve.VR.SteamVR_Actions.PreInitialize();
@@ -106,14 +104,14 @@ public class Player
 
         AfterLine("vTryPressingIt");
         Do("presses the menu button");
-        s.right.events.OnButtonOnePressed(Press);
+        s.right.events.OnButtonOnePressed(default);
         AfterLine("vTrackpad");
         Do("touches the touchpad");
         s.right.events.SetTouchpadAxis(new Vector2(0.3f, 0.3f));
         s.right.events.SetTouchpadAxis(Vector2.zero);
         AfterLine("vNicelyDoneTrackpadPress");
         Do("presses the touchpad");
-        s.right.events.OnTouchpadPressed(Press);
+        s.right.events.OnTouchpadPressed(default);
         AfterLine("vSystemButtonPresent");
         Do("presses the system button and comes back");
         SteamVR_Events.InputFocus.Send(false);
@@ -121,10 +119,10 @@ public class Player
         SteamVR_Events.InputFocus.Send(true);
         AfterLine("vTurnThingsAround");
         Do("pulls the trigger");
-        s.right.events.OnTriggerPressed(Press);
+        s.right.events.OnTriggerPressed(default);
         AfterLine("vGrips");
         Do("squeezes the grips");
-        s.left.events.OnGripPressed(Press);
+        s.left.events.OnGripPressed(default);
         s.left.events.OnGripReleased(default);
 
         // Teleport.
@@ -146,7 +144,7 @@ public class Player
         s.leftGlove.interactable.StartUsing(s.left.alias);
         AfterLine("vGlovesSplendid");
         Do("makes a fist");
-        s.right.events.OnGripPressed(Press);
+        s.right.events.OnGripPressed(default);
         Run(0.5f);
         s.right.events.OnGripReleased(default);
         AfterLine("vGlovesFist");

@@ -88,8 +88,6 @@ namespace DigitalRuby.Tween
         static readonly List<ITween> tweens = new List<ITween>();
         static TweenRunner runner;
 
-        public static IReadOnlyList<ITween> Tweens => tweens;
-
         public static Tween<T> Tween<T>(GameObject gameObject, object key, T start, T end, float duration, Func<float, float> scaleFunc,
             Action<ITween<T>> progress, Action<ITween<T>> completion, Func<T, T, float, T> lerp) where T : struct
         {

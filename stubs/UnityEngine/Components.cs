@@ -12,7 +12,7 @@ namespace UnityEngine
 
         internal Material(string name) { this.name = name; }
 
-        public Material(Material source)
+        internal Material(Material source)
         {
             name = source.name;
             colors = new Dictionary<string, Color>(source.colors);
@@ -71,7 +71,7 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public bool freezeRotation { get; set; }
-        public Vector3 velocity { get; set; }
+        Vector3 velocity;
 
         internal void Fall(float dt)
         {

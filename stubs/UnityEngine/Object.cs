@@ -139,8 +139,6 @@ namespace UnityEngine
                 EngineLoop.coroutines.Add(coroutine);
             return coroutine;
         }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public sealed class Coroutine
@@ -176,9 +174,6 @@ namespace UnityEngine
                 value?.children.Add(this);
             }
         }
-
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         /// <summary>A direct child by name, or null.</summary>
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n && !c.destroyed);

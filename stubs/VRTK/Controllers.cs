@@ -7,9 +7,7 @@ namespace VRTK
 {
     public struct ControllerInteractionEventArgs
     {
-        public float buttonPressure;
         public Vector2 touchpadAxis;
-        public float touchpadAngle;
     }
 
     public delegate void ControllerInteractionEventHandler(object sender, ControllerInteractionEventArgs e);
@@ -45,7 +43,7 @@ namespace VRTK
         }
 
         ControllerInteractionEventArgs Args() =>
-            new ControllerInteractionEventArgs { touchpadAxis = touchpadAxis, touchpadAngle = GetTouchpadAxisAngle() };
+            new ControllerInteractionEventArgs { touchpadAxis = touchpadAxis };
 
         public virtual void OnTriggerPressed(ControllerInteractionEventArgs e) => TriggerPressed?.Invoke(this, e);
         public virtual void OnGripPressed(ControllerInteractionEventArgs e) => GripPressed?.Invoke(this, e);
