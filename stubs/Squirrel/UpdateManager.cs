@@ -307,6 +307,8 @@ namespace Squirrel
 		private static (string Title, string Company) GetExecutableInfo(string path)
 		{
 			string title = null, company = null;
+			if (!File.Exists(path))
+				path = ExecutablePath;
 			if (File.Exists(path))
 			{
 				var info = FileVersionInfo.GetVersionInfo(path);
