@@ -31,7 +31,7 @@ namespace SOLBETEC.Service.Systems
             Stop
         }
 
-        private static readonly TimeSpan _pollInterval = TimeSpan.FromMilliseconds(50);
+        private static readonly TimeSpan _pollInterval = TimeSpan.FromMilliseconds(100);
         private static readonly TimeSpan _connectRetryInterval = TimeSpan.FromSeconds(2);
 
         private CancellationTokenSource _loopCancellationTokenSource;
@@ -55,20 +55,20 @@ namespace SOLBETEC.Service.Systems
                                      _loopCancellationTokenSource?.Cancel();
                                      _loopCancellationTokenSource = null;
                                      OpenVR.Shutdown();
-                                 }, "Stops the loop and disconnects from OpenVR.")
-                        .OnExit(() =>
-                                {
-                                    _loopCancellationTokenSource = new CancellationTokenSource();
-                                    var cancellationToken = _loopCancellationTokenSource.Token;
-                                    Task.Run(() => RunLoopAsync(cancellationToken));
-                                }, "Starts the loop that connects to and polls OpenVR.");
+                                 }, "Stops the loop and disconnects from OpenVR.");
 
             // A failed attempt re-enters this state, so listeners can tell it from a disconnect.
             StateMachine.Configure(State.Disconnected)
                         .Ignore(Trigger.Disconnect)
                         .PermitReentry(Trigger.Failed)
                         .Permit(Trigger.Connect, State.Connected)
-                        .Permit(Trigger.Stop, State.Unstarted);
+                        .Permit(Trigger.Stop, State.Unstarted)
+                        .OnEntryFrom(Trigger.Start, () =>
+                                     {
+                                         _loopCancellationTokenSource = new CancellationTokenSource();
+                                         var cancellationToken = _loopCancellationTokenSource.Token;
+                                         Task.Run(() => RunLoopAsync(cancellationToken));
+                                     }, "Starts the loop that connects to and polls OpenVR.");
 
             StateMachine.Configure(State.Connected)
                         .Ignore(Trigger.Connect)
