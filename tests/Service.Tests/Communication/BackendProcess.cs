@@ -138,11 +138,26 @@ namespace Service.Tests.Communication
 			Directory.Delete(Folder, true);
 		}
 
-		/// <summary>Polls until the condition holds, for at most the given time.</summary>
+		/// <summary>
+		/// Polls until the condition holds, for at most the given time; a condition that throws (a
+		/// data file read while it is written) does not hold yet.
+		/// </summary>
 		public static bool WaitUntil(Func<bool> condition, TimeSpan timeout)
 		{
+			bool Holds()
+			{
+				try
+				{
+					return condition();
+				}
+				catch (Exception)
+				{
+					return false;
+				}
+			}
+
 			var stopwatch = Stopwatch.StartNew();
-			while (!condition())
+			while (!Holds())
 			{
 				if (stopwatch.Elapsed > timeout) { return false; }
 				Thread.Sleep(100);

@@ -1,10 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using ValvaTec.Communication;
 using ValvaTec.Communication.Data.Models;
+using ValvaTec.Communication.Exceptions;
 using Xunit;
 
 namespace Service.Tests.Communication
@@ -21,7 +23,14 @@ namespace Service.Tests.Communication
 
 		private readonly BackendProcess _backend = new BackendProcess();
 
-		public void Dispose() => _backend.Dispose();
+		/// <summary>Ends the tests' own subscriptions, which would otherwise outlive them.</summary>
+		private readonly CancellationTokenSource _subscriptions = new CancellationTokenSource();
+
+		public void Dispose()
+		{
+			_subscriptions.Cancel();
+			_backend.Dispose();
+		}
 
 		private static async Task<ICommunication> LogInAndSelectAsync(ICommunication communication, string stationId)
 		{
@@ -67,6 +76,32 @@ namespace Service.Tests.Communication
 		}
 
 		[Fact]
+		public async Task SelectStation_accepts_only_a_station_that_LogIn_returned()
+		{
+			var communication = _backend.NewCommunication();
+			var station = new AvailableStation("station-2", "Bay 2");
+			await Assert.ThrowsAsync<ArgumentException>(() => communication.SelectStationAsync(station));
+
+			await communication.LogInAsync(Email, Password);
+			await Assert.ThrowsAsync<ArgumentException>(() => communication.SelectStationAsync(station));
+			Assert.Null(await communication.GetAsync<Station>());
+		}
+
+		[Fact]
+		public async Task A_connected_Communication_refuses_a_second_connect_and_deleting_its_data()
+		{
+			var communication = await LogInAndSelectAsync(_backend.NewCommunication(), "station-2");
+			await communication.ConnectAsync();
+
+			await Assert.ThrowsAsync<ConnectedException>(() => communication.ConnectAsync());
+			await Assert.ThrowsAsync<ConnectedException>(() => communication.DeleteAllDataAsync());
+			Assert.True(File.Exists(_backend.DataDb));
+
+			await communication.DisconnectAsync();
+			await Assert.ThrowsAsync<DisconnectedException>(() => communication.DisconnectAsync());
+		}
+
+		[Fact]
 		public async Task Connect_keeps_the_models_in_Data_db_across_a_restart()
 		{
 			var communication = await LogInAndSelectAsync(_backend.NewCommunication(), "station-1");
@@ -94,12 +129,31 @@ namespace Service.Tests.Communication
 			{
 				titles.TrySetResult(title);
 				return Task.CompletedTask;
-			});
+			}, cancellationToken: _subscriptions.Token);
 
 			_backend.Patch("stations", "station-2", new JObject {["title"] = "Bay 2 renamed"});
 
 			Assert.Same(titles.Task, await Task.WhenAny(titles.Task, Task.Delay(TimeSpan.FromSeconds(15))));
 			Assert.Equal("Bay 2 renamed", titles.Task.Result);
+		}
+
+		[Fact]
+		public async Task A_pushed_StationGame_change_is_merged_into_the_cached_station()
+		{
+			var communication = await LogInAndSelectAsync(_backend.NewCommunication(), "station-1");
+			await communication.ConnectAsync();
+			var targets = new TaskCompletionSource<StationContentStatus?>();
+			await communication.SubscribeAsync<Station, StationContentStatus?>(false, station => station.Content.Single(item => item.Id == "sg-4").TargetStatus, target =>
+			{
+				targets.TrySetResult(target);
+				return Task.CompletedTask;
+			}, cancellationToken: _subscriptions.Token);
+
+			_backend.Patch("stationGames", "sg-4", new JObject {["targetStatus"] = "uninstalled"});
+
+			Assert.Same(targets.Task, await Task.WhenAny(targets.Task, Task.Delay(TimeSpan.FromSeconds(15))));
+			Assert.Equal(StationContentStatus.Uninstalled, targets.Task.Result);
+			Assert.Equal("ownership-1", (await communication.GetAsync<Station>()).Content.Single(item => item.Id == "sg-4").Content.Ownership.Id);
 		}
 
 		[Fact]
@@ -116,12 +170,11 @@ namespace Service.Tests.Communication
 			Assert.Equal(50, cached.Progress);
 			Assert.Empty(_backend.Received()["mutations"].Where(IsStoreStationGame));
 
-			Assert.True(BackendProcess.WaitUntil(() => _backend.Received()["mutations"].Any(IsStoreStationGame), TimeSpan.FromSeconds(20)));
-			var stored = _backend.ReadData()["stations"].SelectMany(station => station["stationGames"]).Single(item => (string)item["id"] == "sg-4");
-			Assert.Equal("installing", (string)stored["status"]);
-			Assert.Equal(50, (int)stored["progress"]);
+			Assert.True(BackendProcess.WaitUntil(() => (string)Stored()["status"] == "installing", TimeSpan.FromSeconds(20)));
+			Assert.Equal(50, (int)Stored()["progress"]);
 			Assert.Single(_backend.Received()["mutations"].Where(IsStoreStationGame));
 
+			JToken Stored() => _backend.ReadData()["stations"].SelectMany(station => station["stationGames"]).Single(item => (string)item["id"] == "sg-4");
 			static bool IsStoreStationGame(JToken mutation) => ((string)mutation["body"]["query"]).Contains("storeStationGame");
 		}
 
