@@ -381,13 +381,20 @@ namespace Squirrel
 			if (_lock != null)
 				return;
 			Directory.CreateDirectory(RootAppDirectory);
-			try
+			// Another manager's lock is waited for, at most 2 seconds.
+			for (var attempt = 0; ; attempt++)
 			{
-				_lock = new FileStream(Path.Combine(RootAppDirectory, ".squirrel-lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-			}
-			catch (IOException exception)
-			{
-				throw new IOException("Couldn't acquire lock, is another instance running?", exception);
+				try
+				{
+					_lock = new FileStream(Path.Combine(RootAppDirectory, ".squirrel-lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+					return;
+				}
+				catch (IOException exception)
+				{
+					if (attempt == 20)
+						throw new IOException("Couldn't acquire lock, is another instance running?", exception);
+				}
+				System.Threading.Thread.Sleep(100);
 			}
 		}
 
