@@ -34,9 +34,11 @@ namespace SOLBETEC.Service.Data
             UiUrlPrefix,
             VideoReelUrlPrefix,
             OperatorPanelUrlPrefix,
+            AdTrackingUrlPrefix,
             Update,
             Review,
-            AdTrackingFunctionName
+            AdTrackingFunctionName,
+            SteamAppBranchRestrictionsUrl
         }
 
         public enum TimeSpanArgument
@@ -63,6 +65,8 @@ namespace SOLBETEC.Service.Data
             [StringArgument.UiUrlPrefix] = "https://station.vrarcade.example/launcher/vr",
             [StringArgument.VideoReelUrlPrefix] = "https://station.vrarcade.example/videoreel",
             [StringArgument.OperatorPanelUrlPrefix] = "https://operator.vrarcade.example",
+            [StringArgument.AdTrackingUrlPrefix] = "https://functions.vrarcade.example",
+            [StringArgument.SteamAppBranchRestrictionsUrl] = "https://storage.googleapis.com/desktop-storage.example/Configuration/SteamAppBranchRestrictions.json",
             [StringArgument.Update] = string.Empty,
             [StringArgument.Review] = string.Empty
         };
@@ -139,6 +143,9 @@ namespace SOLBETEC.Service.Data
                 strings[StringArgument.AdTrackingFunctionName] = _defaultStrings[StringArgument.AdTrackingFunctionName].Replace(DefaultAdTrackingFunctionName,
                     strings[StringArgument.AdTrackingFunctionName]);
             }
+
+            // The function's address lies under the ad tracking prefix, which a passed value replaces.
+            strings[StringArgument.AdTrackingFunctionName] = strings[StringArgument.AdTrackingFunctionName].Replace(_defaultStrings[StringArgument.AdTrackingUrlPrefix], strings[StringArgument.AdTrackingUrlPrefix]);
 
             var review = strings[StringArgument.Review];
 

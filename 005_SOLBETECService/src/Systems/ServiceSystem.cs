@@ -201,7 +201,8 @@ namespace SOLBETEC.Service.Systems
             // OnApplicationExit.
             System.Windows.Forms.Application.ApplicationExit -= OnApplicationExit;
             await StopAsync().ConfigureAwait(false);
-            System.Windows.Forms.Application.Exit();
+            // Mono ends only the calling thread's message loop, so the exit runs on the UI thread.
+            UI.ApplicationContext.Instance.RunOnUiContext(System.Windows.Forms.Application.Exit);
         }
 
         public async Task RestartAsync(string additionalCommandLineArguments = "")

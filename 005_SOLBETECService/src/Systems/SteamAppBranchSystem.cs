@@ -49,8 +49,7 @@ namespace SOLBETEC.Service.Systems
 
 
 		private SteamAppBranchSystem() : this(new RestrictedAppRepository(),
-			new Uri(
-				"https://storage.googleapis.com/desktop-storage.example/Configuration/SteamAppBranchRestrictions.json"))
+			new Uri(LaunchArguments.Strings[LaunchArguments.StringArgument.SteamAppBranchRestrictionsUrl]))
 		{
 			StateMachine.Configure(State.Unstarted)
 				.Permit(Trigger.Start, State.Polling)

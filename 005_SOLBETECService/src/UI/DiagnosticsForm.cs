@@ -202,7 +202,7 @@ namespace SOLBETEC.Service.UI
             systemsLayoutPanel.Location = new Point(0, 0);
             systemsLayoutPanel.Name = "tableLayoutPanel1";
             systemsLayoutPanel.RowCount = 2;
-            systemsLayoutPanel.RowStyles.Add(new RowStyle());
+            systemsLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
             systemsLayoutPanel.RowStyles.Add(new RowStyle());
             systemsLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, 20F));
             systemsLayoutPanel.Size = new Size(320, 596);
@@ -236,7 +236,7 @@ namespace SOLBETEC.Service.UI
             logLayoutPanel.RowCount = 3;
             logLayoutPanel.RowStyles.Add(new RowStyle());
             logLayoutPanel.RowStyles.Add(new RowStyle());
-            logLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, 20F));
+            logLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
             logLayoutPanel.Size = new Size(565, 596);
             logLayoutPanel.TabIndex = 3;
             //
@@ -276,14 +276,14 @@ namespace SOLBETEC.Service.UI
             this.splitContainer.Panel2.Controls.Add(logLayoutPanel);
             this.splitContainer.Panel2MinSize = 200;
             this.splitContainer.Size = new Size(889, 596);
-            this.splitContainer.SplitterDistance = 320;
+            this.splitContainer.SplitterDistance = 440; // Mono does not move the splitter when Panel1MinSize grows.
             this.splitContainer.TabIndex = 2;
             //
             // DiagnosticsForm
             //
             this.AutoScaleDimensions = new SizeF(6F, 13F);
             this.AutoScaleMode = AutoScaleMode.Font;
-            this.AutoSize = true;
+            this.AutoSize = false; // Mono sizes an auto-sized form without its docked children, to 1x1.
             this.AutoSizeMode = AutoSizeMode.GrowAndShrink;
             this.ClientSize = new Size(889, 596);
             this.Controls.Add(this.splitContainer);
