@@ -18,10 +18,25 @@ namespace ContentCli
     internal static class Program
     {
         /// <summary>
+        /// Beside the service, as Assets\valvatec-cli.exe, the libraries it shares with the
+        /// service are found in the service's folder above.
+        /// </summary>
+        private static int Main(string[] args)
+        {
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, eventArgs) =>
+            {
+                var path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", new System.Reflection.AssemblyName(eventArgs.Name).Name + ".dll");
+                return System.IO.File.Exists(path) ? System.Reflection.Assembly.LoadFrom(path) : null;
+            };
+            return Run(args);
+        }
+
+        /// <summary>
         /// valvatec-cli --address CATALOGUE daemon --json --dbpath DB --transport tcp
         /// --destiny-pid PID --p2p-port=PORT --p2p-cache FOLDER [--log]
         /// </summary>
-        private static int Main(string[] args)
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int Run(string[] args)
         {
             string address = null, dbPath = null, p2pCache = null, transport = "tcp";
             int? destinyPid = null;

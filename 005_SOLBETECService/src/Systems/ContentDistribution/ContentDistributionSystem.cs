@@ -1038,10 +1038,11 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
 
         private string ConstructExpectedExePath(Game game)
         {
-            // Example: title "My Game" with id 42 gives D:\Northwind Content\42\MyGame.exe.
-            var mainGameLocation = @"D:\Northwind Content";
+            // Example: title "My Game" with id 42 gives <drive>\Northwind Content\42\MyGame.exe, on the
+            // drive whose install location holds it.
             var exeFileName = game.title.Replace(" ", "") + ".exe";
-            return Path.Combine(mainGameLocation, game.id.ToString(), exeFileName);
+            var paths = DriveInfo.GetDrives().Select(drive => Path.Combine(drive.RootDirectory.FullName, Application.CompanyName + " Content", game.id.ToString(), exeFileName)).ToList();
+            return paths.FirstOrDefault(ExeFileExists) ?? paths.FirstOrDefault();
         }
 
         /* Licensing loop. */
