@@ -194,24 +194,14 @@ namespace SOLBETEC.FixedOpenVRInterop.Native
 	public struct TrackedDevicePose_t
 	{
 		public HmdMatrix34_t mDeviceToAbsoluteTracking;
-		public HmdVector3_t vVelocity;
-		public HmdVector3_t vAngularVelocity;
 		public ETrackingResult eTrackingResult;
 		public bool bPoseIsValid;
 		public bool bDeviceIsConnected;
 	}
 
-	public struct VRControllerAxis_t
-	{
-		public float x, y;
-	}
-
 	public struct VRControllerState_t
 	{
-		public uint unPacketNum;
 		public ulong ulButtonPressed;
-		public ulong ulButtonTouched;
-		public VRControllerAxis_t rAxis0;
 	}
 
 	public struct RenderModel_ControllerMode_State_t
@@ -236,7 +226,6 @@ namespace SOLBETEC.FixedOpenVRInterop.Native
 	{
 		public uint pid;
 		public uint oldPid;
-		public bool bForced;
 	}
 
 	public struct VREvent_Data_t

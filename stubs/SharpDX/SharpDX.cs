@@ -134,8 +134,6 @@ namespace SharpDX.DXGI
 
 	public class Factory1 : ComObject
 	{
-		public int GetAdapterCount1() => 1;
-
 		public Adapter1 GetAdapter1(int index)
 		{
 			if (index != 0)
