@@ -148,8 +148,15 @@ namespace SOLBETEC.FixedOpenVRInterop
 			lock (_lock)
 			{
 				Reload(true);
-				var next = Clone(_state);
+				var current = JsonConvert.SerializeObject(_state, Formatting.Indented, _settings);
+				var next = JsonConvert.DeserializeObject<StandInState>(current, _settings);
 				change(next);
+				var text = JsonConvert.SerializeObject(next, Formatting.Indented, _settings);
+				if (text == current)
+				{
+					return;
+				}
+
 				Apply(next);
 
 				var path = StateFilePath;
@@ -160,7 +167,7 @@ namespace SOLBETEC.FixedOpenVRInterop
 
 				try
 				{
-					File.WriteAllText(path, JsonConvert.SerializeObject(_state, Formatting.Indented, _settings));
+					File.WriteAllText(path, text);
 					var info = new FileInfo(path);
 					_fileTime = info.LastWriteTimeUtc;
 					_fileLength = info.Length;
@@ -393,11 +400,6 @@ namespace SOLBETEC.FixedOpenVRInterop
 					data = new VREvent_Data_t { mouse = mouse }
 				});
 			}
-		}
-
-		private static StandInState Clone(StandInState state)
-		{
-			return JsonConvert.DeserializeObject<StandInState>(JsonConvert.SerializeObject(state, _settings), _settings);
 		}
 	}
 }
