@@ -44,6 +44,18 @@ namespace SOLBETEC.Service.Commands
 				// Previous instance closed or crashed without releasing the mutex. Ignore this exception
 			}
 
+			// Mono's named mutexes are local to one process, so there another copy is found by its
+			// process name.
+			if (IsMono)
+			{
+				using (Process currentProcess = Process.GetCurrentProcess())
+				{
+					Process[] processes = GetProcessesByName(currentProcess.ProcessName);
+					otherInstanceHasMutex = processes.Any(process => process.Id != currentProcess.Id);
+					Array.ForEach(processes, process => process.Dispose());
+				}
+			}
+
 			if (!otherInstanceHasMutex)
 			{
 				return mutexDisposable;
@@ -52,9 +64,8 @@ namespace SOLBETEC.Service.Commands
 			using (Process currentProcess = Process.GetCurrentProcess())
 			{
 				// Kill all background and tray processes
-				Task[] killTasks = Process
-					.GetProcessesByName(currentProcess.ProcessName)
-					.Concat(Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Data.Paths.Files.ModernServiceExecutable)))
+				Task[] killTasks = GetProcessesByName(currentProcess.ProcessName)
+					.Concat(GetProcessesByName(Path.GetFileNameWithoutExtension(Data.Paths.Files.ModernServiceExecutable)))
 					.Select(process =>
 					{
 						// GetProcessesByName also returns this process, so it is only disposed
@@ -76,6 +87,39 @@ namespace SOLBETEC.Service.Commands
 			}
 
 			return mutexDisposable;
+		}
+
+		private static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+
+		/// <summary>
+		/// Mono names the processes it runs after itself, so there a process is found by the program
+		/// that the first arguments of its command line name.
+		/// </summary>
+		private static Process[] GetProcessesByName(string name)
+		{
+			if (!IsMono)
+			{
+				return Process.GetProcessesByName(name);
+			}
+
+			return Directory.GetDirectories("/proc")
+				.Select(Path.GetFileName)
+				.Where(id => id.All(char.IsDigit))
+				.Select(id =>
+				{
+					try
+					{
+						bool isMatch = File.ReadAllText(Path.Combine("/proc", id, "cmdline")).Split('\0').Take(3)
+							.Any(argument => string.Equals(Path.GetFileNameWithoutExtension(argument), name, StringComparison.OrdinalIgnoreCase));
+						return isMatch ? Process.GetProcessById(int.Parse(id)) : null;
+					}
+					catch
+					{
+						return null;
+					}
+				})
+				.Where(process => process != null)
+				.ToArray();
 		}
 	}
 }
