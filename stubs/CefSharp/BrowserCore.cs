@@ -52,6 +52,7 @@ namespace CefSharp.Internals
 		private readonly IBrowserEventSink _sink;
 		private readonly object _navigationLock = new object();
 		private Timer _pageDirectoryTimer;
+		private int _isProcessingPageDirectory;
 
 		public BrowserCore(IWebBrowser owner, IBrowserEventSink sink, string address)
 		{
@@ -81,6 +82,9 @@ namespace CefSharp.Internals
 		{
 			if (IsInitialized || IsDisposed)
 				return;
+			var pageDirectory = Environment.GetEnvironmentVariable(PageDirectoryVariable);
+			if (!string.IsNullOrWhiteSpace(pageDirectory))
+				_pageDirectoryTimer = new Timer(_ => ProcessPageDirectory(pageDirectory), null, 300, 300);
 			Task.Run(() =>
 			{
 				lock (_navigationLock)
@@ -90,9 +94,6 @@ namespace CefSharp.Internals
 					_sink.OnInitialized();
 					Navigate();
 				}
-				var pageDirectory = Environment.GetEnvironmentVariable(PageDirectoryVariable);
-				if (!string.IsNullOrWhiteSpace(pageDirectory) && !IsDisposed)
-					_pageDirectoryTimer = new Timer(_ => ProcessPageDirectory(pageDirectory), null, 300, 300);
 			});
 		}
 
@@ -107,7 +108,20 @@ namespace CefSharp.Internals
 				});
 		}
 
+		/// <summary>A handler's exception is logged, as the page's would be in the browser's console.</summary>
 		private void Navigate()
+		{
+			try
+			{
+				NavigateCore();
+			}
+			catch (Exception exception)
+			{
+				Cef.Log(_owner, "error: " + exception);
+			}
+		}
+
+		private void NavigateCore()
 		{
 			if (IsDisposed)
 				return;
@@ -213,8 +227,20 @@ namespace CefSharp.Internals
 
 		private void ProcessPageDirectory(string directory)
 		{
-			if (IsDisposed || !Directory.Exists(directory))
+			if (!IsInitialized || IsDisposed || !Directory.Exists(directory) || Interlocked.Exchange(ref _isProcessingPageDirectory, 1) == 1)
 				return;
+			try
+			{
+				ProcessPageFiles(directory);
+			}
+			finally
+			{
+				_isProcessingPageDirectory = 0;
+			}
+		}
+
+		private void ProcessPageFiles(string directory)
+		{
 			foreach (var file in Directory.GetFiles(directory, "*.json").OrderBy(path => path, StringComparer.Ordinal))
 			{
 				JObject command;
