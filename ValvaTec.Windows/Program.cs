@@ -11,7 +11,7 @@ namespace ValvaTec.Windows
 		/// the command line, where the service passes --rpc:readerPipeHandle and
 		/// --rpc:writerPipeHandle. The program runs until the service asks it to shut down.
 		/// </summary>
-		public static Task Main(string[] args) => CreateHostBuilder(args).Build().RunAsync();
+		public static Task Main(string[] args) => CreateHostBuilder(ParentPipeHandles.Reach(args)).Build().RunAsync();
 
 		public static IHostBuilder CreateHostBuilder(string[] args) =>
 			Host.CreateDefaultBuilder(args)
