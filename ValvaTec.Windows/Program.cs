@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
 using ValvaTec.SessionTracking;
@@ -15,6 +16,7 @@ namespace ValvaTec.Windows
 
 		public static IHostBuilder CreateHostBuilder(string[] args) =>
 			Host.CreateDefaultBuilder(args)
+				.UseContentRoot(AppContext.BaseDirectory)
 				.ConfigureServices((context, services) => services.AddSessionTracking(context));
 	}
 }
