@@ -79,7 +79,8 @@ namespace Service.Tests.Service
 			Assert.Equal("1.1.0", File.ReadAllText(Path.Combine(AppRoot, "app-1.1.0", "release.txt")));
 		}
 
-		private static string ServiceExecutable()
+		/// <summary>The service as the solution builds it, in the tests' own configuration (bin/&lt;configuration&gt;/net48/).</summary>
+		internal static string ServiceExecutable()
 		{
 			var repository = AppDomain.CurrentDomain.BaseDirectory;
 			while (!File.Exists(Path.Combine(repository, "Program.sln")))

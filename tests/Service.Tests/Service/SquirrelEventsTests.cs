@@ -18,15 +18,7 @@ namespace Service.Tests.Service
 
 		public SquirrelEventsTests()
 		{
-			var repository = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(repository, "Program.sln")))
-			{
-				repository = Path.GetDirectoryName(repository.TrimEnd(Path.DirectorySeparatorChar))!;
-			}
-
-			// The tests' own configuration: bin/<configuration>/net48/.
-			var configuration = Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
-			_exe = Path.Combine(repository, "005_SOLBETECService", "bin", configuration, "net48", "SOLBETEC.Service.exe");
+			_exe = SelfUpdateTests.ServiceExecutable();
 			_info = FileVersionInfo.GetVersionInfo(_exe);
 			Directory.CreateDirectory(AppDirectory);
 		}
