@@ -77,7 +77,7 @@ namespace ValvaTec.ProcessInsight
 
 		/// <summary>
 		/// The fields after the parenthesised command name start with the state; the parent id is
-		/// the second of them and the start time the twentieth.
+		/// the second of them and the start time the twentieth. A zombie has ended already.
 		/// </summary>
 		private static bool TryReadStat(string directory, DateTime bootTime, out (uint ParentId, DateTime CreationDate) stat)
 		{
@@ -93,6 +93,9 @@ namespace ValvaTec.ProcessInsight
 			}
 
 			string[] fields = text.Substring(text.LastIndexOf(')') + 2).Split(' ');
+			if (fields[0] == "Z")
+				return false;
+
 			stat = (uint.Parse(fields[1], CultureInfo.InvariantCulture),
 				bootTime.AddSeconds(ulong.Parse(fields[19], CultureInfo.InvariantCulture) / ClockTicksPerSecond));
 			return true;
