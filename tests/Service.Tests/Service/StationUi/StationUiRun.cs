@@ -111,7 +111,9 @@ namespace Service.Tests.Service.StationUi
 			return answer["result"]!;
 		}
 
-		public JToken Bind(string browser = "/files/ui") => Page(JObject.Parse("{\"bind\":[\"interopToCEF\"]}"), browser);
+		/// <summary>Binds interopToCEF as the page does once it has loaded; a browser still being made binds nothing yet.</summary>
+		public void Bind(string browser = "/files/ui")
+			=> Assert.True(BackendProcess.WaitUntil(() => Page(JObject.Parse("{\"bind\":[\"interopToCEF\"]}"), browser).Any(), Timeout), "interopToCEF was not bound.");
 
 		/// <summary>Calls a method of the page's interopToCEF with the given arguments (JSON text).</summary>
 		public JToken Call(string method, params string[] args)
