@@ -82,13 +82,13 @@ namespace SOLBETEC.Service.Systems
         {
             base.SetUpConnectionsToOtherSystems();
 
-            // Reacts to changes of the theme park flag, but only once this system has been
-            // started.
+            // Reacts to changes of the theme park flag, but only while the service runs:
+            // WaitingForData counts as not running, so IsRunning would never let the data in.
             ServiceSystem.Communication.SubscribeAsync<Station, bool?>(true,
                                                                        station => station?.IsThemeParkModeEnabled,
                                                                        async _ =>
                                                                        {
-                                                                           if (IsRunning)
+                                                                           if (Singleton<ServiceSystem>.Instance.StateMachine.IsInState(ServiceSystem.State.Running))
                                                                            {
                                                                                await HandleDataStateAsync()
                                                                                    .ConfigureAwait(false);

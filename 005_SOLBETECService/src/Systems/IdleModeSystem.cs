@@ -148,10 +148,11 @@ namespace SOLBETEC.Service.Systems
             base.SetUpConnectionsToOtherSystems();
 
             // Reevaluates data readiness whenever idle mode or maintenance mode changes, but only
-            // while this system is started.
+            // while the service runs: WaitingForData counts as not running, so IsRunning would
+            // never let the data in.
             ServiceSystem.Communication.SubscribeAsync<Station, bool>(true, station => station?.IdleMode == null || station.IsMaintenanceModeEnabled, async _ =>
             {
-                if (IsRunning)
+                if (Singleton<ServiceSystem>.Instance.StateMachine.IsInState(ServiceSystem.State.Running))
                 {
                     await HandleDataStateAsync().ConfigureAwait(false);
                 }
