@@ -24,16 +24,27 @@ namespace ValvaTec.Windows
 				if (!reachedArgs[index].EndsWith("PipeHandle", StringComparison.OrdinalIgnoreCase))
 					continue;
 
+				// A parent that already let go of its copy has nothing to reach, and the number
+				// stands as given.
 				string parentPath = $"/proc/{GetParentId()}/fd/{reachedArgs[index + 1]}";
 				string pipe = new FileInfo(parentPath).LinkTarget;
-				if (pipe == null || new FileInfo($"/proc/self/fd/{reachedArgs[index + 1]}").LinkTarget == pipe)
+				if (pipe == null
+					|| !pipe.StartsWith("pipe:", StringComparison.Ordinal)
+					|| new FileInfo($"/proc/self/fd/{reachedArgs[index + 1]}").LinkTarget == pipe)
 					continue;
 
 				FileAccess access = reachedArgs[index].Contains("reader", StringComparison.OrdinalIgnoreCase) ? FileAccess.Read : FileAccess.Write;
-				using var handle = File.OpenHandle(parentPath, FileMode.Open, access, FileShare.ReadWrite);
-				reachedArgs[index + 1] = handle.DangerousGetHandle().ToString(CultureInfo.InvariantCulture);
-				// The pipe stream takes the handle over by its number.
-				handle.SetHandleAsInvalid();
+				try
+				{
+					using var handle = File.OpenHandle(parentPath, FileMode.Open, access, FileShare.ReadWrite);
+					reachedArgs[index + 1] = handle.DangerousGetHandle().ToString(CultureInfo.InvariantCulture);
+					// The pipe stream takes the handle over by its number.
+					handle.SetHandleAsInvalid();
+				}
+				catch (IOException)
+				{
+					// The parent let go of it in the meantime.
+				}
 			}
 
 			return reachedArgs;
