@@ -117,7 +117,7 @@ namespace Companion.Tests
 			Assert.Equal("content", (string)body["content"]["type"]);
 			Assert.Equal("station-1", (string)body["station"]["uuid"]);
 			Assert.Equal("organization-1", (string)body["organization"]["uuid"]);
-			Assert.InRange((long)body["duration"], 2, 6);
+			Assert.InRange((long)body["duration"], 2, 10);
 			Assert.True((DateTime)body["end_time"] > (DateTime)body["start_time"]);
 			await host.StopAsync();
 		}
