@@ -605,7 +605,7 @@ namespace SOLBETEC.Service.Systems
 
 			Process id = await new ProcessStartInfo(executablePath)
 			{
-				WorkingDirectory = executablePath,
+				WorkingDirectory = Path.GetDirectoryName(executablePath),
 				// For maintenance apps we can set different arguments so that the splash video or such will normally not be played.
 				Arguments = game.Arguments ?? string.Empty
 			}.SafeStartAsync().ConfigureAwait(false);
