@@ -13,7 +13,7 @@ namespace Service.Tests.Service.StationUi
 	/// station UI page is played through the browser stand-in's page folder (CEFSHARP_PAGE_DIR);
 	/// the scripts it evaluates are read from CEFSHARP_SCRIPT_LOG.
 	/// </summary>
-	public sealed class StationUiRun : IDisposable
+	public class StationUiRun : IDisposable
 	{
 		private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
 		private readonly string _pageFolder;
@@ -28,7 +28,12 @@ namespace Service.Tests.Service.StationUi
 		public string SettingsFolder => Path.Combine(Home, ".config", "Northwind", "Settings");
 		public string CacheFolder => Path.Combine(Home, ".config", "Northwind", "Caches", "Files");
 
-		public StationUiRun()
+		public StationUiRun() : this(string.Empty)
+		{
+		}
+
+		/// <summary>The given launch arguments come before the addresses.</summary>
+		protected StationUiRun(string arguments)
 		{
 			Home = Directory.CreateDirectory(Path.Combine(Backend.Folder, "home")).FullName;
 			_pageFolder = Directory.CreateDirectory(Path.Combine(Backend.Folder, "page")).FullName;
@@ -53,7 +58,7 @@ namespace Service.Tests.Service.StationUi
 			var configuration = Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
 			var exe = Path.Combine(repository, "005_SOLBETECService", "bin", configuration, "net48", "SOLBETEC.Service.exe");
 			var url = Backend.Url;
-			var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" -AllowPanelEditor -ApiUrlPrefix {url}/graphql -UiUrlPrefix {url}/files/ui -VideoReelUrlPrefix {url}/files/reel -OperatorPanelUrlPrefix {url}/files/operator -ContentApiUrlPrefix {url}/content -UpdateUrl {Backend.Folder}")
+			var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" -AllowPanelEditor {arguments} -ApiUrlPrefix {url}/graphql -UiUrlPrefix {url}/files/ui -VideoReelUrlPrefix {url}/files/reel -OperatorPanelUrlPrefix {url}/files/operator -ContentApiUrlPrefix {url}/content -UpdateUrl {Backend.Folder}")
 			{
 				UseShellExecute = false
 			};
