@@ -5,7 +5,7 @@
 //   reset <panelId>              ResetPanel
 //   pointer <x> <y> <down|up>    HandlePointerState
 //   editor                       GetPanelEditorEnabled
-//   start <uuid> [restart]       StartContent
+//   start [restart] <uuid>       StartContent
 //   impression <placementId>     TrackImpression of a one-second image impression
 //   wait <seconds>               keep listening
 // The connection ends (logoff) at the end of the input or on "quit".
@@ -111,7 +111,9 @@ namespace SOLBETEC.IPC.Example
 							Print($"panel editor enabled: {panels.GetPanelEditorEnabled()}");
 							break;
 						case "start":
-							Print($"start {words[1]}: {launchControl.StartContent(words[1], words.Length > 2 && words[2] == "restart")}");
+							var restart = words.Length > 2 && words[1] == "restart";
+							var uuid = string.Join(" ", words.Skip(restart ? 2 : 1));
+							Print($"start {uuid}: {launchControl.StartContent(uuid, restart)}");
 							break;
 						case "impression":
 							var now = DateTime.UtcNow;
