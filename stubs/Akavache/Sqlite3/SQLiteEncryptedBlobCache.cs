@@ -29,7 +29,7 @@ namespace Akavache.Sqlite3
             _encryptionProvider = encryptionProvider ?? new EncryptionProvider();
             _scheduler = scheduler ?? BlobCache.TaskpoolScheduler;
             _entries = File.Exists(_path)
-                ? JsonConvert.DeserializeObject<Dictionary<string, Entry>>(File.ReadAllText(_path)) ?? new Dictionary<string, Entry>()
+                ? Deserialize<Dictionary<string, Entry>>(File.ReadAllText(_path), null) ?? new Dictionary<string, Entry>()
                 : new Dictionary<string, Entry>();
         }
 
@@ -50,12 +50,12 @@ namespace Akavache.Sqlite3
             }
 
             var json = Encoding.UTF8.GetString(_encryptionProvider.DecryptBlock(entry.Value).Wait());
-            return JsonConvert.DeserializeObject<T>(json, SerializerSettings());
+            return Deserialize<T>(json, SerializerSettings());
         });
 
         public IObservable<Unit> InsertObject<T>(string key, T value, DateTimeOffset? absoluteExpiration = null) => Run(() =>
         {
-            var json = JsonConvert.SerializeObject(value, SerializerSettings());
+            var json = Serialize(value, SerializerSettings());
             var encrypted = _encryptionProvider.EncryptBlock(Encoding.UTF8.GetBytes(json)).Wait();
             lock (_lock)
             {
@@ -106,10 +106,22 @@ namespace Akavache.Sqlite3
             var directory = Path.GetDirectoryName(Path.GetFullPath(_path));
             Directory.CreateDirectory(directory);
             var temporaryPath = _path + ".tmp";
-            File.WriteAllText(temporaryPath, JsonConvert.SerializeObject(_entries));
+            File.WriteAllText(temporaryPath, Serialize(_entries, null));
             if (File.Exists(_path)) { File.Delete(_path); }
             File.Move(temporaryPath, _path);
         }
+
+        // JsonSerializer.Create leaves out the host's JsonConvert.DefaultSettings, whose camel-cased
+        // dictionary keys would change the stored keys between writing and reading.
+        private static string Serialize(object value, JsonSerializerSettings settings)
+        {
+            var writer = new StringWriter();
+            JsonSerializer.Create(settings).Serialize(writer, value);
+            return writer.ToString();
+        }
+
+        private static T Deserialize<T>(string json, JsonSerializerSettings settings)
+            => JsonSerializer.Create(settings).Deserialize<T>(new JsonTextReader(new StringReader(json)));
 
         private void ThrowIfDisposed()
         {
