@@ -6,3 +6,4 @@ using System.Reflection;
 [assembly: AssemblyVersion("1.0.0.0")]
 [assembly: AssemblyFileVersion("1.0.0.0")]
 [assembly: AssemblyInformationalVersion("1.0.0")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Service.Tests")]
