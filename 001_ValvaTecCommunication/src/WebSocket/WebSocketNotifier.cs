@@ -153,7 +153,7 @@ namespace ValvaTec.Communication.WebSocket
         /// Nulls in the payload overwrite cached values, so a field set to null on the server is
         /// cleared locally.
         /// </summary>
-        private static readonly JsonMergeSettings _jsonMergeSettings = new JsonMergeSettings { MergeNullValueHandling = MergeNullValueHandling.Merge };
+        private static readonly JsonMergeSettings _jsonMergeSettings = new JsonMergeSettings { MergeNullValueHandling = MergeNullValueHandling.Merge, MergeArrayHandling = MergeArrayHandling.Replace };
 
 		/// <summary>
 		/// Pusher calls its handlers synchronously, so async cache calls are blocked on here;

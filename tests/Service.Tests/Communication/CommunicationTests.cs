@@ -123,6 +123,7 @@ namespace Service.Tests.Communication
 		public async Task A_change_on_the_backend_is_pushed_to_a_subscriber()
 		{
 			var communication = await LogInAndSelectAsync(_backend.NewCommunication(), "station-2");
+			int contentCount = (await communication.GetAsync<Station>()).Content.Count();
 			await communication.ConnectAsync();
 			var titles = new TaskCompletionSource<string>();
 			await communication.SubscribeAsync<Station, string>(false, station => station?.Title, title =>
@@ -135,6 +136,8 @@ namespace Service.Tests.Communication
 
 			Assert.Same(titles.Task, await Task.WhenAny(titles.Task, Task.Delay(TimeSpan.FromSeconds(15))));
 			Assert.Equal("Bay 2 renamed", titles.Task.Result);
+			// The pushed model replaces the cached lists instead of adding to them.
+			Assert.Equal(contentCount, (await communication.GetAsync<Station>()).Content.Count());
 		}
 
 		[Fact]
