@@ -201,8 +201,14 @@ namespace SOLBETEC.Service.Systems
             // OnApplicationExit.
             System.Windows.Forms.Application.ApplicationExit -= OnApplicationExit;
             await StopAsync().ConfigureAwait(false);
-            // Mono ends only the calling thread's message loop, so the exit runs on the UI thread.
-            UI.ApplicationContext.Instance.RunOnUiContext(System.Windows.Forms.Application.Exit);
+            // Mono ends only the calling thread's message loop, so the exit runs on the UI thread;
+            // there Exit also gives up while the main form is not yet disposed, so the context's
+            // loop is ended as well.
+            UI.ApplicationContext.Instance.RunOnUiContext(() =>
+            {
+                System.Windows.Forms.Application.Exit();
+                UI.ApplicationContext.Instance.ExitThread();
+            });
         }
 
         public async Task RestartAsync(string additionalCommandLineArguments = "")
