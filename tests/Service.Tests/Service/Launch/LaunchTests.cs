@@ -1,0 +1,163 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Service.Tests.Communication;
+using Xunit;
+
+namespace Service.Tests.Service.Launch
+{
+	/// <summary>
+	/// Jobs S5, S12, S13, S14 and S23 through the service started from its Main (LaunchRun), and
+	/// the rules they rest on: launch-method order, home-app fall-back and its loop guard, branch
+	/// refusal and the home app's delay after the last launch.
+	/// </summary>
+	public sealed class LaunchTests : IClassFixture<LaunchRun>
+	{
+		private readonly LaunchRun _run;
+
+		public LaunchTests(LaunchRun run) => _run = run;
+
+		private static void End(Process process)
+		{
+			if (!process.HasExited)
+			{
+				process.Kill();
+			}
+
+			process.WaitForExit();
+		}
+
+		private string StartGame(string id) => (string)JObject.Parse(_run.CallAsync("startGame", $"{{\"id\":\"{id}\"}}").Result.Value<string>())["data"]!;
+
+		[Fact]
+		public void ATitleStartsByItsExecutableFromTheSecondSteamLibraryInItsFolderAndQuits()
+		{
+			var mark = _run.ReadLog().Length;
+			var launch = _run.CallAsync("startGame", "{\"id\":\"game-path\"}");
+			using var title = _run.WaitForProcess("OrbitRunner");
+			var folder = Path.Combine(_run.Library, "steamapps", "common", "OrbitRunner");
+			Assert.Equal(Path.Combine(folder, "OrbitRunner.exe") + "\0" + "600\0", File.ReadAllText($"/proc/{title.Id}/cmdline"));
+			Assert.Equal(folder, LaunchRun.ReadLink($"/proc/{title.Id}/cwd"));
+			_run.SetSceneApp(title.Id);
+			Assert.Equal("{\"data\":\"Succeeded\"}", launch.Result.Value<string>());
+			_run.WaitForLog(mark, "-[\"RenderingStarted\"]-> \"Rendering\"\" (Orbit Runner)\"");
+
+			_run.CallAsync("quitCurrentApp").Wait();
+			Assert.True(title.WaitForExit(10000));
+			_run.WaitForLog(mark, "\"Rendering\" -[\"QuitCompleted\"]-> \"NoSceneApp\"");
+		}
+
+		[Fact]
+		public void TheTutorialStartsThroughItsOpenVRKeyBeforeItsExecutable()
+		{
+			var mark = _run.ReadLog().Length;
+			Assert.Equal("Succeeded", StartGame("game-uri"));
+			_run.WaitForLog(mark, "|Starting app 'Sky Climb' with ID 'game-uri' via OpenVR.");
+			using var tutorial = _run.WaitForProcess("SteamTour");
+			Assert.Empty(Process.GetProcessesByName("SkyClimb"));
+			End(tutorial);
+			_run.WaitForLog(mark, "-[\"QuitCompleted\"]-> \"NoSceneApp\"");
+		}
+
+		[Fact]
+		public void ARestrictedSteamTitleOnABranchThatIsNotAllowedIsRefused()
+		{
+			var mark = _run.ReadLog().Length;
+			_run.SetBranch("beta");
+			try
+			{
+				Assert.Equal("Failed", StartGame("game-path"));
+				_run.WaitForLog(mark, "Steam app '\"100001\"' is installed on branch '\"beta\"', which is \"not allowed\".");
+				Assert.Empty(Process.GetProcessesByName("OrbitRunner"));
+			}
+			finally
+			{
+				_run.SetBranch(null);
+			}
+		}
+
+		[Fact]
+		public void AnUnknownSceneAppIsNamedByItsOpenVRApplication()
+		{
+			var mark = _run.ReadLog().Length;
+			using var stranger = Process.Start(new ProcessStartInfo("sleep", "600") { UseShellExecute = false })!;
+			_run.SetSceneApp(stranger.Id, "steam.app.999");
+			_run.WaitForLog(mark, "-[\"RenderingStarted\"]-> \"Rendering\"\" (Stranger)\"");
+			End(stranger);
+			_run.WaitForLog(mark, "\"Rendering\" -[\"QuitCompleted\"]-> \"NoSceneApp\"");
+		}
+
+		[Fact]
+		public void AFailedLaunchFallsBackToTheHomeAppAndTheHomeAppItselfDoesNotLoop()
+		{
+			var mark = _run.ReadLog().Length;
+			_run.WithHomeApp("game-content", () =>
+			{
+				// The home app is the title whose executable is missing: it is tried once, not again.
+				_run.WaitForLog(mark, "|Not starting app 'Canyon Flight' with ID 'game-content' because no start method was able to do so and it's the home app.");
+				Assert.Equal(1, Count(_run.ReadLog().Substring(mark), "because the app's executable doesn't exist"));
+
+				mark = _run.ReadLog().Length;
+				_run.Backend.Patch("experiences", "exp-1", JObject.Parse("{\"launcher\":\"game-appkey\"}"));
+				_run.Backend.Patch("stations", _run.StationId, JObject.Parse("{\"title\":\"Bay 9\"}"));
+				_run.WaitForLog(mark, "The home app to use was changed to 'Deep Dive'");
+				using var home = _run.WaitForProcess("Home");
+				_run.SetSceneApp(home.Id);
+				_run.WaitForLog(mark, "(Deep Dive)");
+
+				mark = _run.ReadLog().Length;
+				Assert.Equal("Failed", StartGame("game-content"));
+				_run.WaitForLog(mark, "|Starting 'Deep Dive' with ID 'game-appkey' if nothing else is running because we couldn't start 'Canyon Flight' with ID 'game-content'.");
+			});
+		}
+
+		private static int Count(string text, string part) => text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
+
+		[Fact]
+		public void TheHomeAppStartsByItselfFifteenSecondsAfterTheLastLaunch()
+		{
+			var launch = _run.CallAsync("startGame", "{\"id\":\"game-path\"}");
+			using var title = _run.WaitForProcess("OrbitRunner");
+			_run.SetSceneApp(title.Id);
+			Assert.Equal("{\"data\":\"Succeeded\"}", launch.Result.Value<string>());
+			var launched = DateTime.UtcNow;
+			var mark = _run.ReadLog().Length;
+
+			// Turned on while a title runs, the home app waits for it to end.
+			_run.WithHomeApp("game-appkey", () =>
+			{
+				Thread.Sleep(3000);
+				End(title);
+				_run.WaitForLog(mark, "-[\"QuitCompleted\"]-> \"NoSceneApp\"");
+				Assert.Empty(Process.GetProcessesByName("Home"));
+
+				using var home = _run.WaitForProcess("Home");
+				var waited = DateTime.UtcNow - launched;
+				Assert.InRange(waited.TotalSeconds, 13.5, 25);
+				_run.WaitForLog(mark, "|Starting app 'Deep Dive' with ID 'game-appkey' because nothing else is running.");
+				_run.SetSceneApp(home.Id);
+				_run.WaitForLog(mark, "|App 'Deep Dive' with ID 'game-appkey' was successfully recognized as the current scene app");
+			});
+		}
+
+		[Fact]
+		public void ShortcutsAreRebuiltForTheEnabledTitlesFiveSecondsAfterTheStationChanges()
+		{
+			var mark = _run.ReadLog().Length;
+			var changed = DateTime.UtcNow;
+			_run.SetStationGames(disabled: "game-content");
+			try
+			{
+				_run.WaitForLog(mark, "|Creating 8 shortcuts.");
+				Assert.True(DateTime.UtcNow - changed >= TimeSpan.FromSeconds(4.5));
+			}
+			finally
+			{
+				_run.SetStationGames();
+			}
+		}
+	}
+}
