@@ -20,6 +20,7 @@ namespace Service.Tests.Service.StationUi
 		private readonly string _scriptLog;
 		private readonly string _stateFile;
 		private readonly Process _service;
+		private readonly Process? _tray;
 		private int _commands;
 
 		internal BackendProcess Backend { get; } = new BackendProcess();
@@ -32,9 +33,13 @@ namespace Service.Tests.Service.StationUi
 		{
 		}
 
-		/// <summary>The given launch arguments come before the addresses.</summary>
-		protected StationUiRun(string arguments)
+		/// <summary>
+		/// The given launch arguments come before the addresses; the tray process, when given, runs
+		/// before the service so that its icon docks there.
+		/// </summary>
+		protected StationUiRun(string arguments, Process? tray = null)
 		{
+			_tray = tray;
 			Home = Directory.CreateDirectory(Path.Combine(Backend.Folder, "home")).FullName;
 			_pageFolder = Directory.CreateDirectory(Path.Combine(Backend.Folder, "page")).FullName;
 			_scriptLog = Path.Combine(Backend.Folder, "scripts.log");
@@ -150,6 +155,12 @@ namespace Service.Tests.Service.StationUi
 			}
 
 			_service.Dispose();
+			if (_tray != null && !_tray.HasExited)
+			{
+				_tray.Kill();
+			}
+
+			_tray?.Dispose();
 			Backend.Dispose();
 		}
 	}
