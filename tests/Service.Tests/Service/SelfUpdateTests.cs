@@ -1,11 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using Service.Tests.Communication;
+using Service.Tests.Service.StationUi;
 using Xunit;
 
 namespace Service.Tests.Service
@@ -77,6 +82,78 @@ namespace Service.Tests.Service
 			Assert.True(service.HasExited, "The old version is still running.");
 			Assert.True(IsRunning(newExecutable), "The new version wasn't started.");
 			Assert.Equal("1.1.0", File.ReadAllText(Path.Combine(AppRoot, "app-1.1.0", "release.txt")));
+
+			// The new version reads back the station that the old one stored, and starts without a sign-in.
+			var session = Path.Combine(Home, ".config", company, "Logs", "CurrentSession.log");
+			Assert.True(BackendProcess.WaitUntil(() => StationUiRun.Read(session).Contains(newExecutable)
+			                                           && StationUiRun.Read(session).Contains("ServiceSystem|Transitioned: \"Unstarted\" -[\"Start\"]->"), TimeSpan.FromSeconds(60)), StationUiRun.Read(session));
+		}
+
+		/// <summary>
+		/// The service, taken for "Northwind/app-1.0.0" through SQUIRREL_APP_DIR, finds 1.1.0 on a feed
+		/// that holds the package request back, so it stays in Downloading. The page's restart request
+		/// goes through ServiceSystem.RestartAsync to SquirrelSystem.RequestShutdownAsync, which refuses
+		/// it: nothing restarts and the download goes on.
+		/// </summary>
+		[Fact]
+		public void ARestartDuringTheDownloadIsRefused()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var feedUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
+			listener.Stop();
+			var held = new List<HttpListenerContext>();
+			using var feed = new HttpListener { Prefixes = { feedUrl } };
+			feed.Start();
+			feed.BeginGetContext(Serve, null);
+			void Serve(IAsyncResult result)
+			{
+				try
+				{
+					var context = feed.EndGetContext(result);
+					feed.BeginGetContext(Serve, null);
+					if (context.Request.Url.AbsolutePath.EndsWith("/RELEASES"))
+					{
+						var releases = Encoding.ASCII.GetBytes(new string('0', 40) + " Northwind-1.1.0-full.nupkg 1");
+						context.Response.OutputStream.Write(releases, 0, releases.Length);
+						context.Response.Close();
+						return;
+					}
+
+					lock (held) { held.Add(context); }
+				}
+				catch (Exception)
+				{
+					// The feed was closed with the test.
+				}
+			}
+
+			Environment.SetEnvironmentVariable("SQUIRREL_APP_DIR", Path.Combine(AppRoot, "app-1.0.0"));
+			try
+			{
+				using var run = new UpdatingRun($"-UpdateUrl {feedUrl} -UpdateTimeout 0");
+				run.WaitForServiceLog("SquirrelSystem", "-[\"IdleStarted\"]-> \"Downloading\"");
+				run.Bind();
+				run.Call("restartBackgroundService");
+
+				var log = StationUiRun.Read(run.ServiceLog);
+				Assert.DoesNotContain("Restarting the app with arguments", log);
+				Assert.EndsWith("-[\"IdleStarted\"]-> \"Downloading\"", log.Split('\n').Last(line => line.Contains("|SquirrelSystem|")).TrimEnd());
+				run.Bind();
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("SQUIRREL_APP_DIR", null);
+				// Answered before the feed closes, which Mono's listener doesn't survive with a request open.
+				lock (held) { held.ForEach(context => context.Response.Abort()); }
+			}
+		}
+
+		private sealed class UpdatingRun : StationUiRun
+		{
+			public UpdatingRun(string arguments) : base(arguments)
+			{
+			}
 		}
 
 		/// <summary>The service as the solution builds it, in the tests' own configuration (bin/&lt;configuration&gt;/net48/).</summary>
