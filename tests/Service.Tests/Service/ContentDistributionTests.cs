@@ -1,0 +1,97 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Service.Tests.Communication;
+using Xunit;
+
+namespace Service.Tests.Service
+{
+	/// <summary>
+	/// Job S20: the service, started from its Main against the backend stand-in, runs the content
+	/// CLI stand-in (Assets/valvatec-cli.exe) on a catalogue folder and, idle without OpenVR,
+	/// installs and uninstalls the station's title as the backend's target status asks.
+	/// </summary>
+	public sealed class ContentDistributionTests : IDisposable
+	{
+		private readonly BackendProcess _backend = new BackendProcess();
+		private readonly string _home;
+		private readonly string _catalogue;
+		private readonly string _installLocation;
+		private Process? _service;
+
+		public ContentDistributionTests()
+		{
+			_home = Directory.CreateDirectory(Path.Combine(_backend.Folder, "home")).FullName;
+			_catalogue = Directory.CreateDirectory(Path.Combine(_backend.Folder, "catalogue")).FullName;
+			_installLocation = Path.Combine(_backend.Folder, "Northwind Content");
+		}
+
+		public void Dispose()
+		{
+			if (_service != null && !_service.HasExited)
+			{
+				_service.Kill();
+				_service.WaitForExit();
+			}
+			_service?.Dispose();
+			// The CLI ends by itself once the service's process is gone.
+			Thread.Sleep(3000);
+			_backend.Dispose();
+		}
+
+		private string ReadLog()
+		{
+			using var stream = new FileStream(Path.Combine(_home, ".config", "Northwind", "Logs", "CurrentSession.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+			return new StreamReader(stream).ReadToEnd();
+		}
+
+		private JToken? StationGame(string id) =>
+			_backend.ReadData()["stations"]!.SelectMany(station => station["stationGames"]!).FirstOrDefault(content => (string)content["id"]! == id);
+
+		// The service's build has to put stubs/ContentCli's valvatec-cli.exe in its Assets folder
+		// first (Paths.Files.ContentDistributionCli); drop the Skip once it does.
+		[Fact(Skip = "Assets/valvatec-cli.exe is not yet copied beside the built service.")]
+		public void TheTargetStatusInstallsAndUninstallsTheTitleFromTheCatalogue()
+		{
+			var exe = SelfUpdateTests.ServiceExecutable();
+			var dataRoot = Directory.CreateDirectory(Path.Combine(_home, ".config", "Northwind", "Content")).Parent!.FullName;
+			File.WriteAllText(Path.Combine(dataRoot, "auth.json"), "{\"token\":\"token-operator\"}");
+			// The CLI's database starts with one install location, so nothing is written beside the
+			// drives' roots.
+			File.WriteAllText(Path.Combine(dataRoot, "Content", "Data.db"), new JObject { ["installLocations"] = new JArray(new JObject { ["id"] = "test", ["path"] = _installLocation }) }.ToString());
+			using (var zip = ZipFile.Open(Path.Combine(_catalogue, "CanyonFlight-1.0.zip"), ZipArchiveMode.Create))
+			using (var writer = new StreamWriter(zip.CreateEntry("CanyonFlight.exe").Open()))
+			{
+				writer.Write("1.0");
+			}
+			File.WriteAllText(Path.Combine(_catalogue, "catalogue.json"), "{\"games\":[{\"id\":7,\"title\":\"Canyon Flight\",\"contentOwnershipUUID\":\"ownership-1\",\"uploads\":[{\"id\":70,\"uuid\":\"upload-70\",\"builds\":[{\"id\":700,\"uuid\":\"build-700\",\"archive\":\"CanyonFlight-1.0.zip\"}]}]}]}");
+
+			var stations = _backend.ReadData()["stations"]!.Select(station => (string)station["id"]!).ToArray();
+			var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" -ApiUrlPrefix {_backend.Url}/graphql -UiUrlPrefix {_backend.Url}/files/ui -VideoReelUrlPrefix {_backend.Url}/files/reel -ContentApiUrlPrefix \"{_catalogue}\" -UpdateUrl {_backend.Folder}")
+			{
+				UseShellExecute = false
+			};
+			startInfo.EnvironmentVariables["HOME"] = _home;
+			startInfo.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(_home, ".config");
+			startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+			startInfo.EnvironmentVariables["STACKDRIVER_LOG_FILE"] = Path.Combine(_backend.Folder, "cloud.log");
+			_service = Process.Start(startInfo)!;
+
+			string? stationId = null;
+			Assert.True(BackendProcess.WaitUntil(() => (stationId = _backend.ReadData()["stations"]!.Select(station => (string)station["id"]!).Except(stations).FirstOrDefault()) != null, TimeSpan.FromSeconds(90)), ReadLog());
+			_backend.Patch("stations", stationId!, JObject.Parse("{\"stationGames\":[{\"id\":\"sg-t\",\"enabled\":true,\"game\":\"game-content\",\"status\":null,\"targetStatus\":\"install_pending\",\"updatedAt\":\"2026-01-01T00:00:00Z\"}]}"));
+
+			var exePath = Path.Combine(_installLocation, "7", "CanyonFlight.exe");
+			Assert.True(BackendProcess.WaitUntil(() => (string?)StationGame("sg-t")!["status"] == "installed", TimeSpan.FromSeconds(90)), ReadLog());
+			Assert.Equal("1.0", File.ReadAllText(exePath));
+
+			_backend.Patch("stationGames", "sg-t", JObject.Parse("{\"targetStatus\":\"uninstall_pending\"}"));
+			Assert.True(BackendProcess.WaitUntil(() => (string?)StationGame("sg-t")!["status"] == "uninstalled", TimeSpan.FromSeconds(60)), ReadLog());
+			Assert.False(File.Exists(exePath));
+		}
+	}
+}
