@@ -52,9 +52,7 @@ namespace Service.Tests.Service
 		private JToken? StationGame(string id) =>
 			_backend.ReadData()["stations"]!.SelectMany(station => station["stationGames"]!).FirstOrDefault(content => (string)content["id"]! == id);
 
-		// The service's build has to put stubs/ContentCli's valvatec-cli.exe in its Assets folder
-		// first (Paths.Files.ContentDistributionCli); drop the Skip once it does.
-		[Fact(Skip = "Assets/valvatec-cli.exe is not yet copied beside the built service.")]
+		[Fact]
 		public void TheTargetStatusInstallsAndUninstallsTheTitleFromTheCatalogue()
 		{
 			var exe = SelfUpdateTests.ServiceExecutable();
