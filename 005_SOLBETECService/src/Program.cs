@@ -26,7 +26,12 @@ namespace SOLBETEC.Service
 					return;
 				}
 
-				Application.Run(new UI.ApplicationContext());
+				// Mono's Application.Run does not dispose the context, and so not the tray icon either.
+				using (var context = new UI.ApplicationContext())
+				{
+					Application.Run(context);
+				}
+
 				HandleCef.TearDown();
 			}
 		}

@@ -197,6 +197,8 @@ namespace SOLBETEC.Service.UI
                 ContextMenuStrip = contextMenuStrip,
                 Visible = true
             };
+            // Mono's NotifyIcon(IContainer) does not add itself to the container.
+            container.Add(notifyIcon);
 
             notifyIcon.Click += (_, _) => ApplicationContext.Instance.RunOnUiContext(new Action(() =>
             {

@@ -55,6 +55,7 @@ namespace Service.Tests.Service
 				_uiContext = SynchronizationContext.Current;
 				started.Set();
 				Application.Run(context);
+				context.Dispose();
 				HandleCef.TearDown();
 			});
 			UiThread.SetApartmentState(ApartmentState.STA);

@@ -221,6 +221,14 @@ namespace SOLBETEC.Service.Systems.StationUI
             stationUiSystem.CreatingBrowser += OnStationUiCreatingBrowser;
             stationUiSystem.DisposingBrowser += OnStationUiDisposingBrowser;
 
+            // The station UI may have made its browser already, from its own station subscription;
+            // its handlers are taken off first so that they are not attached twice.
+            if (stationUiSystem.Browser is not null)
+            {
+                OnStationUiDisposingBrowser(stationUiSystem, EventArgs.Empty);
+                OnStationUiCreatingBrowser(stationUiSystem, EventArgs.Empty);
+            }
+
             // The station UI leaving Unstarted means its browser started, and entering Unstarted
             // means it stopped; these hooks keep this system's state tied to the browser's
             // lifetime.

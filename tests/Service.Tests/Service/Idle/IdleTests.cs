@@ -20,16 +20,6 @@ namespace Service.Tests.Service.Idle
 		{
 			StationId = (string)Backend.ReadData()["stations"]!.Last!["id"]!;
 
-			// The station's data can start the station UI before its interop system listens for the
-			// browser, whose page then binds nothing; stopping and starting the UI through the venue's
-			// settings gives the page a browser that binds.
-			var mark = Read(ServiceLog).Length;
-			Backend.Patch("organization", "org-1", JObject.Parse("{\"contentOnly\":true}"));
-			Backend.Patch("station", StationId, JObject.Parse("{\"launcherEnabled\":false}"));
-			Assert.True(BackendProcess.WaitUntil(() => Read(ServiceLog).Substring(mark).Contains("-[\"Stop\"]-> \"Unstarted\""), TimeSpan.FromSeconds(60)));
-			Backend.Patch("station", StationId, JObject.Parse("{\"launcherEnabled\":true}"));
-			Backend.Patch("organization", "org-1", JObject.Parse("{\"contentOnly\":false}"));
-			Assert.True(BackendProcess.WaitUntil(() => Read(ServiceLog).Substring(mark).Contains("StationUiSystem|Transitioned: \"Unstarted\" -[\"Start\"]->"), TimeSpan.FromSeconds(60)));
 			Bind();
 		}
 	}
