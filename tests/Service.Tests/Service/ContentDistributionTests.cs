@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Service.Tests.Communication;
+using Service.Tests.Service.StationUi;
 using Xunit;
 
 namespace Service.Tests.Service
@@ -22,6 +23,7 @@ namespace Service.Tests.Service
 		private readonly string _catalogue;
 		private readonly string _installLocation;
 		private Process? _service;
+		private readonly Process _tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 100 --height 32") { UseShellExecute = false })!;
 
 		public ContentDistributionTests()
 		{
@@ -38,6 +40,8 @@ namespace Service.Tests.Service
 				_service.WaitForExit();
 			}
 			_service?.Dispose();
+			_tray.Kill();
+			_tray.Dispose();
 			// The CLI ends by itself once the service's process is gone.
 			Thread.Sleep(3000);
 			_backend.Dispose();
@@ -49,11 +53,59 @@ namespace Service.Tests.Service
 			return new StreamReader(stream).ReadToEnd();
 		}
 
+		private JToken Cave() => JObject.Parse(File.ReadAllText(Path.Combine(_home, ".config", "Northwind", "Content", "Data.db")))["caves"]!.Single();
+
+		/// <summary>
+		/// Clicks the tray item at that offset from the menu's bottom and returns the window of the
+		/// form it opens.
+		/// </summary>
+		private static string OpenForm(int offset, string title)
+		{
+			TrayFormTests.ClickTrayItem(offset);
+			string? window = null;
+			Assert.True(BackendProcess.WaitUntil(() => (window = TrayFormTests.XDoTool($"search --name \"{title}\"").Split('\n').FirstOrDefault(id => id.Length > 0)) != null, TimeSpan.FromSeconds(20)), title);
+			return window!;
+		}
+
+		/// <summary>
+		/// Switch Game Builds: picks the installed title, asks for its builds and uses the first, 1.0.
+		/// </summary>
+		private void SwitchToTheFirstBuild(string exePath)
+		{
+			var window = OpenForm(-86, "Switch Game Builds");
+			Thread.Sleep(2000);
+			TrayFormTests.XDoTool($"mousemove --window {window} 53 40 click 1 mousemove --window {window} 57 191 click 1");
+			Thread.Sleep(3000);
+			TrayFormTests.XDoTool($"mousemove --window {window} 48 236 click 1 mousemove --window {window} 62 388 click 1");
+			Assert.True(BackendProcess.WaitUntil(() => File.Exists(exePath) && File.ReadAllText(exePath) == "1.0", TimeSpan.FromSeconds(30)), ReadLog());
+		}
+
+		[Fact]
+		public void SwitchGameBuildsInstallsTheChosenBuildAndPinsTheTitle()
+		{
+			SwitchToTheFirstBuild(StartAndInstall());
+			Assert.True(BackendProcess.WaitUntil(() => (long)Cave()["build"]!["id"]! == 700 && (bool)Cave()["pinned"]!, TimeSpan.FromSeconds(10)), ReadLog());
+		}
+
+		[Fact]
+		public void UnpinGameUnpinsThePinnedTitle()
+		{
+			SwitchToTheFirstBuild(StartAndInstall());
+			Assert.True(BackendProcess.WaitUntil(() => (bool)Cave()["pinned"]!, TimeSpan.FromSeconds(10)), ReadLog());
+			var window = OpenForm(-64, "Unpin Game");
+			Thread.Sleep(2000);
+			TrayFormTests.XDoTool($"mousemove --window {window} 53 40 click 1 mousemove --window {window} 57 191 click 1");
+			Assert.True(BackendProcess.WaitUntil(() => !(bool)Cave()["pinned"]!, TimeSpan.FromSeconds(10)), ReadLog());
+		}
+
 		private JToken? StationGame(string id) =>
 			_backend.ReadData()["stations"]!.SelectMany(station => station["stationGames"]!).FirstOrDefault(content => (string)content["id"]! == id);
 
-		[Fact]
-		public void TheTargetStatusInstallsAndUninstallsTheTitleFromTheCatalogue()
+		/// <summary>
+		/// Starts the service with -TechSupport, a tray on the display and a catalogue of two builds, and
+		/// has the backend's target status install the title: the newest build.
+		/// </summary>
+		private string StartAndInstall()
 		{
 			var exe = SelfUpdateTests.ServiceExecutable();
 			var dataRoot = Directory.CreateDirectory(Path.Combine(_home, ".config", "Northwind", "Content")).Parent!.FullName;
@@ -61,15 +113,16 @@ namespace Service.Tests.Service
 			// The CLI's database starts with one install location, so nothing is written beside the
 			// drives' roots.
 			File.WriteAllText(Path.Combine(dataRoot, "Content", "Data.db"), new JObject { ["installLocations"] = new JArray(new JObject { ["id"] = "test", ["path"] = _installLocation }) }.ToString());
-			using (var zip = ZipFile.Open(Path.Combine(_catalogue, "CanyonFlight-1.0.zip"), ZipArchiveMode.Create))
-			using (var writer = new StreamWriter(zip.CreateEntry("CanyonFlight.exe").Open()))
+			foreach (var version in new[] { "1.0", "2.0" })
 			{
-				writer.Write("1.0");
+				using var zip = ZipFile.Open(Path.Combine(_catalogue, $"CanyonFlight-{version}.zip"), ZipArchiveMode.Create);
+				using var writer = new StreamWriter(zip.CreateEntry("CanyonFlight.exe").Open());
+				writer.Write(version);
 			}
-			File.WriteAllText(Path.Combine(_catalogue, "catalogue.json"), "{\"games\":[{\"id\":7,\"title\":\"Canyon Flight\",\"contentOwnershipUUID\":\"ownership-1\",\"uploads\":[{\"id\":70,\"uuid\":\"upload-70\",\"builds\":[{\"id\":700,\"uuid\":\"build-700\",\"archive\":\"CanyonFlight-1.0.zip\"}]}]}]}");
+			File.WriteAllText(Path.Combine(_catalogue, "catalogue.json"), "{\"games\":[{\"id\":7,\"title\":\"Canyon Flight\",\"contentOwnershipUUID\":\"ownership-1\",\"uploads\":[{\"id\":70,\"uuid\":\"upload-70\",\"builds\":[{\"id\":700,\"uuid\":\"build-700\",\"userVersion\":\"1.0\",\"archive\":\"CanyonFlight-1.0.zip\"},{\"id\":701,\"uuid\":\"build-701\",\"userVersion\":\"2.0\",\"archive\":\"CanyonFlight-2.0.zip\"}]}]}]}");
 
 			var stations = _backend.ReadData()["stations"]!.Select(station => (string)station["id"]!).ToArray();
-			var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" -ApiUrlPrefix {_backend.Url}/graphql -UiUrlPrefix {_backend.Url}/files/ui -VideoReelUrlPrefix {_backend.Url}/files/reel -ContentApiUrlPrefix \"{_catalogue}\" -UpdateUrl {_backend.Folder}")
+			var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" -ApiUrlPrefix {_backend.Url}/graphql -UiUrlPrefix {_backend.Url}/files/ui -VideoReelUrlPrefix {_backend.Url}/files/reel -ContentApiUrlPrefix \"{_catalogue}\" -UpdateUrl {_backend.Folder} -TechSupport")
 			{
 				UseShellExecute = false
 			};
@@ -83,9 +136,15 @@ namespace Service.Tests.Service
 			Assert.True(BackendProcess.WaitUntil(() => (stationId = _backend.ReadData()["stations"]!.Select(station => (string)station["id"]!).Except(stations).FirstOrDefault()) != null, TimeSpan.FromSeconds(90)), ReadLog());
 			_backend.Patch("stations", stationId!, JObject.Parse("{\"stationGames\":[{\"id\":\"sg-t\",\"enabled\":true,\"game\":\"game-content\",\"status\":null,\"targetStatus\":\"install_pending\",\"updatedAt\":\"2026-01-01T00:00:00Z\"}]}"));
 
-			var exePath = Path.Combine(_installLocation, "7", "CanyonFlight.exe");
 			Assert.True(BackendProcess.WaitUntil(() => (string?)StationGame("sg-t")!["status"] == "installed", TimeSpan.FromSeconds(90)), ReadLog());
-			Assert.Equal("1.0", File.ReadAllText(exePath));
+			return Path.Combine(_installLocation, "7", "CanyonFlight.exe");
+		}
+
+		[Fact]
+		public void TheTargetStatusInstallsAndUninstallsTheTitleFromTheCatalogue()
+		{
+			var exePath = StartAndInstall();
+			Assert.Equal("2.0", File.ReadAllText(exePath));
 
 			_backend.Patch("stationGames", "sg-t", JObject.Parse("{\"targetStatus\":\"uninstall_pending\"}"));
 			Assert.True(BackendProcess.WaitUntil(() => (string?)StationGame("sg-t")!["status"] == "uninstalled", TimeSpan.FromSeconds(60)), ReadLog());

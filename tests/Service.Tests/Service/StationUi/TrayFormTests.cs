@@ -31,7 +31,7 @@ namespace Service.Tests.Service.StationUi
 
 		public TrayFormTests(TrayRun run) => _run = run;
 
-		private static string XDoTool(string arguments)
+		internal static string XDoTool(string arguments)
 		{
 			using var process = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true })!;
 			var output = process.StandardOutput.ReadToEnd();
@@ -43,7 +43,7 @@ namespace Service.Tests.Service.StationUi
 		/// Opens the tray menu and clicks the item at that height: from the menu's top when positive
 		/// (22 pixels a row below the version row and its separator), from its bottom when negative.
 		/// </summary>
-		private static void ClickTrayItem(int offset)
+		internal static void ClickTrayItem(int offset)
 		{
 			var geometry = XDoTool("search --name \"^panel$\" getwindowgeometry --shell").Split('\n').Select(line => line.Split('=')).ToDictionary(pair => pair[0], pair => int.Parse(pair[1]));
 			var x = geometry["X"] + geometry["WIDTH"] - 12;
