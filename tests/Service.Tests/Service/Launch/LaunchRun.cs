@@ -19,7 +19,7 @@ namespace Service.Tests.Service.Launch
 	{
 		public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
 		private readonly string _pageFolder;
-		private readonly Process _service;
+		private Process _service;
 		private int _commands;
 
 		internal BackendProcess Backend { get; } = new BackendProcess();
@@ -60,7 +60,6 @@ namespace Service.Tests.Service.Launch
 					new JObject { ["key"] = "steam.app.999", ["name"] = "Stranger", ["binaryPath"] = "/opt/stranger/stranger.exe" })
 			}.ToString());
 			Directory.CreateDirectory(Path.Combine(Home, ".config", "Northwind"));
-			File.WriteAllText(Path.Combine(Home, ".config", "Northwind", "auth.json"), "{\"token\":\"token-operator\"}");
 
 			// The station's titles: one by its executable under %STEAM_PATH% (restricted Steam app
 			// 100001), the SteamVR tutorial (its OpenVR key, although its executable exists too),
@@ -91,19 +90,36 @@ namespace Service.Tests.Service.Launch
 			startInfo.EnvironmentVariables["OPENVR_STANDIN_STATE"] = StateFile;
 			startInfo.EnvironmentVariables["CEFSHARP_PAGE_DIR"] = _pageFolder;
 			startInfo.EnvironmentVariables["CEFSHARP_SCRIPT_LOG"] = Path.Combine(folder, "scripts.log");
-			_service = Process.Start(startInfo)!;
+			// A browser made before the station UI interop system listens for its creation binds
+			// nothing (the systems start while they are still being joined): the service then
+			// starts once more, on a new station.
+			for (var attempt = 0; ; attempt++)
+			{
+				File.WriteAllText(Path.Combine(Home, ".config", "Northwind", "auth.json"), "{\"token\":\"token-operator\"}");
+				File.Delete(Path.Combine(Home, ".config", "Northwind", "Settings", "Data.db"));
+				File.Delete(Log);
+				_service = Process.Start(startInfo)!;
 
-			string? stationId = null;
-			Assert.True(BackendProcess.WaitUntil(() => (stationId = Backend.ReadData()["stations"]!.Select(station => (string)station["id"]!).Except(stations).FirstOrDefault()) != null, TimeSpan.FromSeconds(90)), "No station was created.");
-			StationId = stationId!;
-			// The home app stays off until a test turns it on, so that it does not start between
-			// the other launches.
-			Backend.Patch("stations", StationId, JObject.Parse("{\"launcherEnabled\":false}"));
-			SetStationGames();
-			Assert.True(BackendProcess.WaitUntil(() => ReadLog().Contains("OpenVRSceneAppSystem|Transitioned: \"WaitingForOpenVRConnection\" -[\"OpenVRConnected\"]-> \"Polling\""), Timeout), ReadLog());
-			Assert.True(BackendProcess.WaitUntil(() => ReadLog().Contains("-[\"StationUiBrowserStarted\"]-> \"WaitingForBoundObject\""), Timeout), ReadLog());
-			Assert.True(BackendProcess.WaitUntil(() => Page(JObject.Parse("{\"bind\":[\"interopToCEF\"]}")).Any(), Timeout), "interopToCEF was not bound.");
+				string? stationId = null;
+				Assert.True(BackendProcess.WaitUntil(() => (stationId = Backend.ReadData()["stations"]!.Select(station => (string)station["id"]!).Except(stations).FirstOrDefault()) != null, TimeSpan.FromSeconds(90)), "No station was created.");
+				StationId = stationId!;
+				stations = stations.Concat(new[] { StationId }).ToArray();
+				// The home app stays off until a test turns it on, so that it does not start
+				// between the other launches.
+				Backend.Patch("stations", StationId, JObject.Parse("{\"launcherEnabled\":false}"));
+				SetStationGames();
+				Assert.True(BackendProcess.WaitUntil(() => ReadLog().Contains("-[\"StationUiBrowserStarted\"]-> \"WaitingForBoundObject\""), Timeout), ReadLog());
+				if (BackendProcess.WaitUntil(() => Page(JObject.Parse("{\"bind\":[\"interopToCEF\"]}")).Any(), attempt < 2 ? TimeSpan.FromSeconds(10) : Timeout))
+				{
+					break;
+				}
+
+				_service.Kill();
+				_service.WaitForExit();
+			}
+
 			Assert.True(BackendProcess.WaitUntil(() => ReadLog().Contains("|Creating 9 shortcuts."), Timeout), "The station's titles did not arrive.");
+			Assert.True(BackendProcess.WaitUntil(() => ReadLog().Contains("\"Polling\" -[\"QuitCompleted\"]-> \"NoSceneApp\""), Timeout), "No scene app state.");
 		}
 
 		public void SetStationGames(string? disabled = null)

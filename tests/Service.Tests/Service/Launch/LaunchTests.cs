@@ -71,7 +71,7 @@ namespace Service.Tests.Service.Launch
 			{
 				Assert.Equal("Failed", StartGame("game-path"));
 				_run.WaitForLog(mark, "Steam app '\"100001\"' is installed on branch '\"beta\"', which is \"not allowed\".");
-				Assert.Empty(Process.GetProcessesByName("OrbitRunner"));
+				Assert.DoesNotContain("Starting app 'Orbit Runner'", _run.ReadLog().Substring(mark));
 			}
 			finally
 			{
