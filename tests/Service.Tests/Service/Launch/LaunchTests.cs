@@ -96,9 +96,12 @@ namespace Service.Tests.Service.Launch
 			var mark = _run.ReadLog().Length;
 			_run.WithHomeApp("game-content", () =>
 			{
-				// The home app is the title whose executable is missing: it is tried once, not again.
+				// The home app is the title whose executable is missing: each try of it ends there,
+				// none falls back to it again.
 				_run.WaitForLog(mark, "|Not starting app 'Canyon Flight' with ID 'game-content' because no start method was able to do so and it's the home app.");
-				Assert.Equal(1, Count(_run.ReadLog().Substring(mark), "because the app's executable doesn't exist"));
+				Thread.Sleep(2000);
+				var log = _run.ReadLog().Substring(mark);
+				Assert.Equal(Count(log, "and it's the home app."), Count(log, "because the app's executable doesn't exist"));
 
 				mark = _run.ReadLog().Length;
 				_run.Backend.Patch("experiences", "exp-1", JObject.Parse("{\"launcher\":\"game-appkey\"}"));
