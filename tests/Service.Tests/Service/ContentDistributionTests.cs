@@ -122,7 +122,7 @@ namespace Service.Tests.Service
 			File.WriteAllText(Path.Combine(_catalogue, "catalogue.json"), "{\"games\":[{\"id\":7,\"title\":\"Canyon Flight\",\"contentOwnershipUUID\":\"ownership-1\",\"uploads\":[{\"id\":70,\"uuid\":\"upload-70\",\"builds\":[{\"id\":700,\"uuid\":\"build-700\",\"userVersion\":\"1.0\",\"archive\":\"CanyonFlight-1.0.zip\"},{\"id\":701,\"uuid\":\"build-701\",\"userVersion\":\"2.0\",\"archive\":\"CanyonFlight-2.0.zip\"}]}]}]}");
 
 			var stations = _backend.ReadData()["stations"]!.Select(station => (string)station["id"]!).ToArray();
-			var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" -ApiUrlPrefix {_backend.Url}/graphql -UiUrlPrefix {_backend.Url}/files/ui -VideoReelUrlPrefix {_backend.Url}/files/reel -ContentApiUrlPrefix \"{_catalogue}\" -UpdateUrl {_backend.Folder} -TechSupport")
+			var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" -ApiUrlPrefix {_backend.Url}/graphql -UiUrlPrefix {_backend.Url}/files/ui -VideoReelUrlPrefix {_backend.Url}/files/reel -ContentApiUrlPrefix \"{_catalogue}\" -UpdateUrl {_backend.Folder} -SteamAppBranchRestrictionsUrl {_backend.Url}/Configuration/SteamAppBranchRestrictions.json -TechSupport")
 			{
 				UseShellExecute = false
 			};

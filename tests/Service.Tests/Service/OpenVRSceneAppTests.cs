@@ -77,7 +77,7 @@ namespace Service.Tests.Service
 			WriteState(JValue.CreateNull());
 
 			var stations = _backend.ReadData()["stations"]!.Select(station => (string)station["id"]!).ToArray();
-			var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" -ApiUrlPrefix {_backend.Url}/graphql -UiUrlPrefix {_backend.Url}/files/ui -VideoReelUrlPrefix {_backend.Url}/files/reel -ContentApiUrlPrefix {_backend.Url}/content -UpdateUrl {_backend.Folder}")
+			var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" -ApiUrlPrefix {_backend.Url}/graphql -UiUrlPrefix {_backend.Url}/files/ui -VideoReelUrlPrefix {_backend.Url}/files/reel -ContentApiUrlPrefix {_backend.Url}/content -UpdateUrl {_backend.Folder} -SteamAppBranchRestrictionsUrl {_backend.Url}/Configuration/SteamAppBranchRestrictions.json")
 			{
 				UseShellExecute = false
 			};

@@ -64,7 +64,7 @@ namespace Service.Tests.Service
 			File.WriteAllText(Path.Combine(Home, ".config", company, "auth.json"), "{\"token\": \"token-operator\"}");
 
 			var arguments = $"-ApiUrlPrefix {backend.Url}/graphql -UiUrlPrefix {backend.Url}/files/ui -VideoReelUrlPrefix {backend.Url}/files/reel "
-			                + $"-ContentApiUrlPrefix {backend.Url}/content -UpdateUrl \"{Feed}\" -UpdateTimeout 0";
+			                + $"-ContentApiUrlPrefix {backend.Url}/content -UpdateUrl \"{Feed}\" -UpdateTimeout 0 -SteamAppBranchRestrictionsUrl {backend.Url}/Configuration/SteamAppBranchRestrictions.json";
 			var startInfo = new ProcessStartInfo("mono", $"\"{Path.Combine(oldApp, "SOLBETEC.Service.exe")}\" {arguments}") { UseShellExecute = false, WorkingDirectory = oldApp };
 			startInfo.EnvironmentVariables["HOME"] = Home;
 			startInfo.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");

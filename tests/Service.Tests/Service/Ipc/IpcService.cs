@@ -53,7 +53,7 @@ namespace Service.Tests.Service.Ipc
 
 			var stations = Backend.ReadData()["stations"]!.Select(station => (string)station["id"]!).ToArray();
 			var url = Backend.Url;
-			var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" -ApiUrlPrefix {url}/graphql -UiUrlPrefix {url}/files/ui -VideoReelUrlPrefix {url}/files/reel -ContentApiUrlPrefix {url}/content -UpdateUrl {Backend.Folder} -AdTrackingUrlPrefix {url} -AdTrackingFunctionName impressions")
+			var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" -ApiUrlPrefix {url}/graphql -UiUrlPrefix {url}/files/ui -VideoReelUrlPrefix {url}/files/reel -ContentApiUrlPrefix {url}/content -UpdateUrl {Backend.Folder} -SteamAppBranchRestrictionsUrl {url}/Configuration/SteamAppBranchRestrictions.json -AdTrackingUrlPrefix {url} -AdTrackingFunctionName impressions")
 			{
 				UseShellExecute = false
 			};
