@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using SOLBETEC.Service.Data.Legacy;
 using ValvaTec.Communication;
 using ValvaTec.Communication.Data.Models;
 using ValvaTec.Communication.Exceptions;
@@ -205,28 +206,18 @@ namespace Service.Tests.Communication
 		}
 
 		[Fact]
-		public async Task MigrateAsync_turns_a_legacy_token_and_station_id_into_a_session_once()
+		public async Task MigrateAsync_turns_the_services_legacy_token_and_station_id_into_a_session_once()
 		{
 			var communication = _backend.NewCommunication();
-			await communication.AddOrUpdateAsync(new LegacyToken {Token = "token-operator"});
-			await communication.AddOrUpdateAsync(new LegacyStationId {StationId = "station-1"});
+			await communication.AddOrUpdateAsync(new ApiSettings("token-operator"));
+			await communication.AddOrUpdateAsync(new StationInfo("station-1"));
 
-			Assert.True(await communication.MigrateAsync<LegacyToken, LegacyStationId>());
+			Assert.True(await communication.MigrateAsync<ApiSettings, StationInfo>());
 			Assert.Equal("token-operator", (await communication.GetAsync<AuthenticationToken>()).Value);
 			Assert.Equal("Bay 1", (await communication.GetAsync<Station>()).Title);
-			Assert.Null(await communication.GetAsync<LegacyToken>());
+			Assert.Null(await communication.GetAsync<ApiSettings>());
 
-			Assert.False(await communication.MigrateAsync<LegacyToken, LegacyStationId>());
-		}
-
-		public sealed class LegacyToken : IMigratableAuthenticationToken
-		{
-			public string Token { get; set; } = "";
-		}
-
-		public sealed class LegacyStationId : IMigratableStationId
-		{
-			public string StationId { get; set; } = "";
+			Assert.False(await communication.MigrateAsync<ApiSettings, StationInfo>());
 		}
 	}
 }
