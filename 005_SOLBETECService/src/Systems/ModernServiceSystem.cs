@@ -81,7 +81,8 @@ namespace SOLBETEC.Service.Systems
 			StateMachine.Configure(State.ConnectionLost)
 				.Ignore(Trigger.ConnectionLost)
 				.Permit(Trigger.Start, State.Running)
-				.Permit(Trigger.Stop, State.Unstarted);
+				.Permit(Trigger.Stop, State.Unstarted)
+				.OnEntryAsync(() => StateMachine.FireAsync(Trigger.Start), "Restarts the modern service executable.");
 		}
 
 
@@ -138,11 +139,15 @@ namespace SOLBETEC.Service.Systems
 				CreateNoWindow = true
 			}.SafeStartAsync().ConfigureAwait(false);
 
-			// The parent's copies of the client handles are released once the child has inherited
-			// them; otherwise the pipes would not report a broken connection when the companion
-			// exits.
-			readerStream.DisposeLocalCopyOfClientHandle();
-			writerStream.DisposeLocalCopyOfClientHandle();
+			// The parent's copies of the client handles are released once the companion exits, so
+			// the pipes report a broken connection; until then a companion started under Mono,
+			// which inherits no handles, reaches them through this process.
+			process.EnableRaisingEvents = true;
+			process.Exited += (_, _) =>
+			{
+				readerStream.DisposeLocalCopyOfClientHandle();
+				writerStream.DisposeLocalCopyOfClientHandle();
+			};
 
 			// One comparer is shared by all push subscriptions; it compares projections by their
 			// serialized JSON, so a notification is sent only when the selected fields actually
