@@ -76,15 +76,18 @@ namespace Service.Tests.Service.Launch
 			System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(HotKeyManager).TypeHandle);
 			((System.Threading.ManualResetEvent)typeof(HotKeyManager).GetField("_windowReadyEvent", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).WaitOne();
 			HotKeyManager.HotKeyPressed += handler;
+			var window = (Form)typeof(HotKeyManager).GetField("_window", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
 			try
 			{
-				var window = (Form)typeof(HotKeyManager).GetField("_window", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
 				var message = Message.Create(window.Handle, 0x312, (IntPtr)1, (IntPtr)(((int)Keys.F1 << 16) | (int)(KeyModifiers.Control | KeyModifiers.Shift)));
 				window.Invoke(new Action(() => window.GetType().GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, new object[] { message })));
 			}
 			finally
 			{
 				HotKeyManager.HotKeyPressed -= handler;
+				// Ends the hot-key window's message loop, which would otherwise stay in the test process
+				// beside the tests that run the service's own UI thread.
+				window.Invoke(new Action(window.Close));
 			}
 
 			Assert.Equal(Keys.F1, pressed!.Key);

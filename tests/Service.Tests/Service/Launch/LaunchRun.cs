@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Service.Tests.Communication;
@@ -141,6 +142,9 @@ namespace Service.Tests.Service.Launch
 				Backend.Patch("stations", StationId, JObject.Parse("{\"launcherEnabled\":false}"));
 				Backend.Patch("experiences", "exp-1", JObject.Parse("{\"launcher\":\"93208360-21a6-11e8-b37e-5f1880ecba41\"}"));
 				EndTitles("Home");
+				// The OpenVR stand-in looks for an ended scene app every 500 ms; the next test's scene
+				// app must not replace it before the service has seen it quit.
+				Thread.Sleep(TimeSpan.FromSeconds(1.5));
 			}
 		}
 
