@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Drawing;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using NLog.Targets;
 
@@ -17,6 +18,7 @@ namespace NLog.Windows.Forms
 	{
 		private static readonly List<RichTextBoxTarget> _activeTargets = new List<RichTextBoxTarget>();
 		private readonly List<Tuple<string, RichTextBoxRowColoringRule>> _retained = new List<Tuple<string, RichTextBoxRowColoringRule>>();
+		private SynchronizationContext _formContext;
 
 		static RichTextBoxTarget()
 		{
@@ -121,6 +123,7 @@ namespace NLog.Windows.Forms
 			Detach();
 			TargetForm = form;
 			TargetRichTextBox = textBox;
+			_formContext = SynchronizationContext.Current;
 			textBox.Disposed += OnTextBoxDisposed;
 
 			Tuple<string, RichTextBoxRowColoringRule>[] lines;
@@ -152,12 +155,17 @@ namespace NLog.Windows.Forms
 				Detach();
 		}
 
-		/// <summary>Runs on the text box's thread once it has a handle, else right here.</summary>
-		private static void Post(Control control, Action action)
+		/// <summary>
+		/// Runs on the thread that attached the text box (the form's), else on the text box's thread
+		/// once it has a handle, else right here.
+		/// </summary>
+		private void Post(Control control, Action action)
 		{
 			try
 			{
-				if (control.IsHandleCreated && control.InvokeRequired)
+				if (_formContext != null)
+					_formContext.Post(state => action(), null);
+				else if (control.IsHandleCreated && control.InvokeRequired)
 					control.BeginInvoke(action);
 				else
 					action();

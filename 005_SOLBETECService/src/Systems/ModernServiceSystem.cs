@@ -86,7 +86,7 @@ namespace SOLBETEC.Service.Systems
 		}
 
 
-		protected override Task DoStartAsync() => Task.CompletedTask;
+		protected override Task DoStartAsync() => StateMachine.FireAsync(Trigger.Start);
 
 
 		/// <summary>

@@ -36,8 +36,7 @@ namespace Service.Tests.Service
 		{
 			if (_service != null && !_service.HasExited)
 			{
-				_service.Kill();
-				_service.WaitForExit();
+				ServiceProcess.Kill(_service);
 			}
 			_service?.Dispose();
 			_tray.Kill();

@@ -24,8 +24,7 @@ namespace Service.Tests.Service
 			{
 				if (process != null && !process.HasExited)
 				{
-					process.Kill();
-					process.WaitForExit();
+					ServiceProcess.Kill(process);
 				}
 
 				process?.Dispose();

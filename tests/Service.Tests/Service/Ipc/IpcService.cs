@@ -164,8 +164,7 @@ namespace Service.Tests.Service.Ipc
 			_connection?.Dispose();
 			if (!_service.HasExited)
 			{
-				_service.Kill();
-				_service.WaitForExit();
+				ServiceProcess.Kill(_service);
 			}
 
 			_service.Dispose();

@@ -91,6 +91,7 @@ namespace Service.Tests.Service.Launch
 			startInfo.EnvironmentVariables["OPENVR_STANDIN_STATE"] = StateFile;
 			startInfo.EnvironmentVariables["CEFSHARP_PAGE_DIR"] = _pageFolder;
 			startInfo.EnvironmentVariables["CEFSHARP_SCRIPT_LOG"] = Path.Combine(folder, "scripts.log");
+			startInfo.EnvironmentVariables["SessionTracking__ApiEndpoint"] = url + "/content-sessions";
 			// A browser made before the station UI interop system listens for its creation binds
 			// nothing (the systems start while they are still being joined): the service then
 			// starts once more, on a new station.
@@ -115,8 +116,7 @@ namespace Service.Tests.Service.Launch
 					break;
 				}
 
-				_service.Kill();
-				_service.WaitForExit();
+				ServiceProcess.Kill(_service);
 			}
 
 			Assert.True(BackendProcess.WaitUntil(() => ReadLog().Contains("|Creating 9 shortcuts."), Timeout), "The station's titles did not arrive.");
@@ -223,8 +223,7 @@ namespace Service.Tests.Service.Launch
 		{
 			if (!_service.HasExited)
 			{
-				_service.Kill();
-				_service.WaitForExit();
+				ServiceProcess.Kill(_service);
 			}
 
 			_service.Dispose();

@@ -50,6 +50,40 @@ namespace Service.Tests.Service.Launch
 			_run.WaitForLog(mark, "\"Rendering\" -[\"QuitCompleted\"]-> \"NoSceneApp\"");
 		}
 
+		/// <summary>Job S26: the companion program that the service starts links to it and posts the session of a title the service launched.</summary>
+		[Fact]
+		public void TheCompanionPostsTheSessionOfALaunchedTitleWithTheServicesStation()
+		{
+			var mark = _run.ReadLog().Length;
+			var sessions = Sessions().Length;
+			var launch = _run.CallAsync("startGame", "{\"id\":\"game-appkey\"}");
+			using var title = _run.WaitForProcess("Home");
+			_run.SetSceneApp(title.Id);
+			Assert.Equal("{\"data\":\"Succeeded\"}", launch.Result.Value<string>());
+			Thread.Sleep(3000);
+			End(title);
+			_run.WaitForLog(mark, "\"Rendering\" -[\"QuitCompleted\"]-> \"NoSceneApp\"");
+
+			Assert.True(BackendProcess.WaitUntil(() => Sessions().Length > sessions, LaunchRun.Timeout), "No session was posted.");
+			var session = Sessions().Last();
+			Assert.Equal(_run.StationId, (string)session["station"]!["uuid"]!);
+			Assert.Equal("Deep Dive", (string)session["content"]!["name"]!);
+			Assert.InRange((long)session["duration"]!, 2, 20);
+		}
+
+		[Fact]
+		public void TheServiceStartsItsCompanionAgainWhenTheLinkIsLost()
+		{
+			var mark = _run.ReadLog().Length;
+			using var companion = _run.WaitForProcess("ValvaTec.Windows");
+			var id = companion.Id;
+			End(companion);
+			_run.WaitForLog(mark, "\"ConnectionLost\" -[\"Start\"]-> \"Running\"");
+			Assert.True(BackendProcess.WaitUntil(() => Process.GetProcessesByName("ValvaTec.Windows").Any(process => process.Id != id), LaunchRun.Timeout), "No companion was started again.");
+		}
+
+		private JToken[] Sessions() => _run.Backend.Received()["contentSessions"]!.Select(session => session["body"]!).Where(body => (string)body["content"]!["uuid"]! == "sg-game-appkey").ToArray();
+
 		[Fact]
 		public void TheTutorialStartsThroughItsOpenVRKeyBeforeItsExecutable()
 		{

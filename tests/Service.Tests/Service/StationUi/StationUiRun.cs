@@ -150,8 +150,7 @@ namespace Service.Tests.Service.StationUi
 		{
 			if (!_service.HasExited)
 			{
-				_service.Kill();
-				_service.WaitForExit();
+				ServiceProcess.Kill(_service);
 			}
 
 			_service.Dispose();
