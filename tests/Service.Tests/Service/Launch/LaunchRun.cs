@@ -14,12 +14,14 @@ namespace Service.Tests.Service.Launch
 	/// One service started from its Main against the backend, OpenVR and browser stand-ins, with a
 	/// Steam folder (found through Mono's registry under the run's HOME) whose second library holds
 	/// a title. Titles are copies of sleep; a test writes the stand-in's scene application as the
-	/// runtime does when a title connects. Launches are asked for as the station UI page does.
+	/// runtime does when a title connects. Launches are asked for as the station UI page does. The
+	/// tray (trayer) runs first so the service's icon docks; SteamVR has a Mixed Reality driver.
 	/// </summary>
 	public sealed class LaunchRun : IDisposable
 	{
 		public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
 		private readonly string _pageFolder;
+		private readonly Process _tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 100 --height 32") { UseShellExecute = false })!;
 		private Process _service;
 		private int _commands;
 
@@ -49,6 +51,8 @@ namespace Service.Tests.Service.Launch
 			Title(Path.Combine(Titles, "SteamTour", "SteamTour.exe"));
 			Title(Path.Combine(Titles, "SkyClimb", "SkyClimb.exe"));
 			Title(Path.Combine(Titles, "Home", "Home.exe"));
+			Title(Path.Combine(folder, "runtime", "bin", "win64", "vrserver.exe"));
+			Directory.CreateDirectory(Path.Combine(folder, "runtime", "drivers", "driver_MixedReality"));
 
 			File.WriteAllText(StateFile, new JObject
 			{
@@ -87,6 +91,7 @@ namespace Service.Tests.Service.Launch
 			startInfo.EnvironmentVariables["HOME"] = Home;
 			startInfo.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
 			startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+			startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(folder, "machine");
 			startInfo.EnvironmentVariables["STACKDRIVER_LOG_FILE"] = Path.Combine(folder, "cloud.log");
 			startInfo.EnvironmentVariables["OPENVR_STANDIN_STATE"] = StateFile;
 			startInfo.EnvironmentVariables["CEFSHARP_PAGE_DIR"] = _pageFolder;
@@ -227,7 +232,9 @@ namespace Service.Tests.Service.Launch
 			}
 
 			_service.Dispose();
-			EndTitles("OrbitRunner", "SteamTour", "SkyClimb", "Home");
+			EndTitles("OrbitRunner", "SteamTour", "SkyClimb", "Home", "vrserver");
+			_tray.Kill();
+			_tray.Dispose();
 			Backend.Dispose();
 		}
 	}

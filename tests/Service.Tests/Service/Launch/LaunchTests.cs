@@ -3,14 +3,19 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using SOLBETEC.IPC;
 using Service.Tests.Communication;
+using Service.Tests.Service.StationUi;
 using Xunit;
+using Zyan.Communication;
+using Zyan.Communication.Protocols.Tcp;
 
 namespace Service.Tests.Service.Launch
 {
 	/// <summary>
-	/// Jobs S5, S12, S13, S14 and S23 through the service started from its Main (LaunchRun), and
+	/// Jobs S5, S7, S12, S13, S14 and S23 through the service started from its Main (LaunchRun), and
 	/// the rules they rest on: launch-method order, home-app fall-back and its loop guard, branch
 	/// refusal and the home app's delay after the last launch.
 	/// </summary>
@@ -149,6 +154,69 @@ namespace Service.Tests.Service.Launch
 				Assert.Equal("Failed", StartGame("game-content"));
 				_run.WaitForLog(mark, "|Starting 'Deep Dive' with ID 'game-appkey' if nothing else is running because we couldn't start 'Canyon Flight' with ID 'game-content'.");
 			});
+		}
+
+		/// <summary>The pixels of the tray menu's row at that height (as in ClickTrayItem), once painted; the menu is closed again.</summary>
+		private static string TrayRow(int offset)
+		{
+			var menu = TrayFormTests.OpenTrayMenu();
+			string? row = null, previous;
+			do
+			{
+				previous = row;
+				Thread.Sleep(500);
+				using var import = Process.Start(new ProcessStartInfo("import", $"-window root -crop {menu.Width}x16+{menu.Left}+{menu.Y(offset) - 8} ppm:-") { UseShellExecute = false, RedirectStandardOutput = true })!;
+				var pixels = new MemoryStream();
+				import.StandardOutput.BaseStream.CopyTo(pixels);
+				row = Convert.ToBase64String(pixels.ToArray());
+			}
+			while (row != previous);
+			TrayFormTests.XDoTool("key Escape");
+			return row;
+		}
+
+		[Fact]
+		public void TheTrayItemOfTheHomeAppFollowsTheStationsHomeApp()
+		{
+			// "Start Launcher (Disabled)", then "Start Deep Dive", "Start Sky Climb" and "Start Deep Dive" again.
+			var disabled = TrayRow(44);
+			_run.WithHomeApp("game-appkey", () =>
+			{
+				string? deepDive = null;
+				Assert.True(BackendProcess.WaitUntil(() => (deepDive = TrayRow(44)) != disabled, LaunchRun.Timeout));
+				_run.Backend.Patch("experiences", "exp-1", JObject.Parse("{\"launcher\":\"game-uri\"}"));
+				Assert.True(BackendProcess.WaitUntil(() => TrayRow(44) != deepDive, LaunchRun.Timeout));
+				_run.Backend.Patch("experiences", "exp-1", JObject.Parse("{\"launcher\":\"game-appkey\"}"));
+				Assert.True(BackendProcess.WaitUntil(() => TrayRow(44) == deepDive, LaunchRun.Timeout));
+			});
+		}
+
+		[Fact]
+		public void TheMixedRealityTrayItemStopsSteamVRRunsTheSupportToolStartsSteamVRAndFlips()
+		{
+			// SteamVR runs (its server, a copy of sleep in the runtime's bin folder); the item reads "Enable ...".
+			var mark = _run.ReadLog().Length;
+			using var server = Process.Start(new ProcessStartInfo(Path.Combine(_run.Backend.Folder, "runtime", "bin", "win64", "vrserver.exe"), "600") { UseShellExecute = false })!;
+			var enable = TrayRow(-65);
+			TrayFormTests.ClickTrayItem(-65);
+			Assert.True(server.WaitForExit(20000));
+			_run.WaitForLog(mark, "|Successfully started SteamVR via the Steam URL.");
+			// Part 009 wrote Mono's registry (HKEY_LOCAL_MACHINE under MONO_REGISTRY_PATH, HKEY_CURRENT_USER under HOME).
+			Assert.Contains("\"DisableBloomFor6dof\"\ntype=\"int\">1<", File.ReadAllText(Path.Combine(_run.Backend.Folder, "machine", "LocalMachine", "software", "microsoft", "windows", "dwm", "values.xml")));
+			Assert.Contains("\"ScreensaverModeEnabled\"\ntype=\"int\">1<", File.ReadAllText(Path.Combine(_run.Home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "holographic", "values.xml")));
+			Assert.True(BackendProcess.WaitUntil(() => TrayRow(-65) != enable, LaunchRun.Timeout));
+		}
+
+		[Fact]
+		public void ALaunchWaitingForItsTitleIsCancelledFromThePage()
+		{
+			// Launched as the in-headset launcher does (IPC), since the page's calls run one at a time.
+			using var connection = new ZyanConnection($"tcpex://localhost:{Configuration.TcpPortNumber}/{Configuration.HostName}", new TcpDuplexClientProtocolSetup());
+			var launch = Task.Run(() => connection.CreateProxy<ILaunchControlProvider>().StartContent("game-path", false));
+			using var title = _run.WaitForProcess("OrbitRunner");
+			_run.CallAsync("cancelLaunch").Wait();
+			Assert.Equal("Canceled", launch.Result);
+			End(title);
 		}
 
 		private static int Count(string text, string part) => text.Split(new[] { part }, StringSplitOptions.None).Length - 1;

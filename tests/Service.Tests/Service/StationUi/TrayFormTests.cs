@@ -45,6 +45,13 @@ namespace Service.Tests.Service.StationUi
 		/// </summary>
 		internal static void ClickTrayItem(int offset)
 		{
+			var menu = OpenTrayMenu();
+			XDoTool($"mousemove {menu.Left + 100} {menu.Y(offset)} click 1");
+		}
+
+		/// <summary>Opens the tray menu; gives its left edge, width and the screen row of the height given as in ClickTrayItem.</summary>
+		internal static (int Left, int Width, Func<int, int> Y) OpenTrayMenu()
+		{
 			var geometry = XDoTool("search --name \"^panel$\" getwindowgeometry --shell").Split('\n').Select(line => line.Split('=')).ToDictionary(pair => pair[0], pair => int.Parse(pair[1]));
 			var x = geometry["X"] + geometry["WIDTH"] - 12;
 			XDoTool($"mousemove {x} 14 click 3");
@@ -53,7 +60,7 @@ namespace Service.Tests.Service.StationUi
 				.FirstOrDefault(candidate => int.Parse(candidate.Groups[2].Value) > 100)) != null, TimeSpan.FromSeconds(10)), Tree());
 			var top = 14;
 			var bottom = top + int.Parse(menu!.Groups[2].Value);
-			XDoTool($"mousemove {int.Parse(menu.Groups[3].Value) + 100} {(offset > 0 ? top + offset : bottom + offset)} click 1");
+			return (int.Parse(menu.Groups[3].Value), int.Parse(menu.Groups[1].Value), offset => offset > 0 ? top + offset : bottom + offset);
 		}
 
 		private static string Tree()
