@@ -61,7 +61,8 @@ namespace Service.Tests.Service.Launch
 		{
 			var mark = _run.ReadLog().Length;
 			var sessions = Sessions().Length;
-			var launch = _run.CallAsync("startGame", "{\"id\":\"game-appkey\"}");
+			// A home-app start of this title by another test may still wait for its ended process.
+			var launch = _run.CallAsync("startGame", "{\"id\":\"game-appkey\",\"restartIfRunning\":true}");
 			using var title = _run.WaitForProcess("Home");
 			_run.SetSceneApp(title.Id);
 			Assert.Equal("{\"data\":\"Succeeded\"}", launch.Result.Value<string>());
