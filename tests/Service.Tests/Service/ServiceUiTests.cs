@@ -15,6 +15,8 @@ using Xunit.Abstractions;
 using Xunit.Sdk;
 using ApplicationContext = SOLBETEC.Service.UI.ApplicationContext;
 
+[assembly: TestCollectionOrderer("Service.Tests.Service.InProcessServiceOrderer", "Service.Tests")]
+
 namespace Service.Tests.Service
 {
 	/// <summary>
@@ -115,6 +117,17 @@ namespace Service.Tests.Service
 	{
 		public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase =>
 			testCases.OrderBy(testCase => testCase.TestMethod.Method.Name, StringComparer.Ordinal);
+	}
+
+	/// <summary>
+	/// The service run in this process (ServiceUiTests) reads its folders from HOME once, so it runs
+	/// before the other tests that touch them; after its run its tray still waits on model changes
+	/// for its ended UI thread, so the tests that change models here (CommunicationTests) run first.
+	/// </summary>
+	public sealed class InProcessServiceOrderer : ITestCollectionOrderer
+	{
+		public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections) =>
+			testCollections.OrderBy(collection => collection.DisplayName.Contains(nameof(Communication.CommunicationTests)) ? 0 : collection.DisplayName.Contains(nameof(ServiceUiTests)) ? 1 : 2);
 	}
 
 	/// <summary>
