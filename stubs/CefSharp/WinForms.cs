@@ -24,7 +24,7 @@ namespace CefSharp.WinForms
 		public event EventHandler IsBrowserInitializedChanged;
 
 		public string Address => _core.Address;
-		public bool IsBrowserInitialized => _core.IsInitialized;
+		public bool IsBrowserInitialized => _core.IsInitialized && !_core.IsDisposed;
 		public bool IsLoading => _core.IsLoading;
 		public IJavascriptObjectRepository JavascriptObjectRepository => _core.Repository;
 		public IRequestHandler RequestHandler { get; set; }
