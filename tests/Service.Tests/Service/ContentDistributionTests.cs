@@ -23,7 +23,7 @@ namespace Service.Tests.Service
 		private readonly string _catalogue;
 		private readonly string _installLocation;
 		private Process? _service;
-		private readonly Process _tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 100 --height 32") { UseShellExecute = false })!;
+		private readonly Process _tray = TrayFormTests.StartTray();
 
 		public ContentDistributionTests()
 		{

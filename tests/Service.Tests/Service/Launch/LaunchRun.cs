@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Service.Tests.Communication;
+using Service.Tests.Service.StationUi;
 using Xunit;
 
 namespace Service.Tests.Service.Launch
@@ -21,7 +22,7 @@ namespace Service.Tests.Service.Launch
 	{
 		public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
 		private readonly string _pageFolder;
-		private readonly Process _tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 100 --height 32") { UseShellExecute = false })!;
+		private readonly Process _tray = TrayFormTests.StartTray();
 		private Process _service;
 		private int _commands;
 

@@ -13,7 +13,7 @@ namespace Service.Tests.Service.StationUi
 	/// <summary>The service with a system tray (trayer) on the test's X display, so its tray menu can be clicked (xdotool).</summary>
 	public sealed class TrayRun : StationUiRun
 	{
-		public TrayRun() : base(string.Empty, Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 100 --height 32") { UseShellExecute = false }))
+		public TrayRun() : base(string.Empty, TrayFormTests.StartTray())
 		{
 			// A content-only organisation shows "Open Operator Panel" in the menu.
 			Backend.Patch("organizations", "org-1", JObject.Parse("{\"contentOnly\":true}"));
@@ -30,6 +30,10 @@ namespace Service.Tests.Service.StationUi
 		private readonly TrayRun _run;
 
 		public TrayFormTests(TrayRun run) => _run = run;
+
+		/// <summary>A system tray at the display's top right, where ClickTrayItem looks for the service's icon.</summary>
+		internal static Process StartTray()
+			=> Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 100 --height 32") { UseShellExecute = false })!;
 
 		internal static string XDoTool(string arguments)
 		{
