@@ -39,7 +39,8 @@ namespace Squirrel
 				["--squirrel-obsolete"] = onAppObsoleted,
 				["--squirrel-uninstall"] = onAppUninstall
 			};
-			if (args.Length != 2 || !callbacks.TryGetValue(args[0], out var callback))
+			// Launch arguments may follow the version (-ApiUrlPrefix and the like).
+			if (args.Length < 2 || !callbacks.TryGetValue(args[0], out var callback))
 				return;
 
 			var exitCode = 0;

@@ -4,10 +4,14 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using SOLBETEC.IPC;
 using Service.Tests.Communication;
 using Service.Tests.Service.StationUi;
 using Xunit;
+using Zyan.Communication;
+using Zyan.Communication.Protocols.Tcp;
 
 namespace Service.Tests.Service
 {
@@ -129,6 +133,8 @@ namespace Service.Tests.Service
 			startInfo.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(_home, ".config");
 			startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
 			startInfo.EnvironmentVariables["STACKDRIVER_LOG_FILE"] = Path.Combine(_backend.Folder, "cloud.log");
+			// SteamVR is not installed until a test writes the OpenVR stand-in's state file.
+			startInfo.EnvironmentVariables["OPENVR_STANDIN_STATE"] = Path.Combine(_backend.Folder, "openvr.json");
 			_service = Process.Start(startInfo)!;
 
 			string? stationId = null;
@@ -137,6 +143,20 @@ namespace Service.Tests.Service
 
 			Assert.True(BackendProcess.WaitUntil(() => (string?)StationGame("sg-t")!["status"] == "installed", TimeSpan.FromSeconds(90)), ReadLog());
 			return Path.Combine(_installLocation, "7", "CanyonFlight.exe");
+		}
+
+		/// <summary>Job S12: the installed build is no program the CLI can run, so its launch answers Failed at once and the home app is tried.</summary>
+		[Fact]
+		public void AContentLaunchThatCannotRunFailsAtOnceAndFallsBackToTheHomeApp()
+		{
+			StartAndInstall();
+			File.WriteAllText(Path.Combine(_backend.Folder, "openvr.json"), "{\"installed\":true,\"running\":true,\"devices\":[{\"class\":\"HMD\",\"position\":[0,1.7,0]}]}");
+			using var connection = new ZyanConnection($"tcpex://localhost:{Configuration.TcpPortNumber}/{Configuration.HostName}", new TcpDuplexClientProtocolSetup());
+			var launch = Task.Run(() => connection.CreateProxy<ILaunchControlProvider>().StartContent("game-content", false));
+			Assert.True(launch.Wait(TimeSpan.FromSeconds(60)), ReadLog());
+			Assert.Equal("AllLaunchMethodsFailed", launch.Result);
+			Assert.True(ReadLog().Contains("|ERROR|ContentDistributionSystem|Tried starting "), ReadLog());
+			Assert.True(ReadLog().Contains("if nothing else is running because we couldn't start 'Canyon Flight' with ID 'game-content'."), ReadLog());
 		}
 
 		[Fact]

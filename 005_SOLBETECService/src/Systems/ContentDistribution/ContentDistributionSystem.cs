@@ -460,7 +460,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             }
 
             RunningContent = content;
-            _startCompletionSource = new TaskCompletionSource<bool>();
+            var startCompletionSource = _startCompletionSource = new TaskCompletionSource<bool>();
             Logger.Info("Starting '{contentTitle} ({ownershipId})'.", content.Title, ownershipId);
 #pragma warning disable 4014
             // Prepare and run go on a background task. The result comes from the LaunchRunning
@@ -484,12 +484,13 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
                 catch (Exception e)
                 {
                     Logger.Error(e, "Tried starting '{contentTitle} ({ownershipId})'.", content.Title, ownershipId);
+                    startCompletionSource.TrySetResult(false);
                 }
             });
 
-            // Resolves to true only when LaunchRunning arrives, and to false when a later start
-            // replaces this one. If the launch fails and neither happens, the await does not end.
-            return await _startCompletionSource.Task.ConfigureAwait(false);
+            // Resolves to true only when LaunchRunning arrives, and to false when the launch fails
+            // or a later start replaces this one.
+            return await startCompletionSource.Task.ConfigureAwait(false);
         }
 
         public async Task<IEnumerable<(string ownershipId, string installFolder)>> RetrieveInstallationInfosAsync()

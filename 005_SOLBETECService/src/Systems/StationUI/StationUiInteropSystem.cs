@@ -286,7 +286,7 @@ namespace SOLBETEC.Service.Systems.StationUI
 
         /// <summary>
         /// Moves the binding handlers from the old video reel form to the new one. Passing null
-        /// only detaches. Passing the form already set does nothing.
+        /// detaches and tells the page the app state. Passing the form already set does nothing.
         /// </summary>
         public async Task SetVideoReelFormAsync(VideoReelForm videoReelForm)
         {
@@ -309,6 +309,7 @@ namespace SOLBETEC.Service.Systems.StationUI
 
             if (_videoReelForm == null)
             {
+                await NotifyAboutAppStateAsync(OpenVRSceneAppSystem.Instance.StateMachine.State).ConfigureAwait(false);
                 return;
             }
 

@@ -90,9 +90,15 @@ namespace Service.Tests.Service.Ipc
 		}
 
 		[Fact]
-		public void ResettingAPanelWithoutDefaultsFailsForTheCallerOnly()
+		public void ResettingAPanelPutsBackItsDefaultTransformAndFailsForTheCallerOnlyWithoutOne()
 		{
 			var panels = _service.Connect().CreateProxy<IPanelInfoProvider>();
+			var received = new BlockingCollection<IDictionary<string, Transform>>();
+			panels.SubscribeToPanelTransformChanges(Into(received));
+			Next(received);
+			panels.PanelTransformsChanged(new Dictionary<string, Transform> { ["main"] = new Transform { Position = new Vector3 { X = 1, Y = 2, Z = 3 } } });
+			panels.ResetPanel("main");
+			Assert.Equal(new Transform { Scale = new Vector3 { X = 1, Y = 1, Z = 1 } }, Next(received)["main"]);
 
 			panels.ResetPanel(string.Empty);
 			Assert.ThrowsAny<Exception>(() => panels.ResetPanel("no-default"));

@@ -124,6 +124,8 @@ namespace Service.Tests.Service.StationUi
 			mark = _run.ScriptsMark;
 			_run.Call("forceSetIdle", "{\"idle\":false}");
 			Assert.False((bool)Argument(_run.WaitForScript(mark, "window.interopToJS.idleChanged("))["isIdle"]!);
+			// The reel ends with the idle mode; with no title to start, the page is told that no app runs.
+			_run.WaitForScript(mark, "window.interopToJS.appChanged(\"[]\")");
 		}
 
 		[Fact]

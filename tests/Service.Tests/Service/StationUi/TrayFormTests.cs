@@ -82,12 +82,17 @@ namespace Service.Tests.Service.StationUi
 			string? window = null;
 			Assert.True(BackendProcess.WaitUntil(() => (window = XDoTool("search --name \"Panel Editor\"").Split('\n').FirstOrDefault(id => id.Length > 0)) != null, TimeSpan.FromSeconds(20)));
 
-			// Tab order: panel, position X, Y, Z, rotation X, Y, Z, scale X, Y, Z, sharpness, Apply.
-			XDoTool($"windowfocus --sync {window} key Tab Tab Tab ctrl+a type -- -1.5");
-			XDoTool("key Tab Tab Tab Tab Tab Tab Tab ctrl+a type 1.5");
-			XDoTool("key Tab space");
+			// A click puts the caret in position Z (the form's third field); the tab order goes on with
+			// rotation X, Y, Z, scale X, Y, Z, sharpness and Apply. Keys sent before the new form takes
+			// them are lost, so they are sent again until Apply has saved.
 			var file = Path.Combine(_run.SettingsFolder, "PanelSettings.json");
-			Assert.True(BackendProcess.WaitUntil(() => (float)JObject.Parse(StationUiRun.Read(file))["sharpnessMultiplierContainer"]!["multiplier"]! == 1.5f, TimeSpan.FromSeconds(20)), StationUiRun.Read(file));
+			Assert.True(BackendProcess.WaitUntil(() =>
+			{
+				XDoTool($"windowfocus --sync {window} mousemove --window {window} 170 102 click 1 key ctrl+a type -- -1.5");
+				XDoTool("key Tab Tab Tab Tab Tab Tab Tab ctrl+a type 1.5");
+				XDoTool("key Tab space");
+				return BackendProcess.WaitUntil(() => (float)JObject.Parse(StationUiRun.Read(file))["sharpnessMultiplierContainer"]!["multiplier"]! == 1.5f, TimeSpan.FromSeconds(5));
+			}, TimeSpan.FromSeconds(60)), StationUiRun.Read(file));
 			var transform = JObject.Parse(StationUiRun.Read(file))["transformsContainer"]!["transformsById"]!["main"]!;
 			Assert.Equal(-1.5f, (float)transform["position"]!["z"]!);
 			Assert.Equal(1f, (float)transform["scale"]!["x"]!);
