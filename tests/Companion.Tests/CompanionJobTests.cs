@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
@@ -14,6 +15,7 @@ using Newtonsoft.Json.Linq;
 using Sentry;
 using ValvaTec.Communication.DesktopLegacy.Rpc.Models;
 using ValvaTec.SteamInsight;
+using ValvaTec.Windows;
 using Xunit;
 using static Companion.Tests.TestSupport;
 
@@ -120,6 +122,46 @@ namespace Companion.Tests
 			Assert.InRange((long)body["duration"], 2, 10);
 			Assert.True((DateTime)body["end_time"] > (DateTime)body["start_time"]);
 			await host.StopAsync();
+		}
+
+		[Fact]
+		public async Task C1_AnErrorOfTheLoggerReachesTheBackendAsAReportCarryingTheScope()
+		{
+			var (backend, url) = await StartBackendAsync();
+			try
+			{
+				var title = Path.Combine(CreateDirectory(), "Game.exe");
+				File.Copy("/bin/sleep", title);
+				File.SetUnixFileMode(title, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+				using var peer = new ServicePeer(new[] { ServicePeer.PathContentInfo("station-content-8", "Sleeper", title, "30") });
+				// The stand-in serves no sessions at that path, so the post fails and is logged at Error.
+				using var host = Program.CreateHostBuilder(peer.Arguments.Concat(new[]
+				{
+					"--SessionTracking:ApiEndpoint", url + "/unserved", "--Sentry:Dsn", url.Replace("http://", "http://companion@") + "/1"
+				}).ToArray()).Build();
+				await host.StartAsync();
+				var contentInfos = host.Services.GetRequiredService<IObservable<IChangeSet<RpcContentInfo, string>>>().AsObservableCache();
+				await EventuallyAsync(() => contentInfos.Count == 1);
+
+				using var process = Process.Start(title, "30");
+				await Task.Delay(TimeSpan.FromSeconds(3));
+				process.Kill();
+
+				using var http = new HttpClient();
+				JToken report = null;
+				await EventuallyAsync(() => (report = JObject.Parse(http.GetStringAsync(url + "/admin/received").Result)["errorReports"]
+					.FirstOrDefault(received => (string)received.SelectToken("body.tags.eventId") == "SessionSendingFailed")) != null);
+				Assert.Equal("station-1", (string)report["body"]["user"]["id"]);
+				Assert.Equal("Station One", (string)report["body"]["user"]["username"]);
+				Assert.Equal("organization-1", (string)report["body"]["tags"]["organization.id"]);
+				Assert.Equal("Hall", (string)report["body"]["tags"]["location.title"]);
+				Assert.Equal("experience-1", (string)report["body"]["tags"]["experience.id"]);
+				await host.StopAsync();
+			}
+			finally
+			{
+				backend.Kill();
+			}
 		}
 
 		private static int FreePort()

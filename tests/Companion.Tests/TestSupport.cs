@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -37,6 +38,22 @@ namespace Companion.Tests
 				.Build();
 			await host.StartAsync();
 			return host;
+		}
+
+		/// <summary>
+		/// Starts the backend stand-in (stubs/Backend, built like the tests) on a free port with a
+		/// copy of its data file; its first line names its address.
+		/// </summary>
+		public static async Task<(Process Process, string Url)> StartBackendAsync()
+		{
+			var root = AppContext.BaseDirectory;
+			while (!File.Exists(Path.Combine(root, "Program.sln")))
+				root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+			var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
+			var data = Path.Combine(CreateDirectory(), "backend-data.json");
+			File.Copy(Path.Combine(root, "stubs", "Backend", "backend-data.json"), data);
+			var process = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(root, "stubs", "Backend", "bin", configuration, "net8.0", "Backend.dll"), "--port", "0", "--data", data }, RedirectStandardOutput = true });
+			return (process, (await process.StandardOutput.ReadLineAsync()).Split(' ')[3]);
 		}
 
 		public static string CreateDirectory()

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace SOLBETEC.Service.Utilities
 {
 	/// <summary>
-	/// Registers system-wide hot keys on a hidden message window that runs on its own thread and
+	/// Registers system-wide hot keys on a hidden message window of the service's UI thread and
 	/// raises HotKeyPressed when one is pressed.
 	/// </summary>
 	internal static class HotKeyManager
@@ -20,21 +20,18 @@ namespace SOLBETEC.Service.Utilities
 
 		public static event EventHandler<HotKeyEventArgs> HotKeyPressed;
 
-		static HotKeyManager()
-		{
-			var messageLoop = new Thread(() => Application.Run(new MessageWindow()))
-			{
-				Name = "HotKeyManager message loop",
-				IsBackground = true
-			};
-			messageLoop.Start();
-		}
-
 		/// <summary>
-		/// Returns the id to unregister the hot key with.
+		/// Returns the id to unregister the hot key with. The first call makes the window on the UI
+		/// thread, whose message loop serves it; a second loop would compete with it for the display
+		/// under Mono.
 		/// </summary>
 		public static int RegisterHotKey(Keys key, KeyModifiers modifiers)
 		{
+			if (_window == null)
+			{
+				UI.ApplicationContext.Instance.RunOnUiContext(() => new MessageWindow());
+			}
+
 			_windowReadyEvent.WaitOne();
 			int id = Interlocked.Increment(ref _id);
 			_window.Invoke(new Action(() => RegisterHotKey(_windowHandle, id, (uint)modifiers, (uint)key)));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Service.Tests.Communication;
@@ -131,7 +132,7 @@ namespace Service.Tests.Service
 	}
 
 	/// <summary>
-	/// Jobs S2, S4 and S6, in that order, on one running service.
+	/// Jobs S24, S2, S4 and S6, in that order, on one running service.
 	/// </summary>
 	[TestCaseOrderer("Service.Tests.Service.ByNameOrderer", "Service.Tests")]
 	public sealed class ServiceUiTests : IClassFixture<ServiceUiFixture>
@@ -173,6 +174,34 @@ namespace Service.Tests.Service
 			Assert.True(BackendProcess.WaitUntil(() => Singleton<ServiceSystem>.Instance.StateMachine.IsInState(ServiceSystem.State.Running), TimeSpan.FromSeconds(60)));
 			Assert.Equal("Bay 1", ServiceSystem.Communication.GetAsync<ValvaTec.Communication.Data.Models.Station>().Result?.Title);
 			Assert.False(_fixture.OnUi(() => form.Visible));
+		}
+
+		/// <summary>
+		/// Job S24: the hot-key window is made on the service's UI thread, and Ctrl+Shift+F1 arrives
+		/// from its WM_HOTKEY message as the registered key. The operating system's RegisterHotKey
+		/// (user32) is not on this machine, so only its registration fails.
+		/// </summary>
+		[Fact]
+		public void S24_CtrlShiftF1ArrivesFromTheHotKeyWindowMessageOnTheUiThread()
+		{
+			HotKeyEventArgs? pressed = null;
+			EventHandler<HotKeyEventArgs> handler = (_, eventArgs) => pressed = eventArgs;
+			Assert.ThrowsAny<Exception>(() => HotKeyManager.RegisterHotKey(Keys.F1, KeyModifiers.Control | KeyModifiers.Shift));
+			var window = (Form)typeof(HotKeyManager).GetField("_window", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+			HotKeyManager.HotKeyPressed += handler;
+			try
+			{
+				_fixture.OnUi(() => window.GetType().GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window,
+					new object[] { Message.Create(window.Handle, 0x312, (IntPtr)1, (IntPtr)(((int)Keys.F1 << 16) | (int)(KeyModifiers.Control | KeyModifiers.Shift))) }));
+			}
+			finally
+			{
+				HotKeyManager.HotKeyPressed -= handler;
+			}
+
+			Assert.False(_fixture.OnUi(() => window.InvokeRequired));
+			Assert.Equal(Keys.F1, pressed!.Key);
+			Assert.Equal(KeyModifiers.Control | KeyModifiers.Shift, pressed.Modifiers);
 		}
 
 		[Fact]

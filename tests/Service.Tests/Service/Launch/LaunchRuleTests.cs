@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
-using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using SOLBETEC.FixedOpenVRInterop;
 using SOLBETEC.FixedOpenVRInterop.Native;
@@ -11,15 +9,13 @@ using SOLBETEC.Service.Data;
 using SOLBETEC.Service.Repositories.Interfaces;
 using SOLBETEC.Service.Services;
 using SOLBETEC.Service.Services.Interfaces;
-using SOLBETEC.Service.Utilities;
 using Xunit;
 
 namespace Service.Tests.Service.Launch
 {
 	/// <summary>
 	/// Branch refusal (S14) through the service's own restriction, Steam and registry services on
-	/// a Steam folder made for the test; the hot-key path from the key's window message (S24); and
-	/// the hardware info gathered on the OpenVR stand-in (S27).
+	/// a Steam folder made for the test, and the hardware info gathered on the OpenVR stand-in (S27).
 	/// </summary>
 	public sealed class LaunchRuleTests : IDisposable
 	{
@@ -64,34 +60,6 @@ namespace Service.Tests.Service.Launch
 			Assert.False(service.IsAppInAllowedBranch("100001"));
 			File.WriteAllText(manifest, "\"AppState\"\n{\n\t\"MountedConfig\"\n\t{\n\t\t\"BetaKey\"\t\t\"staging\"\n\t}\n}\n");
 			Assert.True(service.IsAppInAllowedBranch("100001"));
-		}
-
-		[Fact]
-		public void CtrlShiftF1ArrivesFromTheHotKeyWindowMessageAsTheRegisteredKey()
-		{
-			// The operating system's RegisterHotKey (user32) is not on this machine; the window
-			// that receives WM_HOTKEY is, so the key press starts there.
-			HotKeyEventArgs? pressed = null;
-			EventHandler<HotKeyEventArgs> handler = (_, eventArgs) => pressed = eventArgs;
-			System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(HotKeyManager).TypeHandle);
-			((System.Threading.ManualResetEvent)typeof(HotKeyManager).GetField("_windowReadyEvent", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).WaitOne();
-			HotKeyManager.HotKeyPressed += handler;
-			var window = (Form)typeof(HotKeyManager).GetField("_window", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-			try
-			{
-				var message = Message.Create(window.Handle, 0x312, (IntPtr)1, (IntPtr)(((int)Keys.F1 << 16) | (int)(KeyModifiers.Control | KeyModifiers.Shift)));
-				window.Invoke(new Action(() => window.GetType().GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, new object[] { message })));
-			}
-			finally
-			{
-				HotKeyManager.HotKeyPressed -= handler;
-				// Ends the hot-key window's message loop, which would otherwise stay in the test process
-				// beside the tests that run the service's own UI thread.
-				window.Invoke(new Action(window.Close));
-			}
-
-			Assert.Equal(Keys.F1, pressed!.Key);
-			Assert.Equal(KeyModifiers.Control | KeyModifiers.Shift, pressed.Modifiers);
 		}
 
 		[Fact]

@@ -249,6 +249,30 @@ namespace Service.Tests.Service.Launch
 			});
 		}
 
+		/// <summary>Job S23: the target of a shortcut that the service wrote, the control program, run with its arguments starts the title; an unknown id gets the service's answer.</summary>
+		[Fact]
+		public void AContentShortcutStartsItsTitleThroughTheControlProgram()
+		{
+			var mark = _run.ReadLog().Length;
+			var shortcut = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(SelfUpdateTests.ServiceExecutable())!, "Northwind", "Content", "Orbit Runner.lnk"))
+				.Where(line => line.Contains("=")).ToDictionary(line => line.Substring(0, line.IndexOf('=')), line => line.Substring(line.IndexOf('=') + 1));
+			Process Control(string arguments) => Process.Start(new ProcessStartInfo(shortcut["Target"], arguments) { UseShellExecute = false, WorkingDirectory = shortcut["WorkingDirectory"], RedirectStandardOutput = true })!;
+
+			using var control = Control(shortcut["Arguments"]);
+			using var title = _run.WaitForProcess("OrbitRunner");
+			_run.SetSceneApp(title.Id);
+			Assert.Equal("Started", control.StandardOutput.ReadToEnd().Trim());
+			control.WaitForExit();
+			Assert.Equal(0, control.ExitCode);
+			End(title);
+			_run.WaitForLog(mark, "\"Rendering\" -[\"QuitCompleted\"]-> \"NoSceneApp\"");
+
+			using var unknown = Control("start content \"no-such-game\"");
+			Assert.Equal("IdUnknown", unknown.StandardOutput.ReadToEnd().Trim());
+			unknown.WaitForExit();
+			Assert.Equal(1, unknown.ExitCode);
+		}
+
 		[Fact]
 		public void ShortcutsAreRebuiltForTheEnabledTitlesFiveSecondsAfterTheStationChanges()
 		{

@@ -10,10 +10,13 @@ using Xunit;
 
 namespace Service.Tests.Service.StationUi
 {
-	/// <summary>The service with a system tray (trayer) on the test's X display, so its tray menu can be clicked (xdotool).</summary>
+	/// <summary>
+	/// The service with a system tray (trayer) on the test's X display, so its tray menu can be clicked
+	/// (xdotool), and its diagnostics form writing the log.
+	/// </summary>
 	public sealed class TrayRun : StationUiRun
 	{
-		public TrayRun() : base(string.Empty, TrayFormTests.StartTray())
+		public TrayRun() : base("-ShowDiagnosticsFormAtStartup", TrayFormTests.StartTray())
 		{
 			// A content-only organisation shows "Open Operator Panel" in the menu.
 			Backend.Patch("organizations", "org-1", JObject.Parse("{\"contentOnly\":true}"));
@@ -23,7 +26,8 @@ namespace Service.Tests.Service.StationUi
 
 	/// <summary>
 	/// Jobs S8 and S11: the tray's "Edit Panels" (-AllowPanelEditor) and "Open Operator Panel"
-	/// (content-only organisations) items, clicked in the tray menu of the service started from its Main.
+	/// (content-only organisations) items, clicked in the tray menu of the service started from its Main,
+	/// and the tray menu of a theme-park station (S24).
 	/// </summary>
 	public sealed class TrayFormTests : IClassFixture<TrayRun>
 	{
@@ -96,6 +100,25 @@ namespace Service.Tests.Service.StationUi
 			var transform = JObject.Parse(StationUiRun.Read(file))["transformsContainer"]!["transformsById"]!["main"]!;
 			Assert.Equal(-1.5f, (float)transform["position"]!["z"]!);
 			Assert.Equal(1f, (float)transform["scale"]!["x"]!);
+		}
+
+		/// <summary>Job S24: the hot keys of a theme-park station leave the tray menu working beside the diagnostics form's log.</summary>
+		[Fact]
+		public void TheTrayMenuStillOpensOnAThemeParkStation()
+		{
+			var station = (string)_run.Backend.ReadData()["stations"]!.Last!["id"]!;
+			_run.Backend.Patch("stations", station, JObject.Parse("{\"themeParkModeEnabled\":true}"));
+			_run.WaitForServiceLog("HotKeySystem|Transitioned: \"WaitingForData\" -[\"DataReady\"]-> \"Running\"");
+			// Each call writes a line that scrolls the diagnostics form's log.
+			_run.Bind();
+			for (var call = 0; call < 20; call++)
+			{
+				_run.Call("cancelLaunch");
+			}
+
+			OpenTrayMenu();
+			XDoTool("key Escape");
+			_run.Backend.Patch("stations", station, JObject.Parse("{\"themeParkModeEnabled\":false}"));
 		}
 
 		[Fact]
