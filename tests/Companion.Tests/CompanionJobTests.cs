@@ -88,9 +88,7 @@ namespace Companion.Tests
 		[Fact]
 		public async Task C3_ARunningTitleBecomesASessionThatIsPostedWhenItEnds()
 		{
-			var title = Path.Combine(CreateDirectory(), "Game.exe");
-			File.Copy("/bin/sleep", title);
-			File.SetUnixFileMode(title, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+			var title = CopyOfSleep();
 			using var backend = new HttpListener();
 			var port = FreePort();
 			backend.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -100,12 +98,7 @@ namespace Companion.Tests
 			using var peer = new ServicePeer(new[] { ServicePeer.PathContentInfo("station-content-7", "Sleeper", title, "30") });
 			using var host = await StartCompanionAsync(new Scope(new SentryOptions()),
 				peer.Arguments.Concat(new[] { "--SessionTracking:ApiEndpoint", $"http://127.0.0.1:{port}/content-sessions" }).ToArray());
-			var contentInfos = host.Services.GetRequiredService<IObservable<IChangeSet<RpcContentInfo, string>>>().AsObservableCache();
-			await EventuallyAsync(() => contentInfos.Count == 1);
-
-			using var process = Process.Start(title, "30");
-			await Task.Delay(TimeSpan.FromSeconds(3));
-			process.Kill();
+			await RunForThreeSecondsAsync(host, title);
 
 			var context = await posted.WaitAsync(TimeSpan.FromSeconds(20));
 			var body = JObject.Parse(await new StreamReader(context.Request.InputStream).ReadToEndAsync());
@@ -130,9 +123,7 @@ namespace Companion.Tests
 			var (backend, url) = await StartBackendAsync();
 			try
 			{
-				var title = Path.Combine(CreateDirectory(), "Game.exe");
-				File.Copy("/bin/sleep", title);
-				File.SetUnixFileMode(title, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+				var title = CopyOfSleep();
 				using var peer = new ServicePeer(new[] { ServicePeer.PathContentInfo("station-content-8", "Sleeper", title, "30") });
 				// The stand-in serves no sessions at that path, so the post fails and is logged at Error.
 				using var host = Program.CreateHostBuilder(peer.Arguments.Concat(new[]
@@ -140,12 +131,7 @@ namespace Companion.Tests
 					"--SessionTracking:ApiEndpoint", url + "/unserved", "--Sentry:Dsn", url.Replace("http://", "http://companion@") + "/1"
 				}).ToArray()).Build();
 				await host.StartAsync();
-				var contentInfos = host.Services.GetRequiredService<IObservable<IChangeSet<RpcContentInfo, string>>>().AsObservableCache();
-				await EventuallyAsync(() => contentInfos.Count == 1);
-
-				using var process = Process.Start(title, "30");
-				await Task.Delay(TimeSpan.FromSeconds(3));
-				process.Kill();
+				await RunForThreeSecondsAsync(host, title);
 
 				using var http = new HttpClient();
 				JToken report = null;
@@ -162,6 +148,26 @@ namespace Companion.Tests
 			{
 				backend.Kill();
 			}
+		}
+
+		/// <summary>A title: a copy of sleep in a folder of its own.</summary>
+		private static string CopyOfSleep()
+		{
+			var title = Path.Combine(CreateDirectory(), "Game.exe");
+			File.Copy("/bin/sleep", title);
+			File.SetUnixFileMode(title, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+			return title;
+		}
+
+		/// <summary>Once the companion knows the peer's one title, runs it for three seconds.</summary>
+		private static async Task RunForThreeSecondsAsync(IHost host, string title)
+		{
+			var contentInfos = host.Services.GetRequiredService<IObservable<IChangeSet<RpcContentInfo, string>>>().AsObservableCache();
+			await EventuallyAsync(() => contentInfos.Count == 1);
+
+			using var process = Process.Start(title, "30");
+			await Task.Delay(TimeSpan.FromSeconds(3));
+			process.Kill();
 		}
 
 		private static int FreePort()

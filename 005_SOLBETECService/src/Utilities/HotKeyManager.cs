@@ -15,7 +15,6 @@ namespace SOLBETEC.Service.Utilities
 
 		private static volatile MessageWindow _window;
 		private static volatile IntPtr _windowHandle;
-		private static readonly ManualResetEvent _windowReadyEvent = new ManualResetEvent(false);
 		private static int _id;
 
 		public static event EventHandler<HotKeyEventArgs> HotKeyPressed;
@@ -32,7 +31,6 @@ namespace SOLBETEC.Service.Utilities
 				UI.ApplicationContext.Instance.RunOnUiContext(() => new MessageWindow());
 			}
 
-			_windowReadyEvent.WaitOne();
 			int id = Interlocked.Increment(ref _id);
 			_window.Invoke(new Action(() => RegisterHotKey(_windowHandle, id, (uint)modifiers, (uint)key)));
 			return id;
@@ -40,7 +38,6 @@ namespace SOLBETEC.Service.Utilities
 
 		public static void UnregisterHotKey(int id)
 		{
-			_windowReadyEvent.WaitOne();
 			_window.Invoke(new Action(() => UnregisterHotKey(_windowHandle, id)));
 		}
 
@@ -58,7 +55,6 @@ namespace SOLBETEC.Service.Utilities
 			{
 				_window = this;
 				_windowHandle = Handle;
-				_windowReadyEvent.Set();
 			}
 
 			protected override void WndProc(ref Message m)
