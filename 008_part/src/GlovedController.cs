@@ -67,9 +67,9 @@ public class GlovedController : MonoBehaviour {
 
     private void Grab_ControllerUngrabInteractableObject(object sender, ObjectInteractEventArgs e)
     {
-        // Ungrabbing sets Idle without triggering the Idle animation; the untouch handler is left
-        // to reset the pose.
+        // Ungrabbing resets the pose to Idle; the untouch that follows finds Idle and leaves it.
         handState = HandState.Idle;
+        HandAnimations.Anim.SetTrigger(HandAnimations.Idle1);
     }
     private void Grab_ControllerGrabInteractableObject(object sender, ObjectInteractEventArgs e)
     {

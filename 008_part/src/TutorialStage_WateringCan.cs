@@ -240,6 +240,7 @@ public class TutorialStage_WateringCan : TutorialStageBase {
     }
 
     void WateringCan_Dropped(object sender, VRTK.InteractableObjectEventArgs e) {
+        wateringCanInteractable.InteractableObjectUngrabbed -= WateringCan_Dropped;
         PlayClip(vThatsAllForNow, WishToLeave, -1.6f);
     }
 

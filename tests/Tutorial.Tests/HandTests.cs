@@ -72,6 +72,19 @@ public class HandTests
     }
 
     [Fact]
+    public void ReleasingAGrabThenLeavingTheObjectReturnsTheHandToIdle()
+    {
+        var (scene, pose, _) = GloveOn();
+
+        scene.right.touch.ForceTouch(scene.ball.gameObject);
+        scene.right.grab.AttemptGrab();
+        scene.right.grab.ForceRelease();
+        scene.right.touch.ForceStopTouching();
+
+        Assert.Equal("Idle1", pose.lastTrigger);
+    }
+
+    [Fact]
     public void ADroppedObjectFalls()
     {
         var scene = TutorialScene.Build();

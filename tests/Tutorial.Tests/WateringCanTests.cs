@@ -148,6 +148,24 @@ public class WateringCanTests
     }
 
     [Fact]
+    public void DroppingTheCanAgainDoesNotReplayTheGoodbyeSteps()
+    {
+        var scene = HoldCan();
+        var player = new Player(scene, _ => { });
+        scene.wateringCanStage.Invoke("CanStuck", 0);
+        player.Run(0.1f);
+        scene.right.grab.ForceRelease();
+        player.Run(6);
+
+        scene.right.grab.AttemptGrab();
+        scene.right.grab.ForceRelease();
+        player.Run(6);
+
+        Assert.Single(player.lines, "vThatsAllForNow");
+        Assert.Single(player.lines, "vLeavePrompt");
+    }
+
+    [Fact]
     public void ReleasingTheMenuButtonDropsTheCan()
     {
         var scene = HoldCan();
