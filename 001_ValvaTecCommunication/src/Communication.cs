@@ -231,14 +231,24 @@ namespace ValvaTec.Communication
                                                   _isRunning = false;
                                               }))
             {
-                // Fetch all initial models to supply an initial state.
-                await FetchAllInitialModelsAsync(cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    // Fetch all initial models to supply an initial state.
+                    await FetchAllInitialModelsAsync(cancellationToken).ConfigureAwait(false);
 
-                // Subscribe to required websocket configuration data changes.
-                await SubscribeToWebSocketRequiredDataChangesAsync(_subscriptionsCancellationTokenSource.Token).ConfigureAwait(false);
+                    // Subscribe to required websocket configuration data changes.
+                    await SubscribeToWebSocketRequiredDataChangesAsync(_subscriptionsCancellationTokenSource.Token).ConfigureAwait(false);
 
-                // Return whether the user is already authenticated.
-                return await IsUserAuthenticatedAsync(cancellationToken).ConfigureAwait(false);
+                    // Return whether the user is already authenticated.
+                    return await IsUserAuthenticatedAsync(cancellationToken).ConfigureAwait(false);
+                }
+                catch
+                {
+                    // A failed setup leaves the instance disconnected, so it may connect again.
+                    _subscriptionsCancellationTokenSource.Cancel();
+                    _isRunning = false;
+                    throw;
+                }
             }
         }
 
@@ -500,8 +510,13 @@ namespace ValvaTec.Communication
         
         public void Dispose()
         {
-            // No Cancel is called here, unlike DisconnectAsync, so running subscriptions are not
-            // signalled before their source is disposed.
+            // Disposing while connected disconnects first, so subscriptions are cancelled and the
+            // websocket is closed.
+            if (_isRunning)
+            {
+                DisconnectAsync().GetAwaiter().GetResult();
+            }
+
             _subscriptionsCancellationTokenSource?.Dispose();
             _authenticationTokenSubscriptionCancellationTokenSource?.Cancel();
             _authenticationTokenSubscriptionCancellationTokenSource?.Dispose();

@@ -69,8 +69,7 @@ namespace ValvaTec.Communication.Data
             where T : IPersistable
         {
             /// <summary>
-            /// The list has no locking, so concurrent adds, removals and notifications can
-            /// interfere.
+            /// Locked on each add, removal and snapshot, as subscriptions come and go on any thread.
             /// </summary>
             private static readonly List<Subscription> _subscriptions = new List<Subscription>();
 
@@ -78,7 +77,7 @@ namespace ValvaTec.Communication.Data
             public static IDisposable Add(Func<T, Task> callback)
             {
                 var subscription = new Subscription(callback);
-                _subscriptions.Add(subscription);
+                lock (_subscriptions) { _subscriptions.Add(subscription); }
                 return subscription;
             }
 
@@ -86,7 +85,9 @@ namespace ValvaTec.Communication.Data
             {
                 // Notifies a snapshot so a callback may unsubscribe during notification; a failing
                 // callback faults the returned task.
-                return Task.WhenAll(_subscriptions.ToList().Select(subscription => subscription.InvokeAsync(value)));
+                List<Subscription> snapshot;
+                lock (_subscriptions) { snapshot = _subscriptions.ToList(); }
+                return Task.WhenAll(snapshot.Select(subscription => subscription.InvokeAsync(value)));
             }
 
             private sealed class Subscription : IDisposable
@@ -100,7 +101,10 @@ namespace ValvaTec.Communication.Data
 
                 public Task InvokeAsync(T value) => _callback.Invoke(value);
 
-                public void Dispose() => _subscriptions.Remove(this);
+                public void Dispose()
+                {
+                    lock (_subscriptions) { _subscriptions.Remove(this); }
+                }
             }
         }
     }

@@ -41,7 +41,7 @@ namespace ValvaTec.Communication.Extensions
         {
             // For collection types the element type is used, so a field of IEnumerable<Foo>
             // selects Foo's fields; a string resolves to char.
-            type = type.GetInterfaces().Where(interfaceType => interfaceType.IsGenericType && interfaceType.GetGenericTypeDefinition() == typeof(System.Collections.Generic.IEnumerable<>)).Select(interfaceType => interfaceType.GenericTypeArguments[0]).FirstOrDefault() ?? type;
+            type = type.GetInterfaces().Append(type).Where(interfaceType => interfaceType.IsGenericType && interfaceType.GetGenericTypeDefinition() == typeof(System.Collections.Generic.IEnumerable<>)).Select(interfaceType => interfaceType.GenericTypeArguments[0]).FirstOrDefault() ?? type;
             // Types without public instance fields, such as primitives, get no nested braces.
             return type.GetFields(BindingFlags.Instance | BindingFlags.Public).Length > 0 ? "{" + type.GetGraphQlFragment() + "}" : string.Empty;
         }

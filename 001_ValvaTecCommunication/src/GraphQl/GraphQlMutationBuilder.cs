@@ -73,11 +73,11 @@ namespace ValvaTec.Communication.GraphQl
             if(mismatches.Count > 0)
                 throw new GraphQlMutatableAttributeParametersMismatchException(typeof(T), mismatches);
 
-            // The single cached request is shared across calls, so concurrent Build calls for the
-            // same T overwrite each other's Variables.
-            _request.Variables = variables;
-
-            return (_request, _responseLookup);
+            // A fresh request each call, so concurrent Build calls for the same T do not share Variables.
+            return (new GraphQLRequest {
+                Query = _request.Query,
+                Variables = variables
+            }, _responseLookup);
         }
     }
 }

@@ -39,7 +39,7 @@ namespace ValvaTec.Communication.GraphQl
             var requiresNestingInStation = attribute?.RequiresNestingInStation ?? true;
             var operationName = attribute?.OperationName ?? type_name;
             // For a type named Venue with default nesting the lookup is "station.venue".
-            var responseLookup = attribute?.ResponseLookup ?? (requiresNestingInStation ? $"station.{type_name}" : operationName);
+            var responseLookup = attribute?.ResponseLookup ?? (requiresNestingInStation ? $"station.{operationName}" : operationName);
 
             // An empty operation name drops the braces, so the fragment sits directly inside the
             // enclosing selection.

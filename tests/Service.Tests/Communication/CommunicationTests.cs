@@ -103,6 +103,17 @@ namespace Service.Tests.Communication
 		}
 
 		[Fact]
+		public async Task A_connect_that_fails_leaves_the_Communication_disconnected()
+		{
+			var communication = await LogInAndSelectAsync(_backend.NewCommunication(), "station-2");
+			_backend.Stop();
+
+			await Assert.ThrowsAnyAsync<Exception>(() => communication.ConnectAsync());
+			await Assert.ThrowsAsync<DisconnectedException>(() => communication.DisconnectAsync());
+			await communication.DeleteAllDataAsync();
+		}
+
+		[Fact]
 		public async Task Connect_keeps_the_models_in_Data_db_across_a_restart()
 		{
 			var communication = await LogInAndSelectAsync(_backend.NewCommunication(), "station-1");

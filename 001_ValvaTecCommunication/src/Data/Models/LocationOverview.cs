@@ -53,10 +53,7 @@ namespace ValvaTec.Communication.Data.Models
         {
             unchecked
             {
-                // Stations contributes its reference hash, not a content hash, so two equal
-                // overviews built from separate lists usually hash differently; do not rely on
-                // this type as a dictionary key or in a set.
-                return (Title.GetHashCode() * 397) ^ Stations.GetHashCode();
+                return (Title.GetHashCode() * 397) ^ Stations.Aggregate(0, (hash, station) => (hash * 397) ^ station.GetHashCode());
             }
         }
 

@@ -52,9 +52,7 @@ namespace ValvaTec.Communication.Data.Models
             {
                 int hashCode = Id.GetHashCode();
                 hashCode = (hashCode * 397) ^ HasAccessToContentOnly.GetHashCode();
-                // List hash is by reference, so equal instances built from separate lists can
-                // still hash differently.
-                hashCode = (hashCode * 397) ^ Locations.GetHashCode();
+                hashCode = (hashCode * 397) ^ Locations.Aggregate(0, (hash, location) => (hash * 397) ^ location.GetHashCode());
                 return hashCode;
             }
         }

@@ -122,9 +122,7 @@ namespace ValvaTec.Communication.Data.Models
             {
                 int hashCode = Id.GetHashCode();
                 hashCode = (hashCode * 397) ^ Title.GetHashCode();
-                // Content contributes its reference hash, which differs for each constructed
-                // instance, so two equal stations almost never share a hash.
-                hashCode = (hashCode * 397) ^ Content.GetHashCode();
+                hashCode = (hashCode * 397) ^ Content.Aggregate(0, (hash, content) => (hash * 397) ^ content.GetHashCode());
                 hashCode = (hashCode * 397) ^ ShouldQuitContentOnTimeUp.GetHashCode();
                 hashCode = (hashCode * 397) ^ AreDefaultDashboardElementsEnabled.GetHashCode();
                 hashCode = (hashCode * 397) ^ IsLauncherEnabled.GetHashCode();

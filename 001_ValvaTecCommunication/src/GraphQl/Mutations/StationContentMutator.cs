@@ -36,11 +36,13 @@ namespace ValvaTec.Communication.GraphQl.Mutations
             var cancellationToken = _sendingCancellationTokenSource.Token;
             _sendingSubject = new Subject<(string, object)>();
             // Groups by content id until the timer fires, keeps the last arguments in each group,
-            // and Concat runs the mutations one after another so sends never overlap.
+            // and Concat runs the mutations one after another so sends never overlap; a send that is
+            // cancelled, such as by a request timeout, is dropped so later reports are still sent.
             _sendingSubject
                 .GroupByUntil(tuple => tuple.Item1, _ => Observable.Timer(_sendingInterval))
                 .SelectMany(result => result.Aggregate(default(object), (accumulate, tuple) => tuple.Item2))
-                .Select(arguments => Observable.FromAsync(() => _graphQlService.MutateAsync("storeStationGame", arguments, cancellationToken)))
+                .Select(arguments => Observable.FromAsync(() => _graphQlService.MutateAsync("storeStationGame", arguments, cancellationToken))
+                    .Catch((OperationCanceledException _) => Observable.Empty<Unit>()))
                 .Concat()
                 .Subscribe(cancellationToken);
         }
