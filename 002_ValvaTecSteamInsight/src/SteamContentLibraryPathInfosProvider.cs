@@ -71,7 +71,7 @@ namespace ValvaTec.SteamInsight
                     // Added before the first scan so its initial results flow into the union.
                     combinedCache.Add(innerCache);
 
-                    var refreshDisposable = CreateFileObservable(libraryPath)
+                    var refreshDisposable = CreateFileObservable(libraryPath.GetLongestExistingPath("steamapps"))
                         .Throttle(throttleInterval)
                         .StartWith(Unit.Default)
                         .Select(_ => GetInfos(libraryPath.GetLongestExistingPath("steamapps")))

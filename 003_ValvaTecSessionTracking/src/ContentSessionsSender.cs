@@ -51,8 +51,8 @@ namespace ValvaTec.SessionTracking
                                         // session's identifier was fetched when it was added, not
                                         // when it ended.
                                         var (session, sessionIdentifier) = tuple;
-                                        // Each removal builds one request; the following Switch
-                                        // drops a send still in flight when the next session ends.
+                                        // Each removal builds one request; the following Merge
+                                        // keeps a send still in flight when the next session ends.
                                         return CreateApiSession(session, sessionIdentifier, organization, location, experience, station)
                                             .Select(apiSession => api.Post(apiSession))
                                             .Merge()
@@ -74,7 +74,7 @@ namespace ValvaTec.SessionTracking
                                             })
                                             .Do(response => response?.Dispose());
                                     })
-                                    .Switch()
+                                    .Merge()
                                     .Subscribe();
         }
 
@@ -132,7 +132,7 @@ namespace ValvaTec.SessionTracking
                                   }
                                   return Unit.Default;
                               }))
-                              .Switch()
+                              .Concat()
                               .Subscribe();
             }, tuple => tuple.Session.BackendId);
         }
@@ -152,7 +152,7 @@ namespace ValvaTec.SessionTracking
                                     endTime: processInfo.TerminationDate,
                                     duration: (long?)(processInfo.TerminationDate - processInfo.CreationDate)?.TotalSeconds,
                                     cost: null,
-                                    state: ApiContentSessionState.Running,
+                                    state: processInfo.TerminationDate is null ? ApiContentSessionState.Running : null,
                                     content: apiContent,
                                     station: station is null ? null : new ApiStation(null, station.Id, station.Title),
                                     experience: experience is null ? null : new ApiExperience(null, experience.Id),

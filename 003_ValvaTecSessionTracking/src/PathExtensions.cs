@@ -34,7 +34,8 @@ namespace ValvaTec.SessionTracking
                 }
                 catch (Exception exception) when (exception is DirectoryNotFoundException || exception is SecurityException || exception is UnauthorizedAccessException)
                 {
-                    // Ignore this exception.
+                    // A parent that cannot be listed keeps the name as given.
+                    parts.Add(directoryInfo.Name);
                 }
 
                 directoryInfo = parent;

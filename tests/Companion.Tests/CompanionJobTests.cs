@@ -82,6 +82,13 @@ namespace Companion.Tests
 			await EventuallyAsync(() => executables.Count == 2);
 			Assert.Equal(new SteamExecutableInfo(620, portal, null, "-game portal2"), executables.Lookup(620).Value);
 			Assert.Equal(lab, executables.Lookup(450390).Value.ExecutablePath);
+
+			// Installing and uninstalling after the start are followed.
+			CreateFile(steam, "steamapps", "common", "Not Installed", "absent.exe");
+			CreateFile(steam, "steamapps", "appmanifest_999.acf");
+			await EventuallyAsync(() => executables.Lookup(999).HasValue, seconds: 5);
+			File.Delete(Path.Combine(steam, "steamapps", "appmanifest_620.acf"));
+			await EventuallyAsync(() => !executables.Lookup(620).HasValue, seconds: 5);
 			await host.StopAsync();
 		}
 
@@ -114,6 +121,8 @@ namespace Companion.Tests
 			Assert.Equal("organization-1", (string)body["organization"]["uuid"]);
 			Assert.InRange((long)body["duration"], 2, 10);
 			Assert.True((DateTime)body["end_time"] > (DateTime)body["start_time"]);
+			// A finished session claims no running state.
+			Assert.Null(body["state"]);
 			await host.StopAsync();
 		}
 

@@ -1,10 +1,22 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using DynamicData;
 using Microsoft.Extensions.Logging.Abstractions;
 using ValvaTec.Communication.DesktopLegacy;
+using ValvaTec.Communication.DesktopLegacy.Rpc;
+using ValvaTec.Communication.DesktopLegacy.Rpc.Models;
 using ValvaTec.ProcessInsight;
 using ValvaTec.SessionTracking;
+using ValvaTec.SessionTracking.Api;
 using ValvaTec.SteamInsight;
 using Xunit;
 using static Companion.Tests.TestSupport;
@@ -78,6 +90,31 @@ namespace Companion.Tests
 		}
 
 		[Fact]
+		public async Task SessionsStartingAndEndingCloseTogetherAreEachPostedWithTheirIdentifier()
+		{
+			var sessions = new SourceCache<ContentSession, string>(session => session.BackendId);
+			var api = new SlowApi();
+			using var sender = new ContentSessionsSender(NullLogger<ContentSessionsSender>.Instance,
+				Observable.Return(new SessionTrackingOptions(TimeSpan.Zero, null)),
+				Observable.Return(DispatchProxy.Create<IRpcServer, SlowRpcServer>()),
+				sessions.Connect(),
+				Observable.Return<RpcOrganization>(null), Observable.Return<RpcLocation>(null),
+				Observable.Return<RpcExperience>(null), Observable.Return<RpcStation>(null),
+				api, Scheduler.Default);
+
+			// The second title starts while the first one's identifier is awaited, and ends while
+			// the first one's post is pending.
+			sessions.AddOrUpdate(new ContentSession("one", new ProcessInfo(10, 1, "/games/one.exe", "", Start, null), "One", null));
+			sessions.AddOrUpdate(new ContentSession("two", new ProcessInfo(11, 1, "/games/two.exe", "", Start, null), "Two", null));
+			sessions.RemoveKey("one");
+			sessions.RemoveKey("two");
+
+			await EventuallyAsync(() => api.Answered.Count == 2, seconds: 5);
+			Assert.Equal(new[] { "one", "two" }, api.Answered.Select(session => session.Content.Uuid).OrderBy(id => id));
+			Assert.All(api.Answered, session => Assert.Equal("booking-session", session.LegacyId));
+		}
+
+		[Fact]
 		public void AppInfoReaderGivesTheWindowsLaunchEntryOfEachApp()
 		{
 			var path = Path.Combine(CreateDirectory(), "appinfo.vdf");
@@ -95,6 +132,31 @@ namespace Companion.Tests
 
 			WriteAppInfo(path, 0x07564428, (620, "Portal 2", new[] { ("portal2.exe", "", "windows") }));
 			Assert.Empty(reader.Read(path));
+		}
+
+		/// <summary>An API that answers each post after half a second and keeps what it answered.</summary>
+		private sealed class SlowApi : IBackendRestApi<ApiContentSession>
+		{
+			public ConcurrentQueue<ApiContentSession> Answered { get; } = new ConcurrentQueue<ApiContentSession>();
+
+			public IObservable<HttpResponseMessage> Post(ApiContentSession value) =>
+				Observable.Timer(TimeSpan.FromSeconds(0.5)).Select(_ =>
+				{
+					Answered.Enqueue(value);
+					return new HttpResponseMessage(HttpStatusCode.Created);
+				});
+		}
+
+		/// <summary>An RPC server that gives each session identifier after a fifth of a second.</summary>
+		public class SlowRpcServer : DispatchProxy
+		{
+			protected override object Invoke(MethodInfo targetMethod, object[] args) => GetSessionIdentifierAsync((CancellationToken)args[0]);
+
+			private static async Task<string> GetSessionIdentifierAsync(CancellationToken cancellationToken)
+			{
+				await Task.Delay(200, cancellationToken);
+				return "booking-session";
+			}
 		}
 	}
 }
