@@ -57,6 +57,8 @@ namespace Service.Tests.Communication
 			Assert.Equal("org-1", accepted.Organization.Id);
 			Assert.Equal(new[] {"Annex", "Main Hall"}, accepted.Locations.Select(location => location.Title).OrderBy(title => title));
 			Assert.Equal("token-operator", (await communication.GetAsync<AuthenticationToken>()).Value);
+			// Equal overviews from another reply hash alike.
+			Assert.Equal(accepted.Organization.GetHashCode(), (await communication.LogInAsync(Email, Password)).Organization.GetHashCode());
 		}
 
 		[Fact]
@@ -127,6 +129,7 @@ namespace Service.Tests.Communication
 			Assert.DoesNotContain("Bay 1", File.ReadAllText(_backend.DataDb));
 			var restarted = _backend.NewCommunication();
 			Assert.Equal(station, await restarted.GetAsync<Station>());
+			Assert.Equal(station.GetHashCode(), (await restarted.GetAsync<Station>()).GetHashCode());
 			Assert.Equal("token-operator", (await restarted.GetAsync<AuthenticationToken>()).Value);
 			Assert.Equal("Main Hall", (await restarted.GetAsync<Location>()).Title);
 		}
