@@ -36,7 +36,7 @@ namespace SOLBETEC.Service.Commands
 		private static readonly TimeSpan _connectTimeout = TimeSpan.FromSeconds(15);
 		private static readonly TimeSpan _killTimeout = TimeSpan.FromSeconds(10);
 		/// <summary>
-		/// Replaced on every wait that is not already connected. The transition handler and the
+		/// Replaced on every wait, before its connection check. The transition handler and the
 		/// timeout complete whichever source is current.
 		/// </summary>
 		private static TaskCompletionSource<bool> _openVRConnectionCompletionSource;
@@ -238,14 +238,14 @@ namespace SOLBETEC.Service.Commands
 
 		private static Task<bool> WaitForOpenVRConnectionAsync()
 		{
+			// attach listener for connection before the check, so a connection made in between is not missed
+			_openVRConnectionCompletionSource = new TaskCompletionSource<bool>();
+
 			// quickly return if connected
 			if (Singleton<OpenVRSystem>.Instance.StateMachine.IsInState(OpenVRSystem.State.Connected))
 			{
 				return Task.FromResult(true);
 			}
-
-			// attach listener for connection
-			_openVRConnectionCompletionSource = new TaskCompletionSource<bool>();
 
 			// wait for connection to Valve's API
 			var cancellationTokenSource = new CancellationTokenSource(_connectTimeout);

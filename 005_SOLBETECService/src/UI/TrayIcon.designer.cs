@@ -175,9 +175,9 @@ namespace SOLBETEC.Service.UI
                     {
                         using (var process = await ProcessExtensions.SafeStartAsync(processStartInfo).ConfigureAwait(true))
                         {
-                            if (process is null) return;
-                            process.WaitForExit();
-                            if (process.ExitCode == 10) return; // no admin privileges granted
+                            // Without a started helper or without admin privileges (exit code 10)
+                            // nothing changed, but a runtime stopped above is still started again.
+                            process?.WaitForExit();
                         }
 
                         if (isSteamVRRunning) await HandleSteamVR.StartAsync().ConfigureAwait(true);
