@@ -25,11 +25,11 @@ namespace SOLBETEC.Service.Commands
 				try
 				{
 					// ReleaseMutex throws if this thread does not own the mutex, which the catch
-					// absorbs so Dispose is never reached in that case.
+					// absorbs; Dispose runs either way.
 					singleInstanceMutex.ReleaseMutex();
-					singleInstanceMutex.Dispose();
 				}
 				catch { }
+				singleInstanceMutex.Dispose();
 			});
 
 			bool otherInstanceHasMutex = false;

@@ -352,7 +352,8 @@ namespace SOLBETEC.Service.Systems
             // throws), the child's app key describes the title instead.
             try
             {
-                var parentProcessId = Process.GetProcessById((int)processId).GetParentProcessId();
+                using var process = Process.GetProcessById((int)processId);
+                var parentProcessId = process.GetParentProcessId();
                 processId = (uint)parentProcessId.Value;
             }
             catch

@@ -114,9 +114,12 @@ namespace SOLBETEC.Service.Utilities
                     }
                 ).ConfigureAwait(false))
                 {
+                    if (taskKillProcess == null)
+                        return false;
+
                     timeout = timeout ?? _defaultKillTimeout;
                     // The timeout covers waiting for taskkill, not starting it.
-                    var timeoutCancellationToken = new System.Threading.CancellationTokenSource(timeout.Value);
+                    using var timeoutCancellationToken = new System.Threading.CancellationTokenSource(timeout.Value);
 
                     return await taskKillProcess.WaitForExitAsync(timeoutCancellationToken.Token).ConfigureAwait(false) == 0;
                 }
