@@ -163,9 +163,9 @@ namespace SOLBETEC.Service.Systems
                                                                           .RunAsync()
                                                                           .ConfigureAwait(false);
                                                                   }
-                                                                  catch (Exception)
+                                                                  catch (Exception exception)
                                                                   {
-                                                                      Logger.Error(e, "Tried ensuring single instance after Squirrel said it couldn't acquire a lock.");
+                                                                      Logger.Error(exception, "Tried ensuring single instance after Squirrel said it couldn't acquire a lock.");
                                                                   }
                                                               }
                                                               else

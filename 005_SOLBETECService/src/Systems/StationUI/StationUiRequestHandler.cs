@@ -119,9 +119,9 @@ namespace SOLBETEC.Service.Systems.StationUI
 
                 CurrentSessionIdentifier = newSessionId;
             }
-            catch (Exception)
+            catch (Exception exception)
             {
-
+                _logger.Warn(exception, "Tried reading the session id from a graphql response.");
             }
         }
 
