@@ -75,7 +75,10 @@ namespace SOLBETEC.Service.Utilities
                 }
 
                 // Drops the separator appended after the last name.
-                stringBuilder.Length -= 2;
+                if (stringBuilder.Length == 0)
+                    stringBuilder.Append(0); // An empty array sets no flag.
+                else
+                    stringBuilder.Length -= 2;
                 reader.Read();
 
                 using (JTokenReader jTokenReader = new JTokenReader(stringBuilder.ToString()))

@@ -250,8 +250,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
                 {
                     if (Singleton<ContentDistributionIdleSystem>.Instance.StateMachine.IsInState(IdleSystem<ContentDistributionIdleSystem>.State.Idle))
                         await StateMachine.FireAsync(Trigger.IdleStarted).ConfigureAwait(false);
-                }, "Handles the current state of the idle system and transitions the idle mode system if needed.")
-                .OnExitAsync(StopCheckingForUpdatesAsync, "Stops checking for updates.");
+                }, "Handles the current state of the idle system and transitions the idle mode system if needed.");
 
             // These are captured by the RunningBecauseOfIdle lambdas. Entry creates them and exit
             // clears them again. Every entry is paired with an exit.
@@ -275,6 +274,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
                         .Subscribe();
                 }, "Starts logging progress.")
                 .OnEntry(StartCheckingForUpdates, "Starts checking for updates.")
+                .OnExitAsync(StopCheckingForUpdatesAsync, "Stops checking for updates.")
                 .OnEntry(() =>
                 {
                     stationChangeSubscriptionCancellationTokenSource = new CancellationTokenSource();

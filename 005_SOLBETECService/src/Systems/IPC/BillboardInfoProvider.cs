@@ -14,7 +14,7 @@ namespace SOLBETEC.Service.Systems.IPC
 {
     internal sealed class BillboardInfoProvider : IpcInfoProviderBase, IBillboardInfoProvider
     {
-        private readonly List<BillboardInfo> _billboards = new List<BillboardInfo>();
+        private BillboardInfo[] _billboards = Array.Empty<BillboardInfo>();
         private Func<BillboardInfo[], bool> _billboardsChangeSubscription;
 
         [UsedImplicitly]
@@ -40,10 +40,11 @@ namespace SOLBETEC.Service.Systems.IPC
 
         private async Task CacheBannersAsync()
         {
-            _billboards.Clear();
+            var billboards = new List<BillboardInfo>();
             ValvaTec.Communication.Data.Models.Experience experience = await ServiceSystem.Communication.GetAsync<ValvaTec.Communication.Data.Models.Experience>().ConfigureAwait(false);
             if (experience?.Banners == null)
             {
+                _billboards = Array.Empty<BillboardInfo>();
                 return;
             }
 
@@ -109,9 +110,11 @@ namespace SOLBETEC.Service.Systems.IPC
                     }
 
                     BillboardInfo info = new BillboardInfo {Type = type, Orientation = orientation, Id = banner.Id, ImageUrl = cacheFilePath};
-                    _billboards.Add(info);
+                    billboards.Add(info);
                 }
             }
+
+            _billboards = billboards.ToArray();
         }
 
         private void NotifyAboutBillboardsChanged()

@@ -525,8 +525,8 @@ namespace SOLBETEC.Service.Systems.StationUI
                 }
 
                 // A forced update (onlyNotifyIfChanged false) sends even when nothing changed; an
-                // empty filtered list is never sent, so the page keeps its last device list once
-                // every device disconnects.
+                // empty filtered list is sent too, so the page drops its devices once every device
+                // disconnects.
                 if (!atLeastOneInfoHasChanged && onlyNotifyIfChanged)
                 {
                     return;
@@ -534,19 +534,16 @@ namespace SOLBETEC.Service.Systems.StationUI
 
                 var filteredInfos = _deviceInfos.Where(info => info.IsConnected && !string.IsNullOrWhiteSpace(info.SerialNumber)).ToList();
 
-                if (filteredInfos.Count > 0)
+                try
                 {
-                    try
-                    {
-                        // The subject is null before the first entry into Running and OnNext
-                        // throws after the subscription ends; the catch keeps those cases from
-                        // escaping the async void callers.
-                        _deviceInfoSendingSubject.OnNext(filteredInfos);
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.Error(ex, "Tried sending device infos to the throttling subject.");
-                    }
+                    // The subject is null before the first entry into Running and OnNext
+                    // throws after the subscription ends; the catch keeps those cases from
+                    // escaping the async void callers.
+                    _deviceInfoSendingSubject.OnNext(filteredInfos);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex, "Tried sending device infos to the throttling subject.");
                 }
             }
         }

@@ -616,11 +616,11 @@ namespace SOLBETEC.Service.Systems.StationUI {
 				parameters.Add("debug=1");
 			}
 
-			// On reload, the scheme, host and path of the current address are kept and all query
-			// parameters are replaced.
+			// On reload, the scheme, host, port and path of the current address are kept and all
+			// query parameters are replaced.
 			string urlWithoutParameters = Browser == null
 				? LaunchArguments.Strings[LaunchArguments.StringArgument.UiUrlPrefix]
-				: $"{new Uri(Browser.Address).Scheme}://{new Uri(Browser.Address).Host}{new Uri(Browser.Address).AbsolutePath}";
+				: $"{new Uri(Browser.Address).Scheme}://{new Uri(Browser.Address).Authority}{new Uri(Browser.Address).AbsolutePath}";
 
 			if (!urlWithoutParameters.Contains("?")) {
 				urlWithoutParameters += "?";
@@ -855,6 +855,11 @@ namespace SOLBETEC.Service.Systems.StationUI {
 
 		private void ResizeBrowserAndTextureIfNeeded()
 		{
+			// A stopped system has no browser; it is sized again once the system reconnects.
+			if (Browser == null) {
+				return;
+			}
+
 			// The browser is at least 1x1 and grows to cover the furthest right and bottom edge of
 			// any panel's render rectangle, scaled by the sharpness multiplier. The Browser.Size
 			// term means it never shrinks, so textures are only recreated when they need to grow.
