@@ -336,9 +336,11 @@ namespace CefSharp.Internals
 
 		private sealed class RequestInfo : IRequest
 		{
+			private static long _lastIdentifier;
 			public RequestInfo(string url) => Url = url;
 			public string Url { get; }
 			public string Method => "GET";
+			public ulong Identifier { get; } = (ulong)Interlocked.Increment(ref _lastIdentifier);
 		}
 
 		private sealed class ResponseInfo : IResponse

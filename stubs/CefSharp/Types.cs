@@ -50,6 +50,7 @@ namespace CefSharp
 	{
 		string Url { get; }
 		string Method { get; }
+		ulong Identifier { get; }
 	}
 
 	public interface IResponse

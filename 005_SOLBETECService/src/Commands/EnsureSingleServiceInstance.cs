@@ -86,6 +86,16 @@ namespace SOLBETEC.Service.Commands
 				await Task.WhenAll(killTasks).ConfigureAwait(false);
 			}
 
+			// The killed copies no longer hold the mutex, so this copy takes it now.
+			try
+			{
+				singleInstanceMutex.WaitOne(0, false);
+			}
+			catch (AbandonedMutexException)
+			{
+				// A killed copy left the mutex abandoned; this copy owns it now.
+			}
+
 			return mutexDisposable;
 		}
 

@@ -112,7 +112,8 @@ namespace SOLBETEC.Service.Commands
 
 				// check if we should also allow cross-origin linking
 				// ReSharper disable once InvertIf
-				if (!string.IsNullOrWhiteSpace(_allowedRootDomainName) && frameUri.Host.EndsWith(_allowedRootDomainName, StringComparison.OrdinalIgnoreCase))
+				// The dot prefix stops a host such as "evilvalvatec.com" from matching.
+				if (!string.IsNullOrWhiteSpace(_allowedRootDomainName) && (frameUri.Host.Equals(_allowedRootDomainName, StringComparison.OrdinalIgnoreCase) || frameUri.Host.EndsWith("." + _allowedRootDomainName, StringComparison.OrdinalIgnoreCase)))
 				{
 					resourceHandler.Headers.Add("Access-Control-Allow-Origin", frameUri.Scheme + "://" + frameUri.Host);
 				}

@@ -23,6 +23,8 @@ namespace SOLBETEC.Service.Data
         public IList<RectangleF> CollisionRectangles = Array.Empty<RectangleF>();
         public RectangleF RenderRectangle;
 
+        private static readonly SequenceEqualityComparer<RectangleF> CollisionRectanglesComparer = new SequenceEqualityComparer<RectangleF>();
+
         public bool Equals(PanelInfo other)
         {
             if (other == null)
@@ -35,14 +37,13 @@ namespace SOLBETEC.Service.Data
                 return true;
             }
 
-            // CollisionRectangles is compared with the list's own Equals and hashed by its own
-            // GetHashCode, so both follow whatever the list type defines for these.
+            // CollisionRectangles is compared and hashed element by element, whatever its list type.
             return string.Equals(Id, other.Id, StringComparison.InvariantCultureIgnoreCase)
                    && Usage == other.Usage
                    && IsRenderingFrozen == other.IsRenderingFrozen
                    && string.Equals(ModalParentId, other.ModalParentId, StringComparison.InvariantCultureIgnoreCase)
                    && RenderRectangle.Equals(other.RenderRectangle)
-                   && CollisionRectangles.Equals(other.CollisionRectangles);
+                   && CollisionRectanglesComparer.Equals(CollisionRectangles, other.CollisionRectangles);
         }
 
         public override bool Equals(object obj)
@@ -72,7 +73,7 @@ namespace SOLBETEC.Service.Data
                     ? StringComparer.InvariantCultureIgnoreCase.GetHashCode(ModalParentId)
                     : 0);
                 hashCode = (hashCode * 397) ^ RenderRectangle.GetHashCode();
-                hashCode = (hashCode * 397) ^ CollisionRectangles.GetHashCode();
+                hashCode = (hashCode * 397) ^ CollisionRectanglesComparer.GetHashCode(CollisionRectangles);
                 return hashCode;
             }
         }

@@ -150,7 +150,7 @@ namespace SOLBETEC.Service.Systems
             // Reevaluates data readiness whenever idle mode or maintenance mode changes, but only
             // while the service runs: WaitingForData counts as not running, so IsRunning would
             // never let the data in.
-            ServiceSystem.Communication.SubscribeAsync<Station, bool>(true, station => station?.IdleMode == null || station.IsMaintenanceModeEnabled, async _ =>
+            ServiceSystem.Communication.SubscribeAsync<Station, (IdleMode?, bool)>(true, station => (station?.IdleMode, station?.IsMaintenanceModeEnabled == true), async _ =>
             {
                 if (Singleton<ServiceSystem>.Instance.StateMachine.IsInState(ServiceSystem.State.Running))
                 {

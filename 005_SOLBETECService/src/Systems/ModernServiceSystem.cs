@@ -139,38 +139,6 @@ namespace SOLBETEC.Service.Systems
 				CreateNoWindow = true
 			}.SafeStartAsync().ConfigureAwait(false);
 
-			// The callback runs synchronously on Cancel (from the state machine's OnExit), so the
-			// async shutdown is driven to completion with JoinableTaskFactory.Run before Cancel
-			// returns.
-			JoinableTaskContext context = new JoinableTaskContext();
-			JoinableTaskFactory factory = new JoinableTaskFactory(context);
-
-			cancellationToken.Register(
-				() =>
-				{
-					// Detached first so the intended disconnect does not fire ConnectionLost and
-					// restart the companion.
-					rpc.Disconnected -= OnRpcDisconnected;
-					// Caps the wait for a polite ShutDownAsync reply at about 100 ms; after that
-					// the process is killed with a 10 second grace period.
-					Task shutdownTask = Task.Run(() => Task.Delay(TimeSpan.FromMilliseconds(100)));
-
-					Task? rpcShutdownTask = rpc.InvokeAsync("ShutDownAsync");
-
-					factory.Run(
-						async () =>
-						{
-							await Task.WhenAny(rpcShutdownTask, shutdownTask).ConfigureAwait(false);
-
-							//Just to make sure it's really shut down.
-							await process.SafeKillAndDisposeAsync(TimeSpan.FromSeconds(10)).ConfigureAwait(false);
-							rpc.Dispose();
-							await rpc.Completion.ConfigureAwait(false);
-						});
-
-					context.Dispose();
-				});
-
 			// The parent's copies of the client handles are released once the companion exits, so
 			// the pipes report a broken connection; until then a companion started under Mono,
 			// which inherits no handles, reaches them through this process.
@@ -218,6 +186,38 @@ namespace SOLBETEC.Service.Systems
 					},
 					new SequenceEqualityComparer<StationContent>(new RpcStationContentComparer()), cancellationToken)
 				.ConfigureAwait(false);
+
+			// The callback runs synchronously on Cancel (from the state machine's OnExit), so the
+			// async shutdown is driven to completion with JoinableTaskFactory.Run before Cancel
+			// returns.
+			JoinableTaskContext context = new JoinableTaskContext();
+			JoinableTaskFactory factory = new JoinableTaskFactory(context);
+
+			cancellationToken.Register(
+				() =>
+				{
+					// Detached first so the intended disconnect does not fire ConnectionLost and
+					// restart the companion.
+					rpc.Disconnected -= OnRpcDisconnected;
+					// Caps the wait for a polite ShutDownAsync reply at about 100 ms; after that
+					// the process is killed with a 10 second grace period.
+					Task shutdownTask = Task.Run(() => Task.Delay(TimeSpan.FromMilliseconds(100)));
+
+					Task? rpcShutdownTask = rpc.InvokeAsync("ShutDownAsync");
+
+					factory.Run(
+						async () =>
+						{
+							await Task.WhenAny(rpcShutdownTask, shutdownTask).ConfigureAwait(false);
+
+							//Just to make sure it's really shut down.
+							await process.SafeKillAndDisposeAsync(TimeSpan.FromSeconds(10)).ConfigureAwait(false);
+							rpc.Dispose();
+							await rpc.Completion.ConfigureAwait(false);
+						});
+
+					context.Dispose();
+				});
 
 			return;
 
@@ -308,8 +308,7 @@ namespace SOLBETEC.Service.Systems
 
 		/// <summary>
 		/// Built-in games always come first with no CDS info. Station content is appended only when
-		/// the station is known; when installation infos cannot be retrieved the whole result is
-		/// empty, built-in games included.
+		/// the station is known; when installation infos cannot be retrieved it has no CDS info.
 		/// </summary>
 		private static async Task<IReadOnlyCollection<StationContentWithCdsInfo>>
 			GetStationContentWithCdsInfosAsync(CancellationToken cancellationToken)
@@ -348,7 +347,8 @@ namespace SOLBETEC.Service.Systems
 					.ConfigureAwait(false);
 			if (installationInfos is null)
 			{
-				return Array.Empty<StationContentWithCdsInfo>();
+				// Without the CLI's installation infos the content still goes, with no CDS info.
+				installationInfos = Array.Empty<(String contentOwnershipUuid, String installationDirectoryPath)>();
 			}
 
 			foreach ((String contentOwnershipUuid, String installationDirectoryPath) in installationInfos)

@@ -127,9 +127,9 @@ namespace SOLBETEC.Service.Systems
             var station = ServiceSystem.Communication.GetAsync<Station>().GetAwaiter().GetResult();
 
             // Forces the UI into the open dashboard when restrictions are on, the organization is
-            // not content-only, and the default dashboard elements are off. A null organization
-            // never matches.
-            if (shouldShowDashboardContentForStation &&
+            // not content-only, and the default dashboard elements are off, unless a "hide" lock
+            // applies. A null organization never matches.
+            if (shouldShowDashboardContentForStation && changeIsUiVisibleInsideDashboardTo != false &&
                 station?.AreOverlayRestrictionsEnabled == true &&
                 organization is { HasAccessToContentOnly: false } &&
                 station?.AreDefaultDashboardElementsEnabled == false)

@@ -275,13 +275,21 @@ namespace SOLBETEC.Service.Systems
                     break;
                 case PowerModes.Suspend:
                     Logger.Info("The OS is suspending. Stopping the system.");
+                    // Keeps the system awake until stopping finishes, then restores the previous
+                    // execution state, even when stopping throws. The state belongs to the thread
+                    // that sets it, so one thread of its own sets it, waits and restores it.
+                    await Task.Factory.StartNew(() =>
                     {
-                        // Keeps the system awake until stopping finishes, then restores the
-                        // previous execution state.
                         var previousExecutionState = NativeMethods.SetThreadExecutionState(NativeMethods.ExecutionState.Continuous | NativeMethods.ExecutionState.SystemRequired);
-                        await StopAsync().ConfigureAwait(false);
-                        NativeMethods.SetThreadExecutionState(previousExecutionState);
-                    }
+                        try
+                        {
+                            StopAsync().GetAwaiter().GetResult();
+                        }
+                        finally
+                        {
+                            NativeMethods.SetThreadExecutionState(previousExecutionState);
+                        }
+                    }, TaskCreationOptions.LongRunning).ConfigureAwait(false);
                     break;
             }
         }

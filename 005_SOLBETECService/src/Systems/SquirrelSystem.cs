@@ -69,6 +69,7 @@ namespace SOLBETEC.Service.Systems
             UpdateFound,
             IdleStarted,
             Downloaded,
+            DownloadFailed,
             Updated,
             Retry,
             FullPackageFailed,
@@ -216,10 +217,12 @@ namespace SOLBETEC.Service.Systems
                         .Permit(Trigger.IdleStarted, State.Downloading);
 
             // IdleStarted is ignored while downloading; Stop doesn't interrupt the download but
-            // shows the progress form.
+            // shows the progress form. A failed download is final and returns to Unstarted, as a
+            // failed full package does.
             StateMachine.Configure(State.Downloading)
                         .Ignore(Trigger.IdleStarted)
                         .Permit(Trigger.Downloaded, State.WaitingForIdleSystemToUpdate)
+                        .Permit(Trigger.DownloadFailed, State.Unstarted)
                         .InternalTransition(Trigger.Stop, ShowForm)
                         .OnEntry(() =>
                                  {
@@ -231,12 +234,21 @@ namespace SOLBETEC.Service.Systems
                                                       .Strings
                                                       [LaunchArguments.StringArgument.UpdateUrl]))
                                                   {
-                                                      // The download fills the first half of the overall
-                                                      // progress: 0 to 100 becomes 0 to 50.
-                                                      await updateManager.DownloadReleases(
-                                                          _updateInfo!.ReleasesToApply,
-                                                          progress => ((IProgress<int>)Progress).Report(progress / 2))
-                                                                         .ConfigureAwait(false);
+                                                      try
+                                                      {
+                                                          // The download fills the first half of the overall
+                                                          // progress: 0 to 100 becomes 0 to 50.
+                                                          await updateManager.DownloadReleases(
+                                                              _updateInfo!.ReleasesToApply,
+                                                              progress => ((IProgress<int>)Progress).Report(progress / 2))
+                                                                             .ConfigureAwait(false);
+                                                      }
+                                                      catch (Exception e)
+                                                      {
+                                                          Logger.Error(e, "Tried downloading the releases to apply. Not retrying.");
+                                                          await StateMachine.FireAsync(Trigger.DownloadFailed).ConfigureAwait(false);
+                                                          return;
+                                                      }
                                                   }
 
                                                   await StateMachine.FireAsync(Trigger.Downloaded).ConfigureAwait(false);

@@ -75,6 +75,8 @@ namespace SOLBETEC.Service.Systems
 
 		private void StartPolling()
 		{
+			// Taken once, so this loop ends with its own source even after a new one replaces it.
+			var cancellationToken = _cancellationTokenSource.Token;
 			Task.Run(async () =>
 			{
 				while (true)
@@ -89,10 +91,10 @@ namespace SOLBETEC.Service.Systems
 
 					// Cancellation surfaces here as an exception, and that exception is the only
 					// way the loop ends.
-					await Task.Delay(_interval, _cancellationTokenSource.Token).ConfigureAwait(false);
+					await Task.Delay(_interval, cancellationToken).ConfigureAwait(false);
 				}
 				// ReSharper disable once FunctionNeverReturns
-			}, _cancellationTokenSource.Token);
+			}, cancellationToken);
 		}
 
 

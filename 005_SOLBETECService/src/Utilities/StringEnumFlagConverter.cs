@@ -74,12 +74,12 @@ namespace SOLBETEC.Service.Utilities
                     reader.Read();
                 }
 
-                // Drops the separator appended after the last name.
+                // Drops the separator appended after the last name. The reader stays on the
+                // array's end, the last token of this value.
                 if (stringBuilder.Length == 0)
                     stringBuilder.Append(0); // An empty array sets no flag.
                 else
                     stringBuilder.Length -= 2;
-                reader.Read();
 
                 using (JTokenReader jTokenReader = new JTokenReader(stringBuilder.ToString()))
                 {

@@ -21,8 +21,9 @@ namespace SOLBETEC.Service.Utilities
         public static string GetNormalizedPath(this string path)
         {
             // Trailing separators are trimmed, so "C:\Dir\" and "C:\Dir" normalize to the same
-            // string.
-            return Path.GetFullPath(path).TrimEnd(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar, Path.VolumeSeparatorChar, Path.PathSeparator);
+            // string; a root such as "C:\" is kept whole, so it stays absolute.
+            var fullPath = Path.GetFullPath(path);
+            return fullPath == Path.GetPathRoot(fullPath) ? fullPath : fullPath.TrimEnd(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar, Path.VolumeSeparatorChar, Path.PathSeparator);
         }
 
         public static string GetValidFileName(this string text, char? replacement = '_')

@@ -168,6 +168,15 @@ namespace Service.Tests.Service
 			_backend.Patch("stationGames", "sg-t", JObject.Parse("{\"targetStatus\":\"uninstall_pending\"}"));
 			Assert.True(BackendProcess.WaitUntil(() => (string?)StationGame("sg-t")!["status"] == "uninstalled", TimeSpan.FromSeconds(60)), ReadLog());
 			Assert.False(File.Exists(exePath));
+
+			// A CLI that ends by itself stops the system.
+			var cli = Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(id => id.All(char.IsDigit)).First(id =>
+			{
+				try { return File.ReadAllText($"/proc/{id}/cmdline").Contains($"valvatec-cli.exe\0--address") && File.ReadAllText($"/proc/{id}/cmdline").Contains($"--destiny-pid\0{_service!.Id}\0"); }
+				catch (IOException) { return false; }
+			});
+			Process.GetProcessById(int.Parse(cli)).Kill();
+			Assert.True(BackendProcess.WaitUntil(() => ReadLog().Contains("The CLI process exited unexpectedly."), TimeSpan.FromSeconds(30)), ReadLog());
 		}
 	}
 }

@@ -140,6 +140,10 @@ namespace Service.Tests.Service
 				Assert.DoesNotContain("Restarting the app with arguments", log);
 				Assert.EndsWith("-[\"IdleStarted\"]-> \"Downloading\"", log.Split('\n').Last(line => line.Contains("|SquirrelSystem|")).TrimEnd());
 				run.Bind();
+
+				// A download that fails ends the update instead of staying in Downloading.
+				lock (held) { held.ForEach(context => { context.Response.StatusCode = 500; context.Response.Close(); }); held.Clear(); }
+				run.WaitForServiceLog("SquirrelSystem", "-[\"DownloadFailed\"]-> \"Unstarted\"");
 			}
 			finally
 			{

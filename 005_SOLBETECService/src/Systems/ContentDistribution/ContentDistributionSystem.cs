@@ -412,7 +412,8 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             var wasRunning = IsRunning;
             await StopAsync().ConfigureAwait(false);
 
-            _wipeCompletionSource = new TaskCompletionSource<object>();
+            // Kept in a local, because the Unstarted entry action sets the field back to null.
+            var wipeCompletionSource = _wipeCompletionSource = new TaskCompletionSource<object>();
             try
             {
                 await StartAsync().ConfigureAwait(false);
@@ -423,7 +424,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             }
             // Resolved by the Unstarted entry action. That runs when the wipe finishes and also
             // when startup fails and stops the system.
-            await _wipeCompletionSource.Task.ConfigureAwait(false);
+            await wipeCompletionSource.Task.ConfigureAwait(false);
             _wipeCompletionSource = null;
 
             // Puts the system back in its previous running state. A system that was stopped stays
@@ -546,9 +547,9 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
                 Logger.Info("Starting the CLI process.");
                 _process = new Process { StartInfo = startInfo };
                 // OutputDataReceived must be attached before BeginOutputReadLine, or early lines
-                // could be lost. Exited is only raised when EnableRaisingEvents is set, which is
-                // not done here.
+                // could be lost. Exited is only raised when EnableRaisingEvents is set.
                 _process.Exited += OnProcessExited;
+                _process.EnableRaisingEvents = true;
                 _process.OutputDataReceived += OnProcessOutputReceived;
                 _process.Start();
                 _process.BeginOutputReadLine();
@@ -568,6 +569,10 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
         {
             if (_process == null)
                 return;
+
+            // Detached before the shutdown and the kill, so an intended stop is not reported as an
+            // unexpected exit.
+            _process.Exited -= OnProcessExited;
 
             // No further stdout lines should start a second connect while shutting down.
             StopReadingProcessOutput();
@@ -619,8 +624,6 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
                 _jsonRpc = null;
             }
 
-            // Detached before the kill, so an intended stop is not reported as an unexpected exit.
-            _process.Exited -= OnProcessExited;
             await _process.SafeKillAndDisposeAsync(timeout).ConfigureAwait(false);
             _process = null;
         }
@@ -796,12 +799,9 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             {
                 await new Install(_jsonRpc).VersionSwitchQueueAsync(cave.id);
             }
-            catch (RemoteInvocationException e)
+            catch (RemoteInvocationException e) when (e.ErrorCode == OperationAbortedCode)
             {
-                if (e.ErrorCode == OperationAbortedCode)
-                {
-                    return true;
-                }
+                return true;
             }
             catch (Exception e)
             {
@@ -1080,9 +1080,11 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
         {
             Logger.Info("Syncing with backend.");
 
-            // Entries with no ownership are dropped. A null list counts as empty, and that would
-            // queue every installed title for uninstall.
-            backendStationContents = backendStationContents?.Where(content => content.Content?.Ownership != null).ToList() ?? new List<StationContent>();
+            // Entries with no ownership are dropped. A null list means no station is known yet, so
+            // nothing is queued, least of all an uninstall of every installed title.
+            if (backendStationContents == null)
+                return;
+            backendStationContents = backendStationContents.Where(content => content.Content?.Ownership != null).ToList();
 
             // The target status the backend asks for, applied first. Other target values are
             // ignored.

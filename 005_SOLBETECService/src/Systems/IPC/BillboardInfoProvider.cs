@@ -56,7 +56,7 @@ namespace SOLBETEC.Service.Systems.IPC
 
             foreach (var banner in experience.Banners)
             {
-                if (banner.Type == ValvaTec.Communication.Data.Models.BannerType.Launcher)
+                if (banner.Type == ValvaTec.Communication.Data.Models.BannerType.Launcher || banner.Type == ValvaTec.Communication.Data.Models.BannerType.Station)
                 {
                     string fileName = banner.Id + Path.GetExtension(banner.ImageUrl);
                     string cacheFilePath = Path.Combine(cacheDirectoryPath, fileName);

@@ -13,6 +13,7 @@ using CefSharp;
 using CefSharp.Event;
 using CefSharp.Internals;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using SOLBETEC.FixedOpenVRInterop.Native;
 using SOLBETEC.Service.Data;
 using SOLBETEC.Service.Extensions;
@@ -348,7 +349,7 @@ namespace SOLBETEC.Service.Systems.StationUI
             await EvaluateScriptAsync(InteropMethodName.IdleModeChanged, new { isRunning = IdleModeSystem.Instance.StateMachine.IsInState(IdleModeSystem.State.Running) }).ConfigureAwait(false);
 
             // The booking is null when the UI browser isn't ready, the call fails, or the result
-            // isn't a BookingInfo; that null overwrites any booking stored earlier.
+            // isn't an object; that null overwrites any booking stored earlier.
             var bookingInfo = await EvaluateScriptOnUiBrowserAsync<BookingInfo>(InteropMethodName.GetBooking).ConfigureAwait(false);
             DataStore.Instance.BookingInfo = bookingInfo;
         }
@@ -634,9 +635,9 @@ namespace SOLBETEC.Service.Systems.StationUI
                     }
                 }
 
-                // The result is cast with as, not deserialized; a JS value that comes back as some
-                // other type yields null.
-                return response.Result as T;
+                // A JS object comes back as a dictionary and is converted through JSON; a JS value
+                // of some other type yields null.
+                return response.Result as T ?? (response.Result is IDictionary<string, object> result ? JObject.FromObject(result).ToObject<T>() : null);
             }
             else
             {

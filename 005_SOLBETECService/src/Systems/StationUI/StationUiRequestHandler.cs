@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Configuration;
 using System.IO;
 using System.Text;
 using CefSharp;
@@ -15,16 +17,19 @@ namespace SOLBETEC.Service.Systems.StationUI
     /// </summary>
     internal sealed class StationUiRequestHandler : DefaultRequestHandler 
     {
-        private const string LoginCredentials = "valvatec";
+        /// <summary>
+        /// The site's Basic auth user name, which is also its password; set in App.config.
+        /// </summary>
+        private static readonly string LoginCredentials = ConfigurationManager.AppSettings["StationUiLoginCredentials"];
         /// <summary>
         /// Written from browser callbacks and read elsewhere, with no locking.
         /// </summary>
         public static string CurrentSessionIdentifier = null;
         /// <summary>
-        /// One buffer is shared by every graphql response. Responses that overlap in time would mix
-        /// their bytes.
+        /// One buffer per graphql request, by its identifier, so responses that overlap in time
+        /// keep their bytes apart.
         /// </summary>
-        private readonly MemoryStream _memoryStream = new MemoryStream();
+        private readonly ConcurrentDictionary<ulong, MemoryStream> _memoryStreams = new ConcurrentDictionary<ulong, MemoryStream>();
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
         public override bool GetAuthCredentials(IWebBrowser browserControl, IBrowser browser, IFrame frame, bool isProxy, string host, int port, string realm, string scheme,
@@ -75,7 +80,7 @@ namespace SOLBETEC.Service.Systems.StationUI
                 return base.GetResourceResponseFilter(browserControl, browser, frame, request, response);
 
             IResponseFilter result =
-                new StreamResponseFilter(_memoryStream);
+                new StreamResponseFilter(_memoryStreams.GetOrAdd(request.Identifier, _ => new MemoryStream()));
             return result;
         }
 
@@ -83,18 +88,18 @@ namespace SOLBETEC.Service.Systems.StationUI
         {
             try
             {
-                if (!request.Url.Contains("graphql"))
+                if (!request.Url.Contains("graphql") || !_memoryStreams.TryRemove(request.Identifier, out var memoryStream))
                     return;
 
                 // Rewinds before reading, because the filter left the position at the end of what
                 // it wrote.
-                _memoryStream.Seek(0, SeekOrigin.Begin);
+                memoryStream.Seek(0, SeekOrigin.Begin);
 
                 string rawGraphQlResponse;
                 using (var textWriter = new StringWriter())
                 {
-                    // The last argument leaves the shared stream open so that it can be reused.
-                    using (var reader = new StreamReader(_memoryStream, Encoding.UTF8, true, 4096, true))
+                    // The request's buffer is closed with the reader.
+                    using (var reader = new StreamReader(memoryStream, Encoding.UTF8, true, 4096, false))
                     {
                         var read = new char[4096];
                         int n;
@@ -107,9 +112,6 @@ namespace SOLBETEC.Service.Systems.StationUI
                         rawGraphQlResponse = textWriter.ToString();
                     }
                 }
-
-                // Cleared so that the next graphql response starts from an empty buffer.
-                _memoryStream.SetLength(0);
 
                 var graphQlResponse = JsonConvert.DeserializeAnonymousType(rawGraphQlResponse, new {data = new {newSession = new {id = string.Empty}}});
                 var newSessionId = graphQlResponse?.data?.newSession?.id;

@@ -102,6 +102,11 @@ namespace Service.Tests.Service.Idle
 			WaitForLog(mark, "IdleModeSystem|Quitting current app.");
 			Assert.DoesNotContain("Starting app 'Video Reel'", LogFrom(mark));
 
+			// Another idle mode while idle applies at once.
+			PatchStation("{\"idleMode\":\"videos\"}");
+			WaitForLog(mark, "IdleModeSystem|Transitioned: \"Running\" -[\"DataReady\"]-> \"Running\"");
+			WaitForLog(mark, "Started app 'Video Reel'");
+
 			mark = LogMark;
 			_run.Call("forceSetIdle", "{\"idle\":false}");
 			WaitForLog(mark, "IdleModeSystem|Transitioned: \"Running\" -[\"IdleForcefullyStopped\"]-> \"WaitingForIdleSystem\"");
@@ -144,6 +149,15 @@ namespace Service.Tests.Service.Idle
 				state["activeDashboardOverlay"] = null;
 			});
 			Assert.True(BackendProcess.WaitUntil(() => (string?)OpenVRState()["activeDashboardOverlay"] == DashboardOverlay, TimeSpan.FromSeconds(60)));
+			_run.ChangeState(state => state["dashboardVisible"] = false);
+
+			// The page's "hide" lock holds against that show.
+			_run.Call("setDashboard", "{\"visible\":false,\"locked\":true}");
+			mark = LogMark;
+			_run.ChangeState(state => state["dashboardVisible"] = true);
+			Thread.Sleep(3000);
+			Assert.DoesNotContain("-[\"DashboardShown\"]->", LogFrom(mark));
+			_run.Call("setDashboard", "{\"locked\":false}");
 			_run.ChangeState(state => state["dashboardVisible"] = false);
 
 			// The page's lock closes the dashboard whenever it opens, until it is unlocked.

@@ -50,13 +50,18 @@ namespace Service.Tests.Service.Ipc
 			panels.SubscribeToPanelChanges(Into(received));
 			Next(received);
 
-			_service.CallPage("panelsChanged", "[{\"id\":\"main\",\"usage\":\"launcher\",\"renderRectangle\":{\"x\":0,\"y\":0,\"width\":1024,\"height\":768},\"collisionRectangles\":[{\"x\":10,\"y\":20,\"width\":100,\"height\":50}]},"
-			                                   + "{\"id\":\"left\",\"usage\":\"dashboard\",\"renderRectangle\":{\"x\":1024,\"y\":0,\"width\":512,\"height\":512}}]");
+			var json = "[{\"id\":\"main\",\"usage\":[\"launcher\"],\"renderRectangle\":{\"x\":0,\"y\":0,\"width\":1024,\"height\":768},\"collisionRectangles\":[{\"x\":10,\"y\":20,\"width\":100,\"height\":50}]},"
+			           + "{\"id\":\"left\",\"usage\":\"dashboard\",\"renderRectangle\":{\"x\":1024,\"y\":0,\"width\":512,\"height\":512}}]";
+			_service.CallPage("panelsChanged", json);
 
 			var launcherPanel = Assert.Single(Next(received));
 			Assert.Equal("main", launcherPanel.Id);
 			Assert.Equal(new Rectangle { Width = 1024, Height = 768 }, launcherPanel.RenderRectangle);
 			Assert.Equal(new Rectangle { X = 10, Y = 20, Width = 100, Height = 50 }, Assert.Single(launcherPanel.CollisionRectangles));
+
+			// The same panels once more are no change.
+			_service.CallPage("panelsChanged", json);
+			Assert.False(received.TryTake(out _, TimeSpan.FromSeconds(3)), "Unchanged panels were sent again.");
 		}
 
 		[Fact]
@@ -107,7 +112,7 @@ namespace Service.Tests.Service.Ipc
 		}
 
 		[Fact]
-		public void TheLauncherBannersArriveAsBillboardsWithCachedImages()
+		public void TheBannersArriveAsBillboardsWithCachedImages()
 		{
 			var received = new BlockingCollection<BillboardInfo[]>();
 			_service.Connect().CreateProxy<IBillboardInfoProvider>().SubscribeToBillboardChanges(Into(received));
@@ -118,7 +123,9 @@ namespace Service.Tests.Service.Ipc
 				billboards = Next(received);
 			}
 
-			var billboard = Assert.Single(billboards);
+			// The station banner arrives too, as its own type.
+			Assert.Equal(BannerType.Station, Assert.Single(billboards, item => item.Id == "banner-1").Type);
+			var billboard = Assert.Single(billboards, item => item.Id != "banner-1");
 			Assert.Equal("banner-2", billboard.Id);
 			Assert.Equal(BannerType.Launcher, billboard.Type);
 			Assert.Equal(BillboardOrientation.Landscape, billboard.Orientation);
@@ -169,6 +176,7 @@ namespace Service.Tests.Service.Ipc
 			advertisements.SubscribeToAdvertisementChanges(Into(received));
 			var info = Next(received);
 			Assert.Equal(_service.StationId, info.StationId);
+			Assert.Equal("org-1", info.OrganizationId);
 			Assert.True(info.IsAdmixEnabled || Next(received).IsAdmixEnabled);
 
 			var end = DateTime.UtcNow;

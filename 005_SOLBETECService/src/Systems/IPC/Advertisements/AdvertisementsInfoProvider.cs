@@ -109,7 +109,7 @@ namespace SOLBETEC.Service.Systems.IPC.Advertisements
 
             _advertisementInfo = new AdvertisementsInfo
             {
-                OrganizationId = "1",
+                OrganizationId = station.Organization?.Id,
                 StationId = station.Id
             };
         }
