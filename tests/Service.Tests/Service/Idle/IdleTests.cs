@@ -154,7 +154,11 @@ namespace Service.Tests.Service.Idle
 			// The page's "hide" lock holds against that show.
 			_run.Call("setDashboard", "{\"visible\":false,\"locked\":true}");
 			mark = LogMark;
-			_run.ChangeState(state => state["dashboardVisible"] = true);
+			_run.ChangeState(state =>
+			{
+				state["dashboardVisible"] = true;
+				state["activeDashboardOverlay"] = null;
+			});
 			Thread.Sleep(3000);
 			Assert.DoesNotContain("-[\"DashboardShown\"]->", LogFrom(mark));
 			_run.Call("setDashboard", "{\"locked\":false}");
