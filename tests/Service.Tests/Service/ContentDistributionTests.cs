@@ -172,7 +172,7 @@ namespace Service.Tests.Service
 			// A CLI that ends by itself stops the system.
 			var cli = Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(id => id.All(char.IsDigit)).First(id =>
 			{
-				try { return File.ReadAllText($"/proc/{id}/cmdline").Contains($"valvatec-cli.exe\0--address") && File.ReadAllText($"/proc/{id}/cmdline").Contains($"--destiny-pid\0{_service!.Id}\0"); }
+				try { return File.ReadAllText($"/proc/{id}/cmdline") is var commandLine && commandLine.Contains("valvatec-cli.exe\0--address") && commandLine.Contains($"--destiny-pid\0{_service!.Id}\0"); }
 				catch (IOException) { return false; }
 			});
 			Process.GetProcessById(int.Parse(cli)).Kill();
