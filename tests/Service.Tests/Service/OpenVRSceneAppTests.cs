@@ -70,7 +70,7 @@ namespace Service.Tests.Service
 			}
 
 			var configuration = Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
-			var exe = Path.Combine(repository, "005_SOLBETECService", "bin", configuration, "net48", "SOLBETEC.Service.exe");
+			var exe = Path.Combine(repository, "SOLBETEC.Service", "bin", configuration, "net48", "SOLBETEC.Service.exe");
 			Directory.CreateDirectory(Path.Combine(_home, ".config", "Northwind"));
 			File.WriteAllText(Path.Combine(_home, ".config", "Northwind", "auth.json"), "{\"token\":\"token-operator\"}");
 			WriteState(JValue.CreateNull());

@@ -42,7 +42,7 @@ namespace Service.Tests.Service
 			}
 
 			var configuration = Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
-			var exe = Path.Combine(repository, "005_SOLBETECService", "bin", configuration, "net48", "SOLBETEC.Service.exe");
+			var exe = Path.Combine(repository, "SOLBETEC.Service", "bin", configuration, "net48", "SOLBETEC.Service.exe");
 			var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" -ApiUrlPrefix http://127.0.0.1:9/graphql -UpdateUrl http://127.0.0.1:9/update -SteamAppBranchRestrictionsUrl http://127.0.0.1:9/branches.json -ShowDiagnosticsFormAtStartup") { UseShellExecute = false };
 			startInfo.EnvironmentVariables["HOME"] = _home;
 			startInfo.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(_home, ".config");

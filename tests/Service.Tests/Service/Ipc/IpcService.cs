@@ -41,7 +41,7 @@ namespace Service.Tests.Service.Ipc
 			}
 
 			var configuration = Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
-			var exe = Path.Combine(repository, "005_SOLBETECService", "bin", configuration, "net48", "SOLBETEC.Service.exe");
+			var exe = Path.Combine(repository, "SOLBETEC.Service", "bin", configuration, "net48", "SOLBETEC.Service.exe");
 			Home = Directory.CreateDirectory(Path.Combine(Backend.Folder, "home")).FullName;
 			Directory.CreateDirectory(DataRoot);
 			Directory.CreateDirectory(PageFolder);

@@ -82,7 +82,7 @@ namespace Service.Tests.Service.Launch
 			}
 
 			var configuration = Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
-			var exe = Path.Combine(repository, "005_SOLBETECService", "bin", configuration, "net48", "SOLBETEC.Service.exe");
+			var exe = Path.Combine(repository, "SOLBETEC.Service", "bin", configuration, "net48", "SOLBETEC.Service.exe");
 			var url = Backend.Url;
 			var stations = Backend.ReadData()["stations"]!.Select(station => (string)station["id"]!).ToArray();
 			var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" -ApiUrlPrefix {url}/graphql -UiUrlPrefix {url}/files/ui -VideoReelUrlPrefix {url}/files/reel -ContentApiUrlPrefix {url}/content -UpdateUrl {folder} -SteamAppBranchRestrictionsUrl {url}/Configuration/SteamAppBranchRestrictions.json")

@@ -61,7 +61,7 @@ namespace Service.Tests.Service.StationUi
 			}
 
 			var configuration = Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
-			var exe = Path.Combine(repository, "005_SOLBETECService", "bin", configuration, "net48", "SOLBETEC.Service.exe");
+			var exe = Path.Combine(repository, "SOLBETEC.Service", "bin", configuration, "net48", "SOLBETEC.Service.exe");
 			var url = Backend.Url;
 			var startInfo = new ProcessStartInfo("mono", $"\"{exe}\" -AllowPanelEditor {arguments} -ApiUrlPrefix {url}/graphql -UiUrlPrefix {url}/files/ui -VideoReelUrlPrefix {url}/files/reel -OperatorPanelUrlPrefix {url}/files/operator -ContentApiUrlPrefix {url}/content -UpdateUrl {Backend.Folder} -SteamAppBranchRestrictionsUrl {url}/Configuration/SteamAppBranchRestrictions.json")
 			{
