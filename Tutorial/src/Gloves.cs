@@ -35,11 +35,11 @@ public class Gloves : MonoBehaviour {
         // "VRTK_ControllerCollidersContainer"; if either name changes, Find returns null and the
         // call throws.
         var controller = e.interactingObject.transform.parent.gameObject;
-        var rightRenderModel = controller.transform.Find("Model").gameObject;
+        var renderModel = controller.transform.Find("Model").gameObject;
 
         var controllerColliders = e.interactingObject.transform.Find("VRTK_ControllerCollidersContainer").gameObject;
 
-        rightRenderModel.SetActive(false);
+        renderModel.SetActive(false);
         controllerColliders.SetActive(false);
 
         // The hand is parented to the interacting object, so the offsets below are relative to it.
