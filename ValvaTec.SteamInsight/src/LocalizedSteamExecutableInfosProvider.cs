@@ -33,14 +33,14 @@ namespace ValvaTec.SteamInsight
 								.Where(Directory.Exists)
 								.Select(appCacheDirectoryPath =>
 								{
-									string libraryFoldersFilePath = Path.Combine(appCacheDirectoryPath, "appinfo.vdf");
+									string appInfoFilePath = Path.Combine(appCacheDirectoryPath, "appinfo.vdf");
 									// Emits once at start so the cache is filled before any file
 									// change, then again after each burst of watcher events has
 									// been quiet for the throttle interval.
 									return CreateFileObservable(appCacheDirectoryPath, "appinfo.vdf")
 										.Throttle(throttleInterval)
 										.StartWith(Unit.Default)
-										.Select(_ => GetInfos(appCacheDirectoryPath, libraryFoldersFilePath, steamAppInfoReader));
+										.Select(_ => GetInfos(appCacheDirectoryPath, appInfoFilePath, steamAppInfoReader));
 								})
 								.Switch()
 								.Subscribe(infos => cache.EditDiff(infos, EqualityComparer<SteamExecutableInfo>.Default)),
@@ -80,17 +80,17 @@ namespace ValvaTec.SteamInsight
 							.Select(_ => Unit.Default)));
 
 		private static IEnumerable<SteamExecutableInfo> GetInfos(
-			string rootLibraryPath,
-			string libraryFoldersFilePath,
+			string appCacheDirectoryPath,
+			string appInfoFilePath,
 			ISteamAppInfoReader steamAppInfoReader)
 		{
 			// Path.Combine returns the second argument unchanged when it is rooted, so passing the
 			// full file path here yields that path.
-			string appInfoFilePath = Path.Combine(rootLibraryPath, libraryFoldersFilePath);
-			if (!File.Exists(appInfoFilePath))
+			string resolvedAppInfoFilePath = Path.Combine(appCacheDirectoryPath, appInfoFilePath);
+			if (!File.Exists(resolvedAppInfoFilePath))
 				return Enumerable.Empty<SteamExecutableInfo>();
 
-			return steamAppInfoReader.Read(appInfoFilePath);
+			return steamAppInfoReader.Read(resolvedAppInfoFilePath);
 		}
 	}
 }
