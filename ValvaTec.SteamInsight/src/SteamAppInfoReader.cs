@@ -78,7 +78,6 @@ namespace ValvaTec.SteamInsight
 					.Select(appInfo => appInfo.Value<JObject>("appinfo"))
 					.Select(TransformToExecutableInfo)
 					.Where(executableInfo => executableInfo != null)
-					.Select(executableInfo => executableInfo)
 				?? Enumerable.Empty<SteamExecutableInfo>());
 
 		private static SteamExecutableInfo? TransformToExecutableInfo(JToken appInfo)
@@ -237,14 +236,12 @@ namespace ValvaTec.SteamInsight
 
 			uint universe = reader.ReadUInt32();
 			JArray appInfos = ReadAppInfos(reader);
-			var steamAppInfo = new JObject
+			return new JObject
 			{
 				{"version", version},
 				{"universe", universe},
 				{"appinfos", appInfos},
 			};
-
-			return steamAppInfo;
 		}
 
 		private JArray ReadAppInfos(BinaryReader reader)

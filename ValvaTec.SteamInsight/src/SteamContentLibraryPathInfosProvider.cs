@@ -140,9 +140,7 @@ namespace ValvaTec.SteamInsight
                         : null)
                 .Where(appId => appId.HasValue)
                 .Select(_ => _.Value);
-            var infos = appIds.Select(appId => new SteamContentLibraryPathInfo(appId, libraryPath));
-
-            return infos;
+            return appIds.Select(appId => new SteamContentLibraryPathInfo(appId, libraryPath));
         }
     }
 }
