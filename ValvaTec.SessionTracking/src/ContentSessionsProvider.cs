@@ -108,12 +108,12 @@ public sealed class ContentSessionsProvider : IObservable<IChangeSet<ContentSess
         {
             IEnumerable<ContentSession> CreateSession(ProcessInfo processInfo)
             {
-                var exactMatches = rightGrouping.Items.ToList();
+                var pathMatches = rightGrouping.Items.ToList();
                 // Arguments must match exactly and case-sensitively. When no entry matches a
                 // process's arguments, all path matches are used instead, so a process with
                 // unknown arguments still yields sessions.
-                var argumentMatches = exactMatches.Where(value => string.Equals(argumentsExtractor(value), processInfo.Arguments, StringComparison.Ordinal)).ToList();
-                var processMatches = argumentMatches.Count == 0 ? exactMatches : argumentMatches;
+                var argumentMatches = pathMatches.Where(value => string.Equals(argumentsExtractor(value), processInfo.Arguments, StringComparison.Ordinal)).ToList();
+                var processMatches = argumentMatches.Count == 0 ? pathMatches : argumentMatches;
                 return processMatches.Select(value => new ContentSession(
                     backendIdExtractor(value),
                     processInfo,
