@@ -40,8 +40,8 @@ namespace ValvaTec.SessionTracking
             subscription = rpcServer.DistinctUntilChanged()
                                     .Select(rpcServer => ObserveSessionsWithLegacyIdentifier(mergedContentSessions, rpcServer, options, scheduler))
                                     .Switch()
-                                    .Select((IChangeSet<(ContentSession Session, string LegacyIdentifier), string> changeSet) =>
-                                        from change in (IEnumerable<Change<(ContentSession Session, string LegacyIdentifier), string>>)changeSet
+                                    .Select(changeSet =>
+                                        from change in changeSet
                                         where change.Reason == ChangeReason.Remove
                                         select change.Current)
                                     .SelectMany(tuple => tuple)
