@@ -65,7 +65,7 @@ namespace ValvaTec.SessionTracking
 
                 client.BaseAddress = options.ApiEndpoint;
                 client.DefaultRequestHeaders.UserAgent
-                    .Add(new ProductInfoHeaderValue("ValvaTec.SessionTracking", "1.3.482-alpha+0cf11ec606"));
+                    .Add(new ProductInfoHeaderValue(ThisAssembly.AssemblyName, ThisAssembly.AssemblyInformationalVersion));
             });
         }
 
