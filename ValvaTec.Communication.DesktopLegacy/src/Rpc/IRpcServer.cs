@@ -24,8 +24,3 @@ namespace ValvaTec.Communication.DesktopLegacy.Rpc
 		Task<string> GetSessionIdentifierAsync(CancellationToken cancellationToken);
 	}
 }
-
-namespace ValvaTec.Communication.DesktopLegacy.Rpc.Rpcs
-{
-	// The namespace RpcServerProvider.cs imports; it declares no types of its own.
-}

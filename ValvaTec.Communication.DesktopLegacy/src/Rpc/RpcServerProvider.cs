@@ -12,7 +12,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using ValvaTec.Communication.DesktopLegacy.Rpc.Rpcs;
 using StreamJsonRpc;
 
 namespace ValvaTec.Communication.DesktopLegacy.Rpc
@@ -30,9 +29,9 @@ namespace ValvaTec.Communication.DesktopLegacy.Rpc
 			// Only a change in handles rebuilds the connection; Switch disposes the previous
 			// JsonRpc and its pipes.
 			observable = options
-				.Select(rpc => (rpc.ReaderPipeHandle, rpc.WriterPipeHandle))
+				.Select(rpcOptions => (rpcOptions.ReaderPipeHandle, rpcOptions.WriterPipeHandle))
 				.DistinctUntilChanged()
-				.Select(((string ReaderPipeHandle, string WriterPipeHandle)by) => TryCreateStreams(by.ReaderPipeHandle, by.WriterPipeHandle))
+				.Select(handles => TryCreateStreams(handles.ReaderPipeHandle, handles.WriterPipeHandle))
 				.Select(streams => streams is (var readerStream, var writerStream)
 					? CreateRpc(readerStream, writerStream).Do(rpc =>
 					{
