@@ -13,7 +13,7 @@ namespace ValvaTec.Communication.DesktopLegacy
         /// segment, and takes everything after a later double slash as arguments. Matching is
         /// capped at 100 ms.
         /// </summary>
-        private static readonly Regex Regex = new Regex(@"steam:\/\/\w*\b\/(?'appId'\w*)(?:\/(?i)VR(?-i))?.*?(?:\/\/(?'arguments'.*$))?", RegexOptions.Compiled, TimeSpan.FromMilliseconds(100));
+        private static readonly Regex SteamUriRegex = new Regex(@"steam:\/\/\w*\b\/(?'appId'\w*)(?:\/(?i)VR(?-i))?.*?(?:\/\/(?'arguments'.*$))?", RegexOptions.Compiled, TimeSpan.FromMilliseconds(100));
 
         private readonly IObservable<IChangeSet<LegacySteamContent, string>> observable;
 
@@ -28,7 +28,7 @@ namespace ValvaTec.Communication.DesktopLegacy
                     Match match;
                     try
                     {
-                        match = Regex.Match(info.StationContent.Content.Uri.AbsoluteUri);
+                        match = SteamUriRegex.Match(info.StationContent.Content.Uri.AbsoluteUri);
                     }
                     catch (RegexMatchTimeoutException)
                     {
