@@ -49,17 +49,17 @@ namespace ValvaTec.Communication.Authentication
             }, cancellationToken).ConfigureAwait(false);
 
             // With no user a null token is stored, which overwrites any token kept from before.
-            AuthenticationToken migratableToken = user is null ? null : new AuthenticationToken(user.Token);
+            AuthenticationToken authenticationToken = user is null ? null : new AuthenticationToken(user.Token);
             // True exactly when the server returned a user; returned as LoginSuccess.
-            bool shouldBeDisconnected = user != null;
-            await this._dataRepository.AddOrUpdateAsync(migratableToken, cancellationToken).ConfigureAwait(false);
+            bool loginSuccess = user != null;
+            await this._dataRepository.AddOrUpdateAsync(authenticationToken, cancellationToken).ConfigureAwait(false);
 
             // With no user every item but LoginSuccess is null; Locations is null also when the
             // organization is missing.
             return (user?.CanPairStations, user?.Organization,
                 user?.Organization?.Locations.Select(
                     overview => new AvailableLocation(overview.Title, overview.Stations.Select(stationOverview => new AvailableStation(stationOverview.Id, stationOverview.Title)).ToList()))
-                    .ToList(), shouldBeDisconnected);
+                    .ToList(), loginSuccess);
         }
     }
 }
