@@ -130,7 +130,7 @@ namespace ValvaTec.Communication.WebSocket
 					return;
 				}
 
-				var newContent2 = mergedContentJson.ToObject<StationContent>();
+				var mergedContent = mergedContentJson.ToObject<StationContent>();
 
 				var contentList = station.Content.ToList();
 				// The index is looked up again on a fresh list because Station is rebuilt rather
@@ -141,7 +141,7 @@ namespace ValvaTec.Communication.WebSocket
 					return;
 				}
 
-				contentList[index] = newContent2;
+				contentList[index] = mergedContent;
 				// Every other station field is carried over unchanged; a new Station property has
 				// to be added here too, or this path will drop it.
 				var newStation = new Station(station.Id, station.Title, contentList, station.ShouldQuitContentOnTimeUp, station.AreDefaultDashboardElementsEnabled, station.IsLauncherEnabled, station.IsTimerEnabled, station.IsThemeParkModeEnabled, station.IdleMode, station.IdleModeVolume, station.AreOverlayRestrictionsEnabled, station.IsLauncherContentPreviewEnabled, station.IsSafetyModeEnabled, station.IsMaintenanceModeEnabled, station.Organization, station.Experience, station.Location);
