@@ -53,8 +53,7 @@ namespace ValvaTec.Communication.WebSocket
 
 			// The channel name is built from the station id, so each station only receives its own
 			// events.
-			var privateChannel = await _pusherClient.SubscribeAsync($"private-App.Station.{stationId}", cancellationToken).ConfigureAwait(false);
-			_privateChannel = privateChannel;
+			_privateChannel = await _pusherClient.SubscribeAsync($"private-App.Station.{stationId}", cancellationToken).ConfigureAwait(false);
 
 			// Station and Experience are merged from the payload and then re-queried in full;
 			// Organization and Location keep only the merged copy.
