@@ -81,7 +81,7 @@ namespace ValvaTec.Communication.Utilities
 				using var jsonReader = new JTokenReader(sb.ToString());
 				jsonReader.Read();
 
-				return ReadJson2(jsonReader);
+				return ReadJsonWithBaseConverter(jsonReader);
 			}
 
 			// Nullable types pass null values into here to differentiate them from non-nullable types.
@@ -91,9 +91,9 @@ namespace ValvaTec.Communication.Utilities
                 return existingValue;
             }
 
-            return ReadJson2(reader);
+            return ReadJsonWithBaseConverter(reader);
 			
-			object ReadJson2(JsonReader baseReader)
+			object ReadJsonWithBaseConverter(JsonReader baseReader)
             {
                 try
 	            {
