@@ -32,12 +32,12 @@ namespace ValvaTec.Communication.GraphQl
         static GraphQlQueryBuilder() {
             var type = typeof(T);
 
-            var type_name = type.Name.ToCamelCase();
+            var defaultOperationName = type.Name.ToCamelCase();
             var attribute = (GraphQlCustomizationAttribute)type.GetCustomAttributes(typeof(GraphQlCustomizationAttribute), true).FirstOrDefault();
 
             // Without the attribute, queries are nested under the selected station.
             var requiresNestingInStation = attribute?.RequiresNestingInStation ?? true;
-            var operationName = attribute?.OperationName ?? type_name;
+            var operationName = attribute?.OperationName ?? defaultOperationName;
             // For a type named Venue with default nesting the lookup is "station.venue".
             var responseLookup = attribute?.ResponseLookup ?? (requiresNestingInStation ? $"station.{operationName}" : operationName);
 
