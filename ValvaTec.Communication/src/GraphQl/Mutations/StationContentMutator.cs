@@ -39,8 +39,8 @@ namespace ValvaTec.Communication.GraphQl.Mutations
             // and Concat runs the mutations one after another so sends never overlap; a send that is
             // cancelled, such as by a request timeout, is dropped so later reports are still sent.
             _sendingSubject
-                .GroupByUntil(tuple => tuple.Item1, _ => Observable.Timer(_sendingInterval))
-                .SelectMany(result => result.Aggregate(default(object), (accumulate, tuple) => tuple.Item2))
+                .GroupByUntil(tuple => tuple.id, _ => Observable.Timer(_sendingInterval))
+                .SelectMany(result => result.Aggregate(default(object), (accumulate, tuple) => tuple.arguments))
                 .Select(arguments => Observable.FromAsync(() => _graphQlService.MutateAsync("storeStationGame", arguments, cancellationToken))
                     .Catch((OperationCanceledException _) => Observable.Empty<Unit>()))
                 .Concat()
