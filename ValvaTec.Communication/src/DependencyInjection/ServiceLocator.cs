@@ -119,7 +119,7 @@ namespace ValvaTec.Communication.DependencyInjection
             _kernel.Bind<IReadOnlyPolicyRegistry<string>>().ToConstant(new PolicyRegistry
             {
                 {
-                    "GraphQlRetryPolicy", Policy.Handle<Exception>(exception => !(exception is OperationCanceledException))
+                    PolicyNames.GraphQlRetryPolicy, Policy.Handle<Exception>(exception => !(exception is OperationCanceledException))
                         .WaitAndRetryAsync(3, retryAttempt => TimeSpan.FromSeconds(Math.Pow(2, retryAttempt)), (exception, _, retryCount, context) => context.GetLogger()?.LogWarning(exception, $"Retrying request for attempt {retryCount} at '{context.OperationKey}'."))
                 }
             });

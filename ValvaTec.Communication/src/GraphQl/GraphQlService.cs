@@ -92,7 +92,7 @@ mutation {{
             try {
                 // The policy name must be registered, otherwise Get throws and the call is logged
                 // as failed.
-                var policy = _policyRegistry.Get<IAsyncPolicy>("GraphQlRetryPolicy");
+                var policy = _policyRegistry.Get<IAsyncPolicy>(PolicyNames.GraphQlRetryPolicy);
                 return await policy.ExecuteAsync(ctx => func(), _loggerContext).ConfigureAwait(false);
             }
             catch(OperationCanceledException) { throw; }
