@@ -10,16 +10,16 @@ namespace ValvaTec.Communication.Exceptions
         /// <summary>
         /// Mismatch type with no parameters; its message matches the missing-parameters exception.
         /// </summary>
-        public GraphQlMutatableAttributeParametersMismatchException([NotNull] Type T)
-            : base($"The type '{T.FullName}' was not decorated with any parameters.")
+        public GraphQlMutatableAttributeParametersMismatchException([NotNull] Type type)
+            : base($"The type '{type.FullName}' was not decorated with any parameters.")
         {
         }
 
         /// <summary>
         /// Lists the mismatching property names, comma separated, in the message.
         /// </summary>
-        public GraphQlMutatableAttributeParametersMismatchException([NotNull] Type T, [NotNull] IEnumerable<string> mismatches)
-            : base($"The type '{T.FullName}' does not match the given properties: {string.Join(", ", mismatches)}.")
+        public GraphQlMutatableAttributeParametersMismatchException([NotNull] Type type, [NotNull] IEnumerable<string> mismatches)
+            : base($"The type '{type.FullName}' does not match the given properties: {string.Join(", ", mismatches)}.")
         {
         }
     }

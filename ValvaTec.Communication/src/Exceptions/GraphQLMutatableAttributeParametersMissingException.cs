@@ -9,8 +9,8 @@ namespace ValvaTec.Communication.Exceptions
     [PublicAPI]
     public sealed class GraphQlMutatableAttributeParametersMissingException : Exception
     {
-        public GraphQlMutatableAttributeParametersMissingException([NotNull] Type T)
-            : base($"The type '{T.FullName}' was not decorated with any parameters.")
+        public GraphQlMutatableAttributeParametersMissingException([NotNull] Type type)
+            : base($"The type '{type.FullName}' was not decorated with any parameters.")
         {
         }
     }
