@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using NLog;
 using SOLBETEC.Service.Systems.ContentDistribution;
-using SOLBETEC.Service.Systems.ContentDistribution.CLIReferences.StructsGlober;
+using SOLBETEC.Service.Systems.ContentDistribution.CLIReferences;
 using SOLBETEC.Service.Utilities;
 
 namespace SOLBETEC.Service.UI

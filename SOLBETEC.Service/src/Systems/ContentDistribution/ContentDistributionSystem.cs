@@ -16,14 +16,14 @@ using ByteSizeLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using SOLBETEC.Service.Data;
-using SOLBETEC.Service.Systems.ContentDistribution.CLIReferences.StructsGlober;
+using SOLBETEC.Service.Systems.ContentDistribution.CLIReferences;
 using SOLBETEC.Service.UI;
 using SOLBETEC.Service.Utilities;
 using ValvaTec.Communication.Data.Models;
 using StreamJsonRpc;
 using Process = System.Diagnostics.Process;
-using Game = SOLBETEC.Service.Systems.ContentDistribution.CLIReferences.StructsGlober.Game;
-using Action = SOLBETEC.Service.Systems.ContentDistribution.CLIReferences.StructsGlober.Action;
+using Game = SOLBETEC.Service.Systems.ContentDistribution.CLIReferences.Game;
+using Action = SOLBETEC.Service.Systems.ContentDistribution.CLIReferences.Action;
 
 namespace SOLBETEC.Service.Systems.ContentDistribution
 {

@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using StreamJsonRpc;
 
-namespace SOLBETEC.Service.Systems.ContentDistribution.CLIReferences.StructsGlober
+namespace SOLBETEC.Service.Systems.ContentDistribution.CLIReferences
 {
     /// <summary>
     /// Calls of the content CLI, grouped by the prefix of their JSON-RPC method names. Arguments

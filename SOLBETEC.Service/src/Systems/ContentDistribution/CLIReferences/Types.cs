@@ -1,6 +1,6 @@
 using System;
 
-namespace SOLBETEC.Service.Systems.ContentDistribution.CLIReferences.StructsGlober
+namespace SOLBETEC.Service.Systems.ContentDistribution.CLIReferences
 {
     /// <summary>
     /// The data the content CLI sends and takes. Field names are the wire names.
