@@ -934,7 +934,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             {
                 // Passing true asks for a full check instead of a cached one. Failures are logged
                 // and end this round only.
-                result = await new TODOCHANGEMENoPrefixFoundClass(_jsonRpc).CheckUpdateAsync(null, true).ConfigureAwait(false);
+                result = await new Unprefixed(_jsonRpc).CheckUpdateAsync(null, true).ConfigureAwait(false);
             }
             catch (Exception e)
             {

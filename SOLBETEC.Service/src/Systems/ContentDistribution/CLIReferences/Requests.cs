@@ -139,9 +139,9 @@ namespace SOLBETEC.Service.Systems.ContentDistribution.CLIReferences
     /// <summary>
     /// The update check is the one call whose method name has no prefix.
     /// </summary>
-    public sealed class TODOCHANGEMENoPrefixFoundClass : CliRequests
+    public sealed class Unprefixed : CliRequests
     {
-        public TODOCHANGEMENoPrefixFoundClass(JsonRpc jsonRpc) : base(jsonRpc) { }
+        public Unprefixed(JsonRpc jsonRpc) : base(jsonRpc) { }
 
         public Task<CheckUpdateResult> CheckUpdateAsync(string[] caveIds, bool verbose) => InvokeAsync<CheckUpdateResult>("CheckUpdate", new { caveIds, verbose });
     }
