@@ -69,7 +69,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
         public int? RunningProcessId { get; private set; }
 
         private readonly Subject<(string messageTemplate, object[] args)> _progressLoggingSubject = new Subject<(string, object[])>();
-        private const int OperationAbortedCode = 410;
+        private const int OperationAbortedCode = (int) Code.OperationAborted;
         /// <summary>
         /// Free space an install location must have beyond the upload size. For a
         /// 2,000,000,000-byte upload the location needs more than 7,000,000,000 bytes free.
@@ -1396,7 +1396,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
         /// <summary>
         /// The error code checked in OnOperationErroredAsync that makes it try a heal.
         /// </summary>
-        private const long START_GAME_CONTENTAPI = 22000;
+        private const long ContentCorruptCode = (long) Code.ContentCorrupt;
         private async Task<(Game game, Cave cave)> TryFindCaveAsync(string ownershipId)
         {
             var fetch = new Fetch(_jsonRpc);
@@ -1787,7 +1787,7 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
                 Logger.Error(e, "Tried discarding the errored operation '{reason}' of '{contentTitle} ({ownershipId})'.", download.reason, stationContent.Content.Title, ownershipId);
             }
 
-            if (download.errorCode == START_GAME_CONTENTAPI)
+            if (download.errorCode == ContentCorruptCode)
             {
                 CaveResult caveResult = null;
                 try
