@@ -117,13 +117,13 @@ namespace SOLBETEC.Service.Systems.StationUI
             // Both fields are nullable, so a field left out of the request leaves that setting
             // unchanged.
             var deserializedJson = JsonConvert.DeserializeAnonymousType(json, new { visible = (bool?)null, locked = (bool?)null });
-            var stationOverlaySystem = Singleton<StationUiSystem>.Instance;
+            var stationUiSystem = Singleton<StationUiSystem>.Instance;
 
-            if (deserializedJson.visible.HasValue) stationOverlaySystem.IsUiVisibleInDashboard = deserializedJson.visible.Value;
+            if (deserializedJson.visible.HasValue) stationUiSystem.IsUiVisibleInDashboard = deserializedJson.visible.Value;
             // Locking pins visibility to the requested visible value. If visible was omitted, the
             // lock target becomes null, the same as unlocking. Setting locked to false always
             // clears the lock.
-            if (deserializedJson.locked.HasValue) stationOverlaySystem.UiVisibilityLockTargetState = deserializedJson.locked.Value ? (bool?)deserializedJson.visible : null;
+            if (deserializedJson.locked.HasValue) stationUiSystem.UiVisibilityLockTargetState = deserializedJson.locked.Value ? deserializedJson.visible : null;
         }
 
         public override void ForceSetIdle(string json)

@@ -246,8 +246,8 @@ namespace SOLBETEC.Service.Systems.StationUI
             var renderModelName = new StringBuilder(32768);
             var propertyError = ETrackedPropertyError.TrackedProp_Success;
 
-            var renderModelNameStringStringLength = OpenVR.System?.GetStringTrackedDeviceProperty(controllerDeviceIndex, ETrackedDeviceProperty.Prop_RenderModelName_String, renderModelName, 32768, ref propertyError);
-            if (!renderModelNameStringStringLength.HasValue) throw new OpenVRException(nameof(OpenVR.System));
+            var renderModelNameLength = OpenVR.System?.GetStringTrackedDeviceProperty(controllerDeviceIndex, ETrackedDeviceProperty.Prop_RenderModelName_String, renderModelName, 32768, ref propertyError);
+            if (!renderModelNameLength.HasValue) throw new OpenVRException(nameof(OpenVR.System));
             OpenVRException.ThrowIfNecessary(propertyError, $"Tried getting the render model name of the controller with device index '{controllerDeviceIndex}'.");
 
             var controllerModeState = new RenderModel_ControllerMode_State_t();

@@ -314,10 +314,10 @@ namespace SOLBETEC.Service.Systems.StationUI
                 return;
             }
 
-            IJavascriptObjectRepository javascriptObjectRepository2 = _videoReelForm.Browser.JavascriptObjectRepository;
+            IJavascriptObjectRepository newJavascriptObjectRepository = _videoReelForm.Browser.JavascriptObjectRepository;
 
-            javascriptObjectRepository2.ResolveObject += OnResolveObject;
-            javascriptObjectRepository2.ObjectBoundInJavascript += OnObjectBoundInJavascript;
+            newJavascriptObjectRepository.ResolveObject += OnResolveObject;
+            newJavascriptObjectRepository.ObjectBoundInJavascript += OnObjectBoundInJavascript;
 
             // The video reel page only ever accepts the station identity call, as
             // EvaluateScriptAsync shows. The app state call is still made because a set video reel
