@@ -243,10 +243,10 @@ namespace SOLBETEC.Service.Systems.StationUI
             if (!gotState.Value) return null;
 
             var controllerToAbsoluteTransformMatrix = controllerPose.mDeviceToAbsoluteTracking.ToMatrix4x4();
-            var renderModelName = new StringBuilder(32768);
+            var renderModelName = new StringBuilder((int)OpenVR.k_unMaxPropertyStringSize);
             var propertyError = ETrackedPropertyError.TrackedProp_Success;
 
-            var renderModelNameLength = OpenVR.System?.GetStringTrackedDeviceProperty(controllerDeviceIndex, ETrackedDeviceProperty.Prop_RenderModelName_String, renderModelName, 32768, ref propertyError);
+            var renderModelNameLength = OpenVR.System?.GetStringTrackedDeviceProperty(controllerDeviceIndex, ETrackedDeviceProperty.Prop_RenderModelName_String, renderModelName, OpenVR.k_unMaxPropertyStringSize, ref propertyError);
             if (!renderModelNameLength.HasValue) throw new OpenVRException(nameof(OpenVR.System));
             OpenVRException.ThrowIfNecessary(propertyError, $"Tried getting the render model name of the controller with device index '{controllerDeviceIndex}'.");
 

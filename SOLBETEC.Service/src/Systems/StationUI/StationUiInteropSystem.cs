@@ -483,11 +483,11 @@ namespace SOLBETEC.Service.Systems.StationUI
                         ControllerRole = system.GetControllerRoleForTrackedDeviceIndex(i) is var controllerRole && controllerRole != default(ETrackedControllerRole) ? controllerRole : default(ETrackedControllerRole?)
                     };
 
-                    var serialNumber = new StringBuilder(32768);
+                    var serialNumber = new StringBuilder((int)OpenVR.k_unMaxPropertyStringSize);
                     // Starts as a failure code so that a call which leaves the error untouched
                     // still counts as failed and gives an empty serial number.
                     var tempError = ETrackedPropertyError.TrackedProp_CouldNotContactServer;
-                    system.GetStringTrackedDeviceProperty(i, ETrackedDeviceProperty.Prop_SerialNumber_String, serialNumber, 32768, ref tempError);
+                    system.GetStringTrackedDeviceProperty(i, ETrackedDeviceProperty.Prop_SerialNumber_String, serialNumber, OpenVR.k_unMaxPropertyStringSize, ref tempError);
                     info.SerialNumber = tempError == ETrackedPropertyError.TrackedProp_Success ? serialNumber.ToString() : string.Empty;
 
                     info.ProvidesBatteryStatus = system.GetBoolTrackedDeviceProperty(i, ETrackedDeviceProperty.Prop_DeviceProvidesBatteryStatus_Bool, ref tempError);

@@ -230,7 +230,7 @@ namespace SOLBETEC.Service.Systems.StationUI {
 
 						ETrackedPropertyError error = default;
 						float displayFrequency = system.GetFloatTrackedDeviceProperty(
-							0,
+							OpenVR.k_unTrackedDeviceIndex_Hmd,
 							ETrackedDeviceProperty.Prop_DisplayFrequency_Float,
 							ref error
 						);
@@ -336,7 +336,7 @@ namespace SOLBETEC.Service.Systems.StationUI {
 						};
 
 						_dashboardFadeOverlay.Usage = PanelUsage.Global;
-						_dashboardFadeOverlay.Overlay.RelativeDeviceIndex = 0;
+						_dashboardFadeOverlay.Overlay.RelativeDeviceIndex = OpenVR.k_unTrackedDeviceIndex_Hmd;
 						_dashboardFadeOverlay.Overlay.WidthInMeters = 100;
 
 						try {
