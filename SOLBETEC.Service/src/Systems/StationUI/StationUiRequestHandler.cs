@@ -79,9 +79,7 @@ namespace SOLBETEC.Service.Systems.StationUI
             if (!request.Url.Contains("graphql"))
                 return base.GetResourceResponseFilter(browserControl, browser, frame, request, response);
 
-            IResponseFilter result =
-                new StreamResponseFilter(_memoryStreams.GetOrAdd(request.Identifier, _ => new MemoryStream()));
-            return result;
+            return new StreamResponseFilter(_memoryStreams.GetOrAdd(request.Identifier, _ => new MemoryStream()));
         }
 
         public override void OnResourceLoadComplete(IWebBrowser browserControl, IBrowser browser, IFrame frame, IRequest request, IResponse response, UrlRequestStatus status, long receivedContentLength)
