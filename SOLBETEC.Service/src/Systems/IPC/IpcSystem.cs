@@ -35,7 +35,7 @@ namespace SOLBETEC.Service.Systems.IPC
                 {
                     try
                     {
-                        _componentHost = new ZyanComponentHost("ValvaTec-IPC", new TcpDuplexServerProtocolSetup(3190));
+                        _componentHost = new ZyanComponentHost(Configuration.HostName, new TcpDuplexServerProtocolSetup(Configuration.TcpPortNumber));
                     }
                     catch (Exception exception)
                     {
@@ -49,7 +49,7 @@ namespace SOLBETEC.Service.Systems.IPC
                             Logger.Error(exception, "Tried ensuring single instance after Zyan component host creation failed.");
                         }
 
-                        _componentHost = new ZyanComponentHost("ValvaTec-IPC", new TcpDuplexServerProtocolSetup(3190));
+                        _componentHost = new ZyanComponentHost(Configuration.HostName, new TcpDuplexServerProtocolSetup(Configuration.TcpPortNumber));
                     }
 
                     _componentHost.ClientLoggedOff += OnClientLoggedOffOrSessionTerminated;
