@@ -603,14 +603,14 @@ namespace SOLBETEC.Service.Systems
 
 			_logger.Info("Starting app {0} directly via the executable.", game);
 
-			Process id = await new ProcessStartInfo(executablePath)
+			Process process = await new ProcessStartInfo(executablePath)
 			{
 				WorkingDirectory = Path.GetDirectoryName(executablePath),
 				// For maintenance apps we can set different arguments so that the splash video or such will normally not be played.
 				Arguments = game.Arguments ?? string.Empty
 			}.SafeStartAsync().ConfigureAwait(false);
 
-			_launchingProcess = id;
+			_launchingProcess = process;
 
 			return _launchingProcess != null;
 		}
