@@ -635,14 +635,7 @@ namespace SOLBETEC.Service.Systems
                       .Select(content => (Game)content.Content)
                       .Where(game => game != null) ?? Array.Empty<Game>();
 
-            var game = apps.FirstOrDefault(game =>
-                                           {
-                                               var match = game.Uri != null && regex.IsMatch(game.Uri);
-
-                                               return match;
-                                           });
-
-            return game != null ? game : null;
+            return apps.FirstOrDefault(game => game.Uri != null && regex.IsMatch(game.Uri));
         }
 
         private static Game CreateAppForAppKey(string appKey)
