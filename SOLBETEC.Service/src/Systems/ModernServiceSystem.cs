@@ -201,14 +201,14 @@ namespace SOLBETEC.Service.Systems
 					rpc.Disconnected -= OnRpcDisconnected;
 					// Caps the wait for a polite ShutDownAsync reply at about 100 ms; after that
 					// the process is killed with a 10 second grace period.
-					Task shutdownTask = Task.Run(() => Task.Delay(TimeSpan.FromMilliseconds(100)));
+					Task timeoutTask = Task.Run(() => Task.Delay(TimeSpan.FromMilliseconds(100)));
 
 					Task? rpcShutdownTask = rpc.InvokeAsync("ShutDownAsync");
 
 					factory.Run(
 						async () =>
 						{
-							await Task.WhenAny(rpcShutdownTask, shutdownTask).ConfigureAwait(false);
+							await Task.WhenAny(rpcShutdownTask, timeoutTask).ConfigureAwait(false);
 
 							//Just to make sure it's really shut down.
 							await process.SafeKillAndDisposeAsync(TimeSpan.FromSeconds(10)).ConfigureAwait(false);
@@ -258,8 +258,7 @@ namespace SOLBETEC.Service.Systems
 								return null;
 							}
 
-							Object result = selector(model);
-							return result;
+							return selector(model);
 						}));
 				}
 				catch (OperationCanceledException) //For cases where we're "finished" but still have to unsubscribe from the communication service
@@ -281,18 +280,18 @@ namespace SOLBETEC.Service.Systems
 					.SubscribeAsync<TModel, Object?>(
 						notifyAboutCurrentState: true,
 						model => model is null ? null : selector(model),
-						async tuple =>
+						async projection =>
 						{
 							// A null projection means the model is absent, so no notification is
 							// sent.
-							if (tuple is null)
+							if (projection is null)
 							{
 								return;
 							}
 
 							try
 							{
-								await rpc.NotifyAsync($"On{modelTypeName}ChangedAsync", tuple)
+								await rpc.NotifyAsync($"On{modelTypeName}ChangedAsync", projection)
 									.ConfigureAwait(false);
 							}
 							catch (OperationCanceledException) //For cases where we're "finished" but still have to unsubscribe from the communication service
@@ -368,8 +367,8 @@ namespace SOLBETEC.Service.Systems
 						{
 							return new StationContentWithCdsInfo(stationContent,
 								new StationContentWithCdsInfo.CdsInfoType(
-									info.Item1,
-									info.Item2));
+									info.ContentOwnershipUuid,
+									info.InstallationDirectoryPath));
 						}
 
 						return new StationContentWithCdsInfo(stationContent, null);
