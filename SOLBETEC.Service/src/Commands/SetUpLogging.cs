@@ -221,9 +221,9 @@ namespace SOLBETEC.Service.Commands
             // attach filters.
             LoggingRule AddTarget(string name, Target target, LogLevel minLevel)
             {
-                var coalescedTarget = new RetryingTargetWrapper { WrappedTarget = target };
+                var retryingTarget = new RetryingTargetWrapper { WrappedTarget = target };
 
-                var asynchronousTarget = new AsyncTargetWrapper(coalescedTarget) { Name = name };
+                var asynchronousTarget = new AsyncTargetWrapper(retryingTarget) { Name = name };
 
                 var rule = new LoggingRule("*", minLevel, LogLevel.Fatal, asynchronousTarget);
 
