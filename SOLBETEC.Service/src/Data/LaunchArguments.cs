@@ -174,7 +174,7 @@ namespace SOLBETEC.Service.Data
             }
 
             Strings = strings;
-            var dictionary = new Dictionary<TimeSpanArgument, TimeSpan>();
+            var timeSpans = new Dictionary<TimeSpanArgument, TimeSpan>();
 
             foreach (var argument in ((TimeSpanArgument[])Enum.GetValues(typeof(TimeSpanArgument))))
             {
@@ -184,10 +184,10 @@ namespace SOLBETEC.Service.Data
                 var span = keyIndex != -1 && keyIndex + 1 < args.Count && int.TryParse(args[keyIndex + 1], out var minutes)
                     ? TimeSpan.FromMinutes(minutes)
                     : _defaultTimeSpans[argument];
-                dictionary[argument] = span;
+                timeSpans[argument] = span;
             }
 
-            TimeSpans = dictionary;
+            TimeSpans = timeSpans;
         }
     }
 }
