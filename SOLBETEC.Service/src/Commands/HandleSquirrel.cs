@@ -105,10 +105,10 @@ namespace SOLBETEC.Service.Commands
 							onCreate(true);
 
 							// in version 4.1.0 we changed source of truth for content information to server & disabled CEF caching by default
-							var versionODCacheReset = new Version(4, 1, 0, 0);
+							var browserCacheResetVersion = new Version(4, 1, 0, 0);
 							// Only updates to 4.1.0 or older clear the browser cache. A newer
 							// target version returns early and keeps the cache.
-							if (version > versionODCacheReset)
+							if (version > browserCacheResetVersion)
 							{
 								return;
 							}
@@ -116,11 +116,11 @@ namespace SOLBETEC.Service.Commands
 							try
 							{
 								Directory.Delete(Directories.Data.Caches.Browser, true);
-								_logger.Info(string.Format("Deleted the browse cache as part of the update to {0}.", versionODCacheReset));
+								_logger.Info(string.Format("Deleted the browse cache as part of the update to {0}.", browserCacheResetVersion));
 							}
 							catch (Exception exception)
 							{
-								_logger.Error(exception, String.Format("Tried to delete the browser cache as part of the update to {0}.", versionODCacheReset));
+								_logger.Error(exception, String.Format("Tried to delete the browser cache as part of the update to {0}.", browserCacheResetVersion));
 							}
 						},
 						onAppObsoleted: version =>
