@@ -79,7 +79,7 @@ namespace SOLBETEC.Service.Utilities
                 if (stringBuilder.Length == 0)
                     stringBuilder.Append(0); // An empty array sets no flag.
                 else
-                    stringBuilder.Length -= 2;
+                    stringBuilder.Length -= Separator.Length;
 
                 using (JTokenReader jTokenReader = new JTokenReader(stringBuilder.ToString()))
                 {
