@@ -8,7 +8,7 @@ namespace SOLBETEC.Service.Services.Interfaces
     /// </summary>
     internal interface IInstalledBranchService
     {
-        string GetInstalledBranchName(string appInstallPath);
+        string GetInstalledBranchName(string manifestFilePath);
 
         string GetSteamAppIdManifestFilePath(string appId);
 
