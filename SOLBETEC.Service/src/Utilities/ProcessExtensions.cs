@@ -209,11 +209,11 @@ namespace SOLBETEC.Service.Utilities
 
             try
             {
-                return new int?(processInformation.InheritedFromUniqueProcessId.ToInt32());
+                return processInformation.InheritedFromUniqueProcessId.ToInt32();
             }
             catch (ArgumentException)
             {
-                return new int?();
+                return null;
             }
         }
     }
