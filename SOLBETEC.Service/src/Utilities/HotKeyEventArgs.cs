@@ -21,9 +21,9 @@ namespace SOLBETEC.Service.Utilities
         public HotKeyEventArgs(IntPtr hotKeyParam)
         {
             // Only the low 32 bits are kept, so this also works in a 64-bit process.
-            uint @param = (uint)hotKeyParam.ToInt64();
-            Key = (Keys)((@param & 0xffff0000) >> 16);
-            Modifiers = (KeyModifiers)(@param & 0x0000ffff);
+            uint param = (uint)hotKeyParam.ToInt64();
+            Key = (Keys)((param & 0xffff0000) >> 16);
+            Modifiers = (KeyModifiers)(param & 0x0000ffff);
         }
     }
 }
