@@ -27,7 +27,7 @@ namespace SOLBETEC.Service.UI
             ToolStripMenuItem openOperatorPanelMenuItem = null!;
 
 
-            void OnOpeningHandleStartHomeApp(StateMachine<OpenVRSceneAppSystem.State, OpenVRSceneAppSystem.Trigger>.Transition _) => HandleStartHomeApp();
+            void OnTransitionedHandleStartHomeApp(StateMachine<OpenVRSceneAppSystem.State, OpenVRSceneAppSystem.Trigger>.Transition _) => HandleStartHomeApp();
             Task OnChangedHandleStartHomeApp(Station _)
             {
                 HandleStartHomeApp();
@@ -62,7 +62,7 @@ namespace SOLBETEC.Service.UI
                 Enabled = false
             };
 
-            Singleton<OpenVRSceneAppSystem>.Instance.StateMachine.OnTransitioned(OnOpeningHandleStartHomeApp);
+            Singleton<OpenVRSceneAppSystem>.Instance.StateMachine.OnTransitioned(OnTransitionedHandleStartHomeApp);
             ServiceSystem.Communication.SubscribeAsync<Station>(false, OnChangedHandleStartHomeApp);
             ServiceSystem.Communication.SubscribeAsync<Experience>(false, OnChangedHandleStartHomeAppFromExperience);
 
