@@ -44,12 +44,12 @@ namespace SOLBETEC.Service.UI
                 var organization = await ServiceSystem.Communication.GetAsync<Organization?>().ConfigureAwait(false);
                 var homeApp = station.GetHomeApp();
                 var isRunning = Singleton<OpenVRSceneAppSystem>.Instance.CurrentSceneApp == homeApp || (homeApp == Game.VideoReel && VideoReelForm.Instance is not null);
-                ApplicationContext.Instance.RunOnUiContext(new Action(() =>
+                ApplicationContext.Instance.RunOnUiContext(() =>
                 {
                     startHomeAppMenuItem.Visible = !(organization?.HasAccessToContentOnly ?? false) || StationExtensions.GetHomeApp(station) is not null;
                     startHomeAppMenuItem.Enabled = homeApp is not null;
                     startHomeAppMenuItem.Text = homeApp is null ? $"Start Launcher (Disabled)" : $"{(isRunning ? "Restart" : "Start")} {homeApp.Title}";
-                }));
+                });
             }
 
             startHomeAppMenuItem = new ToolStripMenuItem($"Start {StationExtensions.GetHomeApp(ServiceSystem.Communication.GetAsync<Station>().GetAwaiter().GetResult())?.Title ?? Game.LauncherRooftop.Title}", null, async (_, _) =>
@@ -78,7 +78,7 @@ namespace SOLBETEC.Service.UI
             Task OnChangedSetOpenOperatorPanelMenuItemVisibility(Organization? organization)
             {
                 HandleStartHomeApp();
-                ApplicationContext.Instance.RunOnUiContext(new Action(() => openOperatorPanelMenuItem.Visible = organization?.HasAccessToContentOnly == true));
+                ApplicationContext.Instance.RunOnUiContext(() => openOperatorPanelMenuItem.Visible = organization?.HasAccessToContentOnly == true);
                 return Task.CompletedTask;
             }
 
@@ -200,10 +200,10 @@ namespace SOLBETEC.Service.UI
             // Mono's NotifyIcon(IContainer) does not add itself to the container.
             container.Add(notifyIcon);
 
-            notifyIcon.Click += (_, _) => ApplicationContext.Instance.RunOnUiContext(new Action(() =>
+            notifyIcon.Click += (_, _) => ApplicationContext.Instance.RunOnUiContext(() =>
             {
                 typeof(NotifyIcon).GetMethod("ShowContextMenu", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.Invoke(notifyIcon, null);
-            }));
+            });
 
             notifyIcon.DoubleClick += (_, _) => ApplicationContext.Instance.ShowDiagnosticsForm();
 
