@@ -64,7 +64,7 @@ namespace SOLBETEC.Service.Commands
 						where !type.IsAbstract && !type.IsInterface && FindGenericBaseType(type, typeof(Systems.System<,,>)) != null
 						let singletonType = FindGenericBaseType(type, typeof(Singleton<>))
 						where singletonType != null
-						select new { systemType = type, instanceField = singletonType.GetField(nameof(global::SOLBETEC.Service.Utilities.Singleton<Data.DataStore>.Instance), BindingFlags.Public | BindingFlags.Static) }
+						select new { systemType = type, instanceField = singletonType.GetField(nameof(Singleton<DataStore>.Instance), BindingFlags.Public | BindingFlags.Static) }
 						into bundle
 						where bundle.instanceField != null
 						select new { bundle, system = (ISystem) bundle.instanceField.GetValue(null) }
