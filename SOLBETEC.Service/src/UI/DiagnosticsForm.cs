@@ -64,11 +64,11 @@ namespace SOLBETEC.Service.UI
                     // SystemTransitionWatcher<,,>.
                     var genericTypes = genericTypeArgs.Union(new[] { systemType }).ToArray();
 
-                    var watcher = typeof(SystemTransitionWatcher<,,>).MakeGenericType(genericTypes);
+                    var watcherType = typeof(SystemTransitionWatcher<,,>).MakeGenericType(genericTypes);
                     // The constructor is looked up by exact parameter types. If none matches, the
                     // null-conditional skips the call, so that system's row is added but left
                     // unbound.
-                    _ = watcher.GetConstructor(new[] { typeof(Systems.System<,,>).MakeGenericType(genericTypes), typeof(Control), typeof(Label), typeof(Button) })?.Invoke(new object[] { system, nameLabel, statusLabel, button });
+                    _ = watcherType.GetConstructor(new[] { typeof(Systems.System<,,>).MakeGenericType(genericTypes), typeof(Control), typeof(Label), typeof(Button) })?.Invoke(new object[] { system, nameLabel, statusLabel, button });
 
                     this.AddRow(nameLabel, statusLabel, button);
                 }
