@@ -59,7 +59,7 @@ namespace SOLBETEC.Service.Commands
 						systemMemory = queryObjects
 							.Cast<ManagementBaseObject>()
 							.Select(queryObject => (ulong) queryObject["Capacity"])
-							.Aggregate((ulong) 0, (arg1, arg2) => arg1 + arg2) / 1024.0f / 1024.0f;
+							.Aggregate((ulong) 0, (sum, capacity) => sum + capacity) / 1024.0f / 1024.0f;
 					}
 
 					using (ManagementObjectCollection queryObjects = Query("Win32_Processor"))
