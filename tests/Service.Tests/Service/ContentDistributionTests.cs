@@ -76,11 +76,18 @@ namespace Service.Tests.Service
 		private void SwitchToTheFirstBuild(string exePath)
 		{
 			var window = OpenForm(-86, "Switch Game Builds");
-			Thread.Sleep(2000);
-			TrayFormTests.XDoTool($"mousemove --window {window} 53 40 click 1 mousemove --window {window} 57 191 click 1");
-			Thread.Sleep(3000);
-			TrayFormTests.XDoTool($"mousemove --window {window} 48 236 click 1 mousemove --window {window} 62 388 click 1");
-			Assert.True(BackendProcess.WaitUntil(() => File.Exists(exePath) && File.ReadAllText(exePath) == "1.0", TimeSpan.FromSeconds(30)), ReadLog());
+			// Clicks sent before the form lists the titles or the builds are lost, so they are sent
+			// again until they take.
+			Assert.True(BackendProcess.WaitUntil(() =>
+			{
+				TrayFormTests.XDoTool($"mousemove --window {window} 53 40 click 1 mousemove --window {window} 57 191 click 1");
+				return BackendProcess.WaitUntil(() => ReadLog().Contains("Queuing version switch"), TimeSpan.FromSeconds(5));
+			}, TimeSpan.FromSeconds(60)), ReadLog());
+			Assert.True(BackendProcess.WaitUntil(() =>
+			{
+				TrayFormTests.XDoTool($"mousemove --window {window} 48 236 click 1 mousemove --window {window} 62 388 click 1");
+				return BackendProcess.WaitUntil(() => File.Exists(exePath) && File.ReadAllText(exePath) == "1.0", TimeSpan.FromSeconds(10));
+			}, TimeSpan.FromSeconds(60)), ReadLog());
 		}
 
 		[Fact]
@@ -96,9 +103,11 @@ namespace Service.Tests.Service
 			SwitchToTheFirstBuild(StartAndInstall());
 			Assert.True(BackendProcess.WaitUntil(() => (bool)Cave()["pinned"]!, TimeSpan.FromSeconds(10)), ReadLog());
 			var window = OpenForm(-64, "Unpin Game");
-			Thread.Sleep(2000);
-			TrayFormTests.XDoTool($"mousemove --window {window} 53 40 click 1 mousemove --window {window} 57 191 click 1");
-			Assert.True(BackendProcess.WaitUntil(() => !(bool)Cave()["pinned"]!, TimeSpan.FromSeconds(10)), ReadLog());
+			Assert.True(BackendProcess.WaitUntil(() =>
+			{
+				TrayFormTests.XDoTool($"mousemove --window {window} 53 40 click 1 mousemove --window {window} 57 191 click 1");
+				return BackendProcess.WaitUntil(() => !(bool)Cave()["pinned"]!, TimeSpan.FromSeconds(5));
+			}, TimeSpan.FromSeconds(60)), ReadLog());
 		}
 
 		private JToken? StationGame(string id) =>
