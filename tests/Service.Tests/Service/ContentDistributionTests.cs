@@ -76,17 +76,20 @@ namespace Service.Tests.Service
 		private void SwitchToTheFirstBuild(string exePath)
 		{
 			var window = OpenForm(-86, "Switch Game Builds");
-			// Clicks sent before the form lists the titles or the builds are lost, so they are sent
-			// again until they take.
+			ClickUntil(window, "53 40", "57 191", () => ReadLog().Contains("Queuing version switch"), TimeSpan.FromSeconds(5));
+			ClickUntil(window, "48 236", "62 388", () => File.Exists(exePath) && File.ReadAllText(exePath) == "1.0", TimeSpan.FromSeconds(10));
+		}
+
+		/// <summary>
+		/// Clicks a list entry and then a button of the form, at those points, again until the condition
+		/// holds within the wait: clicks sent before the form lists its entries are lost.
+		/// </summary>
+		private void ClickUntil(string window, string entry, string button, Func<bool> taken, TimeSpan wait)
+		{
 			Assert.True(BackendProcess.WaitUntil(() =>
 			{
-				TrayFormTests.XDoTool($"mousemove --window {window} 53 40 click 1 mousemove --window {window} 57 191 click 1");
-				return BackendProcess.WaitUntil(() => ReadLog().Contains("Queuing version switch"), TimeSpan.FromSeconds(5));
-			}, TimeSpan.FromSeconds(60)), ReadLog());
-			Assert.True(BackendProcess.WaitUntil(() =>
-			{
-				TrayFormTests.XDoTool($"mousemove --window {window} 48 236 click 1 mousemove --window {window} 62 388 click 1");
-				return BackendProcess.WaitUntil(() => File.Exists(exePath) && File.ReadAllText(exePath) == "1.0", TimeSpan.FromSeconds(10));
+				TrayFormTests.XDoTool($"mousemove --window {window} {entry} click 1 mousemove --window {window} {button} click 1");
+				return BackendProcess.WaitUntil(taken, wait);
 			}, TimeSpan.FromSeconds(60)), ReadLog());
 		}
 
@@ -102,12 +105,7 @@ namespace Service.Tests.Service
 		{
 			SwitchToTheFirstBuild(StartAndInstall());
 			Assert.True(BackendProcess.WaitUntil(() => (bool)Cave()["pinned"]!, TimeSpan.FromSeconds(10)), ReadLog());
-			var window = OpenForm(-64, "Unpin Game");
-			Assert.True(BackendProcess.WaitUntil(() =>
-			{
-				TrayFormTests.XDoTool($"mousemove --window {window} 53 40 click 1 mousemove --window {window} 57 191 click 1");
-				return BackendProcess.WaitUntil(() => !(bool)Cave()["pinned"]!, TimeSpan.FromSeconds(5));
-			}, TimeSpan.FromSeconds(60)), ReadLog());
+			ClickUntil(OpenForm(-64, "Unpin Game"), "53 40", "57 191", () => !(bool)Cave()["pinned"]!, TimeSpan.FromSeconds(5));
 		}
 
 		private JToken? StationGame(string id) =>
