@@ -235,7 +235,7 @@ namespace Service.Tests.Service.Launch
 			// Turned on while a title runs, the home app waits for it to end.
 			_run.WithHomeApp("game-appkey", () =>
 			{
-				Thread.Sleep(3000);
+				_run.WaitForLog(mark, "The home app to use was changed to 'Deep Dive'");
 				End(title);
 				_run.WaitForLog(mark, "-[\"QuitCompleted\"]-> \"NoSceneApp\"");
 				Assert.Empty(Process.GetProcessesByName("Home"));
