@@ -166,6 +166,26 @@ namespace Service.Tests.Service
 			Assert.True(ReadLog().Contains("if nothing else is running because we couldn't start 'Canyon Flight' with ID 'game-content'."), ReadLog());
 		}
 
+		/// <summary>Job S12: a content title that has ended by itself is let go, so the next launch quits the video reel started after it.</summary>
+		[Fact]
+		public void AContentTitleThatEndedByItselfNoLongerKeepsTheNextLaunchFromQuittingTheVideoReel()
+		{
+			var exePath = StartAndInstall();
+			File.Copy("/bin/sleep", exePath, true);
+			File.WriteAllText(Path.Combine(Path.GetDirectoryName(exePath)!, "manifest.json"), "{\"actions\":[{\"path\":\"CanyonFlight.exe\",\"args\":[\"1\"]}]}");
+			File.WriteAllText(Path.Combine(_backend.Folder, "openvr.json"), "{\"installed\":true,\"running\":true,\"devices\":[{\"class\":\"HMD\",\"position\":[0,1.7,0]}]}");
+			using var connection = new ZyanConnection($"tcpex://localhost:{Configuration.TcpPortNumber}/{Configuration.HostName}", new TcpDuplexClientProtocolSetup());
+			var launchControl = connection.CreateProxy<ILaunchControlProvider>();
+			// The title never becomes the scene app, so its launch waits until the next one.
+			_ = Task.Run(() => launchControl.StartContent("game-content", false));
+			Assert.True(BackendProcess.WaitUntil(() => ReadLog().Split('\n').Any(line => line.Contains("|ContentDistributionSystem|Process with PID '") && line.Contains("' exited.")), TimeSpan.FromSeconds(60)), ReadLog());
+
+			Assert.Equal("Started", launchControl.StartContent("Video Reel", false));
+			_ = Task.Run(() => launchControl.StartContent("game-content", false));
+			Assert.True(BackendProcess.WaitUntil(() => ReadLog().Split('\n').Count(line => line.Contains("|ContentDistributionSystem|Starting '")) == 2, TimeSpan.FromSeconds(60)), ReadLog());
+			Assert.Equal("Started", launchControl.StartContent("Video Reel", false));
+		}
+
 		[Fact]
 		public void TheTargetStatusInstallsAndUninstallsTheTitleFromTheCatalogue()
 		{

@@ -1677,7 +1677,34 @@ namespace SOLBETEC.Service.Systems.ContentDistribution
             RunningProcessId = pid;
             _startCompletionSource?.TrySetResult(true);
             _startCompletionSource = null;
+            // The CLI's child is watched by its PID, so the title is let go once it has ended.
+            try
+            {
+                var process = Process.GetProcessById(pid);
+                process.Exited += (sender, eventArgs) =>
+                {
+                    process.Dispose();
+                    OnLaunchedProcessExited(pid);
+                };
+                process.EnableRaisingEvents = true;
+            }
+            catch (ArgumentException)
+            {
+                // The title has ended already.
+                OnLaunchedProcessExited(pid);
+            }
             return Task.CompletedTask;
+        }
+
+        private void OnLaunchedProcessExited(int pid)
+        {
+            Logger.Info("Process with PID '{processId}' exited.", pid);
+            // A later launch's title stays tracked.
+            if (RunningProcessId != pid)
+                return;
+
+            RunningContent = null;
+            RunningProcessId = null;
         }
 
         private static async Task OnOperationStartedAsync(Download download, CancellationToken cancellationToken)
