@@ -6,8 +6,9 @@
 //   {"bind": ["interopToCEF"]}
 //   {"call": {"object": "interopToCEF", "method": "startGame", "args": ["{...}"]}}
 //   {"request": {"url": "file-cache://a.png"}} or {"request": {"url": "https://host/graphql", "body": "..."}}
-// with an optional "browser": part of the address that picks the browser; the answer is written beside it as
-// "<name>.result". CEFSHARP_BIND_ON_LOAD lists the object names that "the page" binds after each load.
+// with an optional "browser": part of the address that picks the browser; a bind or call is left to a browser
+// whose page can bind (or has bound) the object. The answer is written beside it as "<name>.result".
+// CEFSHARP_BIND_ON_LOAD lists the object names that "the page" binds after each load.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -254,6 +255,9 @@ namespace CefSharp.Internals
 				}
 				var browserFilter = (string)command["browser"];
 				if (!string.IsNullOrEmpty(browserFilter) && Address.IndexOf(browserFilter, StringComparison.OrdinalIgnoreCase) < 0)
+					continue;
+				if (command["bind"] is JArray names && !Repository.CanBind(names.Select(name => (string)name))
+				    || command["call"] is JObject call && !Repository.IsBound((string)call["object"]))
 					continue;
 				var taken = file + ".taken" + Identifier;
 				try

@@ -68,6 +68,9 @@ namespace CefSharp
 				return _objects.ContainsKey(name);
 		}
 
+		/// <summary>Whether the page could bind the named objects: each is registered, or something resolves them.</summary>
+		internal bool CanBind(IEnumerable<string> names) => ResolveObject != null || names.All(IsBound);
+
 		/// <summary>
 		/// The page binds the named objects: each one not registered yet is asked for through
 		/// ResolveObject, and each registered one is then reported bound. Gives the names bound.
