@@ -118,24 +118,17 @@ namespace Service.Tests.Service.Ipc
 
 		/// <summary>
 		/// Does what the station UI's page does: binds the interop object and calls one of its
-		/// methods. Each command is tried again while another browser of the stand-in that shows
-		/// the same address takes it first.
+		/// methods; the browser stand-in leaves the call to a browser where the object is bound.
 		/// </summary>
 		public JToken? CallPage(string method, params object[] args)
 		{
-			JObject? result = null;
-			bool Called()
-			{
-				result = PageCommand(new JObject { ["call"] = new JObject { ["object"] = "interopToCEF", ["method"] = method, ["args"] = JArray.FromObject(args) } });
-				return ((string?)result["error"])?.Contains("is bound") != true;
-			}
-
-			if (!BackendProcess.WaitUntil(() => PageCommand(new JObject { ["bind"] = new JArray("interopToCEF") })["result"]!.Any(), Timeout) || !BackendProcess.WaitUntil(Called, Timeout))
+			if (!BackendProcess.WaitUntil(() => PageCommand(new JObject { ["bind"] = new JArray("interopToCEF") })["result"]!.Any(), Timeout))
 			{
 				throw new TimeoutException("No browser of the station UI bound the interop object.");
 			}
 
-			return result!["error"] != null ? throw new InvalidOperationException((string)result["error"]!) : result["result"];
+			var result = PageCommand(new JObject { ["call"] = new JObject { ["object"] = "interopToCEF", ["method"] = method, ["args"] = JArray.FromObject(args) } });
+			return result["error"] != null ? throw new InvalidOperationException((string)result["error"]!) : result["result"];
 		}
 
 		private JObject PageCommand(JObject command)
